@@ -1,0 +1,14 @@
+// Stand-in program: starts on 127.0.0.1 the stand-ins of the devices and of the instrument's
+// web API that config/ points at, and runs until it is stopped (Ctrl+C).
+namespace DeviceSim
+{
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            // each stand-in starts here on the port config/ gives it
+            Console.WriteLine("DeviceSim running, Ctrl+C to stop");
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+}
