@@ -7,6 +7,8 @@ namespace DeviceSim
         public static void Main(string[] args)
         {
             // each stand-in starts here on the port config/ gives it
+            new CBoardSim(9001).Start();
+            new DxConSim(9002).Start();
             Console.WriteLine("DeviceSim running, Ctrl+C to stop");
             Thread.Sleep(Timeout.Infinite);
         }
