@@ -84,8 +84,10 @@ namespace DeviceSim
                     }
                 }
             }
-            catch (IOException) { }
-            catch (ObjectDisposedException) { }
+            catch (Exception)
+            {
+                // link dropped, or a line the device can't read: this client is let go
+            }
             _clients.TryRemove(client, out _);
         }
 
