@@ -45,8 +45,8 @@ namespace PelteTor.Modules.uGC
                 else
                 if ("G2801-60770" == pc.ipn) { rc = G2801_60770.valve_tab(pc, pm, ref pv); }
             }
-            // Any model return other than 1 counts as success, including -1 from a model.
-            return ((rc != 1) ? 0 : (-1));
+            // Only a model's 0 counts as success; 1 (unknown ipn or null pc) and a model's -1 fail.
+            return ((rc == 0) ? 0 : (-1));
         }
 
         /// <summary>
@@ -101,7 +101,7 @@ namespace PelteTor.Modules.uGC
                 else
                 if ("G2801-60770" == pc.ipn) { rc = G2801_60770.valve_ops(op, ref pv); }
             }
-            return ((rc != 1) ? 0 : (-1));
+            return ((rc == 0) ? 0 : (-1));
         }
 		
         /// <summary>
@@ -188,8 +188,9 @@ namespace PelteTor.Modules.uGC
                 // Stops at the NaN terminator that valve_tab writes.
                 if (double.IsNaN(pv.evt[iii].t)) { break; }
                 var evt = pv.evt[iii];
-                // Of events sharing one time only the last is sent, so it carries the final state.
-                if (evt.t != pv.evt[iii+1].t)
+                // Of events sharing one time only the last is sent, so it carries the final state;
+                // a full table without terminator ends at its last slot.
+                if (iii + 1 == pv.evt.Length || evt.t != pv.evt[iii+1].t)
                 {
                     // A mask of -1 lists every valve, ON or OFF.
                     if (evt.t < 0.0) { err.Add(gcio_TTValves(md, TT_SAMPLE, tpoff + evt.t, evt.v, -1)); }
