@@ -236,15 +236,16 @@ namespace PelteTor
             {
                 try
                 {
-                    _curUsr = Sqliter.GetInstance().User_GetUser(name, pwd);
-                    if (_curUsr == null)
+                    UserStruct usr = Sqliter.GetInstance().User_GetUser(name, pwd);
+                    if (usr == null)
                     {
                         return false;
                     }
-                    if (string.IsNullOrEmpty(_curUsr.Name))
+                    if (string.IsNullOrEmpty(usr.Name))
                     {
                         return false;
                     }
+                    _curUsr = usr;
                     SaveCurrentUserToXml(_curUsr);
                     Notify_UserChanged();
                     Log.Info(string.Format("<USER> Login:{0}", _curUsr.Name));
