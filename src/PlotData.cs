@@ -296,19 +296,20 @@ namespace PelteTor.Modules
             try
             {
                 double endPoint = 0;
+                int lines = 0;
                 for (int i = 0; i < PlotLines.Count; i++)
                 {
                     int count = PlotLines[i].Points.Count;
                     if (count != 0)
                     {
-                        // Empty channels add nothing here but still count in the divisor below.
-                        // With ends 10 and 20 plus one empty line, the shift is 10. With no lines
-                        // at all the result is NaN.
+                        // Only lines with points count in the mean: ends 10 and 20 plus one empty
+                        // line give 15. With no points at all the shift is 0.
                         endPoint += PlotLines[i].Points[count - 1].X;
+                        lines++;
                     }
                 }
 
-                endPoint = endPoint / PlotLines.Count;
+                endPoint = endPoint / Math.Max(lines, 1);
 
                 for (int i = 0; i < PlotLines.Count; i++)
                 {
@@ -469,11 +470,8 @@ namespace PelteTor.Modules
                         else if (IsMerge && PlotModels.Count > 0)
                         {
                             PlotModels[0].Series.Remove(PlotLines[index]);
+                            UpdateView(PlotModels[0]);
                         }
-                        // This uses the index after a RemoveAt, so it refreshes the model that
-                        // moved into that slot, or throws if the last one was removed. The catch
-                        // below turns that into a false return with no ACK.
-                        UpdateView(PlotModels[index]);
                     }
                     return SendACK(strCmd, ACK_ID.OK);
                 }
@@ -525,7 +523,7 @@ namespace PelteTor.Modules
 
                 CallBack("Change", index);
 
-                UpdateView(PlotModels[index]);
+                UpdateView(PlotLines[index].Parent as PlotModel);
 
                 return SendACK(strCmd, ACK_ID.OK);
             }

@@ -459,6 +459,7 @@ namespace PelteTor.Modules
                             _plots[i].ZeroTickPC = DateTime.Now.Ticks / 10000;
                         }
                     }
+                    return true;
                 }
             }
             return false;
