@@ -69,6 +69,16 @@ namespace PelteTor.Modules
 		public static string ErrorFlagName = "ErrorFlag";
 
 		/// <summary>
+		/// 模块通用错误编号 (各模块的连接报警)
+		/// </summary>
+		public enum BASIC_MODULE_ERRORDEF : uint
+		{
+			INIT_CONNECT = 1,		// 首次连接中
+			TIMEOUT_2S = 2,			// 连接成功提示, 2秒后超时消失
+			DISCONNECT = 3,			// 连接断开
+		}
+
+		/// <summary>
 		/// 获取实例对象（单件模式）
 		/// </summary>
 		/// <returns>实例对象</returns>
@@ -552,6 +562,7 @@ namespace PelteTor.Modules
 					if (runTime >= _sysCfg.LoopTime / 100)
 					{
 						RefreshError();
+						RefreshErrorType();
 						runTime = 0;
 					}
 				}
