@@ -236,6 +236,13 @@ namespace PelteTor.Common
                 s = GetClient(client);
                 Clients.Remove(client);
             }
+            try
+            {
+                s?.Shutdown(SocketShutdown.Both);
+            }
+            catch (Exception)
+            {
+            }
             s?.Close();
         }
 
