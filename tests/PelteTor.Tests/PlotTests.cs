@@ -206,6 +206,21 @@ namespace PelteTor.Tests
         }
 
         [Fact]
+        public void RegisteredCommand_MatchesAnyChannel()
+        {
+            var got = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            ((IRTPlotService)_rig.Display).AddParseFunc("CXssAB", (key, param) =>
+            {
+                got.Enqueue(key + "|" + param + "|" + _rig.Display.GetIndex(key));
+                return _rig.Display.SendACK(key, ACK_ID.OK);
+            });
+            string id = _rig.DisplayClient();
+            Assert.Equal("CBssAB 0", _rig.Server.SendData(id, "CBssAB 1,2", 2000));
+            Assert.Equal("C10ssAB 0", _rig.Server.SendData(id, "C10ssAB", 2000));
+            Assert.Equal(new[] { "CBssAB|1,2|10", "C10ssAB||15" }, got);
+        }
+
+        [Fact]
         public void ReZero_UsesMeanOfLinesWithData_AndLastChannelRemoves()
         {
             string id = _rig.DisplayClient();
