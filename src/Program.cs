@@ -39,6 +39,7 @@ namespace PelteTor
             errors.Init();
             errors.TypeChanged += type => { output.WriteLine($"alarm level: {type}"); return true; };
             errors.Subscribe(status => { output.WriteLine($"alarm: {status.Type} {status.Desc}"); return true; });
+            UserInterface.GetInstance().Init();
 
             string rootPath = mConfig.GetRootPath() + "/";
             var entries = mConfig.XmlRead<List<ModuleEntry>>(rootPath + "SysCfg/ModuleList.xml", true);
