@@ -311,10 +311,10 @@ namespace PelteTor.Modules
         {
             try
             {
-                // Converts pressure entries of _datas in place. Each value goes from its own unit
+                // Converts pressure entries of datas in place. Each value goes from its own unit
                 // to kPa, then to the display unit. Setting Unit afterwards makes later passes
                 // skip entries already in the display unit.
-                List<DataStruct> temps = _datas.FindAll(a => DataDef.UnitConverter.IsPresUnit(a.Unit));
+                List<DataStruct> temps = datas.FindAll(a => DataDef.UnitConverter.IsPresUnit(a.Unit));
                 PresUnit usrUnit = mConfig.UsrCfg.DisplayPresUnit;
                 foreach (var temp in temps)
                 {
@@ -338,7 +338,7 @@ namespace PelteTor.Modules
                     }
                 }
 
-                DataChanged?.Invoke(_datas);
+                DataChanged?.Invoke(datas);
             }
             catch(Exception ex)
             {

@@ -32,12 +32,12 @@ public class SysCtrlWeb : ISysCtrl
     public SysCtrlSysCfg SysCfg => throw new NotSupportedException();
 
     /// <summary>
-    /// Reads return the last configuration polled from the instrument, while writes only stage a
-    /// local copy; nothing reaches the instrument until SaveUsrCfg is called.
+    /// Reads return the staged copy of the last configuration polled from the instrument, and
+    /// edits only change that copy; nothing reaches the instrument until SaveUsrCfg is called.
     /// </summary>
     public SysCtrlUsrCfg UsrCfg
     {
-        get => _usrcfgRemote;
+        get => _usrcfgCache;
         set => _usrcfgCache = value;
     }
 
@@ -229,7 +229,7 @@ public class SysCtrlWeb : ISysCtrl
         try
         {
             SetRemoteUsrCfg(_usrcfgCache);
-            _usrcfgRemote = _usrcfgCache;
+            _usrcfgRemote = mConfig.Clone(_usrcfgCache);
             return;
         }
         catch (Exception e)
@@ -332,13 +332,13 @@ public class SysCtrlWeb : ISysCtrl
                 }
 
                 var usrcfg = GetRemoteUsrCfg();
-                // A remote change only replaces the remote copy; a staged _usrcfgCache is left as
-                // is and will overwrite it on the next SaveUsrCfg.
+                // A remote change replaces the remote copy and the staged copy with it.
                 if (mConfig.GetMD5(usrcfg) != mConfig.GetMD5(_usrcfgRemote)
                     && usrcfg != null)
                 {
                     Log.Info("用户在仪器上修改了系统配置");
                     _usrcfgRemote = usrcfg;
+                    _usrcfgCache = mConfig.Clone(usrcfg);
                 }
             }
             catch (Exception e)

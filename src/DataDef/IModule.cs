@@ -73,6 +73,12 @@ namespace PelteTor.DataDef
     {
         SysCtrlSysCfg SysCfg { get; }
         DataStruct GetData(string name);
+        InitResult Init();
+        RUNState GetState();
+        bool IsIdle();
+        bool IsRunning();
+        RunRespMsg Start(int times, bool runseq = false);
+        RunRespMsg Stop();
     }
 
     public class SysCtrlSysCfg
