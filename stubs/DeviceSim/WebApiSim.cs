@@ -72,7 +72,12 @@ namespace DeviceSim
                 {
                     while (true)
                     {
-                        Serve(_listener.GetContext());
+                        var ctx = _listener.GetContext();
+                        try
+                        {
+                            Serve(ctx);
+                        }
+                        catch (Exception) { }   // the client went away
                     }
                 }
                 catch (Exception) { }
@@ -99,6 +104,10 @@ namespace DeviceSim
             catch (KeyNotFoundException)
             {
                 ctx.Response.StatusCode = 404;
+            }
+            catch (Exception)
+            {
+                ctx.Response.StatusCode = 500;
             }
             byte[] bytes = Encoding.UTF8.GetBytes(reply);
             ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
