@@ -111,6 +111,30 @@ namespace PelteTor.Tests
         }
 
         [Fact]
+        public void StartHandsSysCtrlToModulesAndRunsCommands()
+        {
+            StartSim();
+            string root = mConfig.GetRootPath();
+            mConfig.XmlWrite(root + "/SysCfg/ErrorSysCfg.xml", new ErrorSysCfg());
+            mConfig.XmlWrite(root + "/SysCfg/DevInterfaceSysCfg.xml", new DevInterfaceSysCfg() { ModuleId = ++_moduleId });
+            File.WriteAllText(root + "/SysCfg/ModuleList.xml", "<ArrayOfModuleEntry><ModuleEntry><Class>DevInterface</Class>"
+                + "<SysCfg>SysCfg/DevInterfaceSysCfg.xml</SysCfg><UsrCfg>UsrCfg/DevInterfaceUsrCfg.xml</UsrCfg></ModuleEntry></ArrayOfModuleEntry>");
+            var log = new StringWriter();
+            TextWriter output = TextWriter.Synchronized(log);
+            List<IModule> modules = Program.Start(root, output);
+            Assert.Same(SysCtrlWeb.GetInstance(), Assert.Single(modules).SysCtrl);
+
+            Program.Command(modules, "start 2", output);
+            Assert.Contains("start: True", log.ToString());
+            Assert.True(WaitFor(() => SysCtrlWeb.GetInstance().IsRunning()));
+            Program.Command(modules, "status", output);
+            Assert.Contains("RUNNING idle=False running=True", log.ToString());
+            Program.Command(modules, "stop", output);
+            Assert.Contains("stop: True", log.ToString());
+            Assert.True(WaitFor(() => SysCtrlWeb.GetInstance().IsIdle()));
+        }
+
+        [Fact]
         public void StopCurrentMtdEndsOneRun_ToIdleState()
         {
             var sim = StartSim();
