@@ -8,6 +8,7 @@ namespace DeviceSim
         {
             // each stand-in starts here on the port config/ gives it
             new WebApiSim(9080).Start();
+            new PlotDisplaySim(9505).Start();
             Console.WriteLine("DeviceSim running, Ctrl+C to stop");
             Thread.Sleep(Timeout.Infinite);
         }
