@@ -228,7 +228,7 @@ namespace PelteTor.Modules
         public string GetVersion()
         {
             // With the fallback version below this gives "5.2.20231209".
-            return $"{_versionInfo.MainVersion}.{_versionInfo.Date}"; 
+            return $"{_versionInfo?.MainVersion}.{_versionInfo?.Date}"; 
         }
 
         #region --- internal

@@ -123,6 +123,9 @@ namespace PelteTor.Tests
             TextWriter output = TextWriter.Synchronized(log);
             List<IModule> modules = Program.Start(root, output);
             Assert.Same(SysCtrlWeb.GetInstance(), Assert.Single(modules).SysCtrl);
+            // before the first download the module has no version yet
+            Program.Command(modules, "modules", output);
+            Assert.Contains("DevInterface None .", log.ToString());
 
             Program.Command(modules, "start 2", output);
             Assert.Contains("start: True", log.ToString());
