@@ -10,7 +10,7 @@ namespace PelteTor.DataDef
     /// </summary>
     public class SysCtrlStatus
     {
-        public RUNState RunState = RUNState.IDLE;
+        public RUNState RunState;
         public double NowTime;                              // 本次运行已进行的时间(s)
     }
 

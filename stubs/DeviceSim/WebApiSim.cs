@@ -23,8 +23,8 @@ namespace DeviceSim
 
         public int Port;
         public double RunSeconds = 60;
-        public SysCtrlStatus Status = new SysCtrlStatus();
-        public SysCtrlStatus Status2 = new SysCtrlStatus();
+        public SysCtrlStatus Status = new SysCtrlStatus() { RunState = RUNState.IDLE };
+        public SysCtrlStatus Status2 = new SysCtrlStatus() { RunState = RUNState.IDLE };
         public SysCtrlUsrCfg UsrCfg = new SysCtrlUsrCfg();
         public List<SysCtrlCmd> Cmds = new List<SysCtrlCmd>();
         public Dictionary<string, DataStruct> Datas = new Dictionary<string, DataStruct>();

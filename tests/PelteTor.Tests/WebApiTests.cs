@@ -97,7 +97,7 @@ namespace PelteTor.Tests
             var ctrl = StartSysCtrl();
             var states = new List<RUNState>();
             ctrl.SysStateChanged += (s, o) => { lock (states) states.Add(s.RunState); };
-            Assert.True(ctrl.IsIdle());
+            Assert.True(WaitFor(() => ctrl.IsIdle()));
 
             Assert.True(ctrl.Start(2).Result);
             Assert.True(WaitFor(() => ctrl.IsRunning()));
