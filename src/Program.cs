@@ -40,6 +40,8 @@ namespace PelteTor
             errors.TypeChanged += type => { output.WriteLine($"alarm level: {type}"); return true; };
             errors.Subscribe(status => { output.WriteLine($"alarm: {status.Type} {status.Desc}"); return true; });
             UserInterface.GetInstance().Init();
+            ISysCtrl sysCtrl = SysCtrlWeb.GetInstance();
+            sysCtrl.Init();
 
             string rootPath = mConfig.GetRootPath() + "/";
             var entries = mConfig.XmlRead<List<ModuleEntry>>(rootPath + "SysCfg/ModuleList.xml", true);
@@ -65,7 +67,7 @@ namespace PelteTor
             }
             foreach (IModule module in modules)
             {
-                // 系统控制在此交给各模块: module.SysCtrl = ...
+                module.SysCtrl = sysCtrl;
                 module.SetModules(modules);
             }
             foreach (IModule module in modules)
@@ -114,6 +116,22 @@ namespace PelteTor
                     }
                     bool accepted = modules.Any(m => m.SetMtdValue(value));
                     output.WriteLine($"set {words[1]}: " + (accepted ? "accepted" : "not accepted"));
+                    return true;
+                case "start" when words.Length == 2:
+                case "stop":
+                    try
+                    {
+                        RunRespMsg resp = words[0] == "stop" ? SysCtrlWeb.GetInstance().Stop() : SysCtrlWeb.GetInstance().Start(int.Parse(words[1]));
+                        output.WriteLine($"{words[0]}: {resp.Result} {resp.Info}");
+                    }
+                    catch (Exception e)
+                    {
+                        output.WriteLine($"{words[0]} failed: {e.Message}");
+                    }
+                    return true;
+                case "status":
+                    ISysCtrl sysCtrl = SysCtrlWeb.GetInstance();
+                    output.WriteLine($"{sysCtrl.GetState()} idle={sysCtrl.IsIdle()} running={sysCtrl.IsRunning()}");
                     return true;
                 case "runstate" when words.Length == 2:
                     if (!Enum.TryParse(words[1], out RUNState state))
