@@ -413,6 +413,7 @@ namespace PelteTor.Modules
                 {
                     _fidIgniter.Add(new FIDIgnData());
                 }
+                InitConfigItems();
             }
             for (int i = 0; i < _sysCfg.CmdList.Count; i++)
             {
@@ -1300,11 +1301,11 @@ namespace PelteTor.Modules
                                 }
                                 
                             }
-                            // With no flame (FAIL or NULL), H2 is taken over and switched off
+                            // With no flame (FAIL or OFF), H2 is taken over and switched off
                             // once. The user's H2 on-state and flow are saved first, so a later
                             // release restores them.
                             if ((ignstatus == FIDFlameStatus.FAIL)
-                             || (ignstatus == FIDFlameStatus.NULL))
+                             || (ignstatus == FIDFlameStatus.OFF))
                             {
                                 if (_fidIgniter[i].GasFree[0] == true)
                                 {//强制检测器氢电PID 关闭点火前PID
@@ -1633,10 +1634,10 @@ namespace PelteTor.Modules
             t[3] = ((v6[3] / (float)0x3333) - t[0]);
             t[4] = ((v6[4] / (float)0x3333) - t[0]);
             t[5] = (v6[5] / (float)0x3333);
-            t[6] = ((v6[6] / (float)0x3333) - t[4]);
-            t[7] = ((v6[7] / (float)0x3333) - t[4]);
-            t[8] = ((v6[8] / (float)0x3333) - t[4]);
-            t[9] = ((v6[9] / (float)0x3333) - t[4]);
+            t[6] = ((v6[6] / (float)0x3333) - t[5]);
+            t[7] = ((v6[7] / (float)0x3333) - t[5]);
+            t[8] = ((v6[8] / (float)0x3333) - t[5]);
+            t[9] = ((v6[9] / (float)0x3333) - t[5]);
             g = t[0];
             a = NewCalcFSAlpha(t[1], t[2]);
             f = CalcFSBeta(v4, a, t[1]);
@@ -1668,7 +1669,7 @@ namespace PelteTor.Modules
             }
             g = t[0];
             q = v5[0];
-            i = (t[0] - t[4]) / (v5[0] - v5[1]);
+            i = (t[0] - t[5]) / (v5[0] - v5[1]);
             if (v6[5] != 0 && v6[6] != 0)
             {
                 j = CalcFsdAlpha(a, f, v5, t, v4, 3 * v4, 0);
@@ -1679,7 +1680,7 @@ namespace PelteTor.Modules
             else { j = 0; k = 0; }
             return
                 string.Format("alpha_low:{0} beta_low:{1} alpha_high:{2} beta_high:{3} offset:{4} switch_flow:{5} da_dt:{6} db_dt:{7} da_dt_high:{8} db_dt_high:{9} dvo_dt:{10} ref_temp:{11} alpha_mid:{12} beta_mid:{13}\n", a, f, c, h, g, p, j, k, l, m, i, q, b, e)
-                + pf.ToString();
+                + string.Join(",", pf);
         }
         /// <summary>
         /// Two-segment fit with the switch flow at 3*v3. With no fourth reading, the high segment
@@ -1796,9 +1797,9 @@ namespace PelteTor.Modules
             String strret
             = string.Format("alpha_low:{0} beta_low:{1} alpha_high:{2} beta_high:{3} offset:{4} switch_flow:{5} da_dt:{6} db_dt:{7} da_dt_high:{8} db_dt_high:{9} dvo_dt:{10} ref_temp:{11}\n",
              a, c, b, d, e, g, h, i, f, l, k, j);
-            strret += p1.ToString();
-            strret += p8.ToString();
-            strret += p9.ToString();
+            strret += string.Join(",", p1) + ",";
+            strret += p8.ToString() + ",";
+            strret += p9.ToString() + ",";
             strret += pa.ToString();
             return strret;
         }
@@ -1915,7 +1916,7 @@ namespace PelteTor.Modules
             // Voltage order is inlet pressure and flow for front, then for back, then the nine
             // detector and AUX channels 6..14. Volume channels 2 and 5 have no voltage.
             string[] args = strParam.Split(',');
-            if (args.Length < 7) { return false; }
+            if (args.Length < 13) { return false; }
             _chanData[0 + 0].Volt = Convert.ToUInt32(args[0]);
             _chanData[0 + 1].Volt = Convert.ToUInt32(args[1]);
 
@@ -1937,7 +1938,7 @@ namespace PelteTor.Modules
             {
                 Log.Info(_sysCfg.Name + "  " + strParam);
             }
-            if (args.Length < 20) { return false; }
+            if (args.Length < 26) { return false; }
             // Fields 13..16 hold the inlet pressure and flow values. Fields 17 onward hold
             // channels 6..14 in order.
             _chanData[0 + 0].PresAct = Convert.ToUInt32(args[13]) * PRES_PSI_SCALE;

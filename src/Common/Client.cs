@@ -4,7 +4,7 @@ using System.Net.Sockets;
 namespace PelteTor.Common
 {
     /// <summary>
-    /// Bare TCP connect and close, e.g. to touch the SEPC board's reset port.
+    /// 简单 TCP 连接/断开 (如触发 SEPC 复位端口)
     /// </summary>
     public class Client
     {

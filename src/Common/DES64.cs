@@ -4,8 +4,8 @@ using System.Security.Cryptography;
 namespace PelteTor.Common
 {
     /// <summary>
-    /// One 8-byte DES block (ECB, no padding) for the SEPC board login. PlayDes encrypts and gives
-    /// the block as 16 ASCII hex digits; KickDes takes such 16 hex digits and decrypts them.
+    /// 单块 (8 字节) DES 加解密 (ECB, 无填充), 用于 SEPC 登录: PlayDes 加密为 16 个十六进制字符,
+    /// KickDes 解密 16 个十六进制字符
     /// </summary>
     public class DES64
     {
@@ -16,7 +16,7 @@ namespace PelteTor.Common
             _des.Key = key;
         }
         /// <summary>
-        /// Decrypts the 16 hex characters at the start of input into 8 bytes.
+        /// 解密: input 前 16 个十六进制字符 -> output 8 字节
         /// </summary>
         public void KickDes(ref byte[] output, byte[] input)
         {
@@ -24,7 +24,7 @@ namespace PelteTor.Common
             Array.Copy(_des.DecryptEcb(block, PaddingMode.None), output, 8);
         }
         /// <summary>
-        /// Encrypts the first 8 bytes of input into 16 ASCII hex characters.
+        /// 加密: input 前 8 字节 -> output 16 个十六进制字符
         /// </summary>
         public void PlayDes(ref byte[] output, byte[] input)
         {
