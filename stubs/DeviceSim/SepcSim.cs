@@ -26,6 +26,7 @@ namespace DeviceSim
         public int[] Modules = { 3, 3, 1, 1, 1 };       // MU: front/back inlet, front/back detector (2 = TCD), AUX
         public int Resets, Disconnects;
         public readonly List<string> Received = new List<string>();
+        public Func<string, string> Reply;              // a test's own answer to a line (short or malformed), null = the board's
 
         private readonly IPAddress _ip;
         private readonly int _port, _resetPort;
@@ -163,6 +164,8 @@ namespace DeviceSim
             lock (_lock)
             {
                 Received.Add(line);
+                if (Reply?.Invoke(line) != null)
+                    return Reply(line);
                 Advance();
                 string data = dst == "SV" ? Login(code, arg, s) : s.LoggedIn ? Answer(dst + code, arg) : null;
                 if (data == null)
@@ -315,7 +318,7 @@ namespace DeviceSim
             double set = i < 4 && IsPres[i] ? _set[i + 1] * 4 : _set[i];
             if (_on[i] && set > (IsPres[i] ? MaxPresRaw : MaxFlowRaw))
                 return 2;
-            return Math.Abs(_act[i] - Target(i)) > Math.Max(Target(i) * 0.01, 100) ? 1 : 0;
+            return Math.Abs(_act[i] - Target(i)) > Math.Max(Target(i) * 0.002, 100) ? 1 : 0;
         }
 
         /// <summary>
