@@ -27,6 +27,8 @@ namespace PelteTor.Common
         private Stream _stream;
         private IDisposable _link;
         private readonly object _sendLock = new object();
+        private readonly object _writeLock = new object();
+        [ThreadStatic] private static bool _inReader;   // 当前线程是接收线程
         private readonly Dictionary<string, Func<string, string, bool>> _parseFuncs = new Dictionary<string, Func<string, string, bool>>();
         private readonly ManualResetEventSlim _replyEvent = new ManualResetEventSlim(false);
         private string _waitKey;
@@ -76,6 +78,12 @@ namespace PelteTor.Common
         /// </summary>
         public string SendData(string cmd, int waitMs = 0)
         {
+            if (_inReader)
+            {
+                // 解析函数中发送: 不排队, 否则与等待本行应答的发送互锁; 不等应答
+                Write(_stream, cmd);
+                return "";
+            }
             lock (_sendLock)
             {
                 Stream stream = _stream;
@@ -86,23 +94,33 @@ namespace PelteTor.Common
                 _replyEvent.Reset();
                 _waitReply = null;
                 _waitKey = waitMs > 0 ? key : null;
-                try
-                {
-                    byte[] buf = Encoding.UTF8.GetBytes(cmd + TerminalStr);
-                    stream.Write(buf, 0, buf.Length);
-                    stream.Flush();
-                }
-                catch (Exception ex)
-                {
-                    Log.Error("SendData " + cmd.Trim() + ": " + ex.Message);
-                    LinkDown(stream);
+                if (!Write(stream, cmd))
                     return "";
-                }
                 if (waitMs <= 0)
                     return "";
                 _replyEvent.Wait(waitMs);
                 _waitKey = null;
                 return _waitReply ?? "";
+            }
+        }
+
+        private bool Write(Stream stream, string cmd)
+        {
+            try
+            {
+                byte[] buf = Encoding.UTF8.GetBytes(cmd + TerminalStr);
+                lock (_writeLock)
+                {
+                    stream.Write(buf, 0, buf.Length);
+                    stream.Flush();
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Log.Error("SendData " + cmd.Trim() + ": " + ex.Message);
+                LinkDown(stream);
+                return false;
             }
         }
 
@@ -222,6 +240,7 @@ namespace PelteTor.Common
 
         private void ReadLoop(Stream stream)
         {
+            _inReader = true;
             byte[] buf = new byte[4096];
             StringBuilder recv = new StringBuilder();
             try
