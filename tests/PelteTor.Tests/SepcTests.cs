@@ -92,15 +92,22 @@ namespace PelteTor.Tests
         [Fact]
         public void LogsInDiscoversModulesAndPolls()
         {
+            _sim.Modules = new[] { 3, 0, 2, 0, 1 };      // no back inlet, a TCD in front, no back detector
             SEPC sepc = Start();
             Assert.True(WaitFor(() => sepc.GetChildren().Count == 5));
             Assert.Equal("SEPC_V1.2.190301", sepc.GetVersion());
             Assert.Equal(_sim.BoardNo, sepc.SN);
             Assert.Equal(ModuleState.RUNNING, sepc.GetState());
             Assert.True(sepc.IsExist(SEPC.MODULE_ID.AUX));
+            Assert.False(sepc.IsExist(SEPC.MODULE_ID.BACK_INLET));
             Assert.True(WaitFor(() => sepc.GetTemp(SEPC.MODULE_ID.FRONT_DET) > 34.9));
             Assert.Equal(DataState.CLOSED, sepc.GetData("FrontInletFlow").State);
+            Assert.Equal(DataState.XERROR, sepc.GetData("BackInletFlow").State);
             Assert.Null(sepc.GetData("NoSuchChannel"));
+            sepc.SetData(SEPC.MODULE_ID.FRONT_DET, 1, true, 40);
+            Assert.True(WaitFor(() => Math.Abs(sepc.GetData("FrontDetAir").Value - 40) < 0.1));
+            Assert.Equal(1, Count("DFssNT 0,0,40000"));
+            Assert.Equal(0, Count("DBssST") + Count("J2ssVA"));
         }
 
         [Fact]
