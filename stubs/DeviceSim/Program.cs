@@ -7,6 +7,8 @@ namespace DeviceSim
         public static void Main(string[] args)
         {
             // each stand-in starts here on the port config/ gives it
+            new WebApiSim(9080).Start();
+            new PlotDisplaySim(9505).Start();
             new SepcSim("127.0.0.1").Start();
             Console.WriteLine("DeviceSim running, Ctrl+C to stop");
             Thread.Sleep(Timeout.Infinite);
