@@ -163,7 +163,8 @@ namespace DeviceSim
             string arg = sp < 0 ? "" : line.Substring(sp + 1);
             lock (_lock)
             {
-                Received.Add(line);
+                lock (Received)
+                    Received.Add(line);
                 if (Reply?.Invoke(line) != null)
                     return Reply(line);
                 Advance();
