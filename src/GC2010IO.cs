@@ -89,17 +89,16 @@ namespace PelteTor.Modules
                 // carries the same params list holding the current value.
                 pv.Value = false;
                 ctrlValue.Params.Add(pv);
-                // Since ret starts as true, OR-ing each result into it means a mapped name always
-                // returns true, whatever the three calls return.
-                ret |= _ioCtrl.SetMtdValue(ctrlValue);
+                // ret stays true only when all three calls succeed.
+                ret &= _ioCtrl.SetMtdValue(ctrlValue);
 
                 Thread.Sleep(500);
                 pv.Value = true;
-                ret |= _ioCtrl.SetMtdValue(ctrlValue);
+                ret &= _ioCtrl.SetMtdValue(ctrlValue);
 
                 Thread.Sleep(1000);
                 pv.Value = false;
-                ret |= _ioCtrl.SetMtdValue(ctrlValue);
+                ret &= _ioCtrl.SetMtdValue(ctrlValue);
 
                 Log.Info(string.Format( "GC2010 ready:{0} cmd:{1} state:{2}",_readyData.State,value.Name,(GC2010State)Convert.ToInt32(_stateData.Value)));
 

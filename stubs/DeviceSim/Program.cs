@@ -7,6 +7,7 @@ namespace DeviceSim
         public static void Main(string[] args)
         {
             // each stand-in starts here on the port config/ gives it
+            var adamBus = Rs485Bus.StartAdam(4196, "/tmp/ttyADAM.sim");
             Console.WriteLine("DeviceSim running, Ctrl+C to stop");
             Thread.Sleep(Timeout.Infinite);
         }
