@@ -4,8 +4,7 @@ using System.Threading;
 namespace PelteTor.Common
 {
     /// <summary>
-    /// RS-485 bus master on a serial port: polls the slaves registered in Clients. A reply is
-    /// paired with the command as sent (the UARTInterface keys).
+    /// 串口 RS-485 总线主站: 轮询 Clients 中的从站; 应答与发出的命令配对 (同 UARTInterface)
     /// </summary>
     public class RS485Master : UARTInterface
     {

@@ -4,9 +4,8 @@ using PelteTor.DataDef;
 namespace PelteTor.Common
 {
     /// <summary>
-    /// Base of the modules that sit on an RS-485 bus behind an RS485Master or a SocketMaster.
-    /// Each slave declares its own IsExist, HandShake and PeriodSend; the master reaches them
-    /// through Poll.
+    /// RS-485 总线从站的基类 (挂在 RS485Master 或 SocketMaster 上);
+    /// 各从站自带 IsExist、HandShake、PeriodSend, 主站通过 Poll 调用
     /// </summary>
     public class RS485Slave
     {
@@ -18,7 +17,7 @@ namespace PelteTor.Common
         public string SN { get; set; }
 
         /// <summary>
-        /// One turn of the bus: a slave that is absent gets a handshake, a present one a cycle.
+        /// 总线轮询一轮: 不在线的从站握手, 在线的从站执行一个周期
         /// </summary>
         internal static void Poll(List<RS485Slave> slaves)
         {

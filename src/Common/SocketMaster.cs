@@ -4,9 +4,8 @@ using System.Threading;
 namespace PelteTor.Common
 {
     /// <summary>
-    /// RS-485 bus master through a TCP serial bridge that passes bytes through. The devices do
-    /// not echo the command, so a reply is paired with the command as sent, as on the serial
-    /// port.
+    /// 经 TCP 串口服务器 (透传) 的 RS-485 总线主站: 设备应答不回显命令,
+    /// 所以与串口一样, 应答与最后发送的命令配对
     /// </summary>
     public class SocketMaster : ClientInterface
     {

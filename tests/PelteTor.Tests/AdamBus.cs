@@ -2,6 +2,7 @@ using System.Diagnostics;
 using DeviceSim;
 using PelteTor.Common;
 using PelteTor.DataDef;
+using Xunit;
 using PelteTor.Modules;
 
 namespace PelteTor.Tests

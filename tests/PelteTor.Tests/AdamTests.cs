@@ -1,4 +1,5 @@
 using PelteTor.DataDef;
+using Xunit;
 using PelteTor.Modules;
 
 namespace PelteTor.Tests

@@ -1,4 +1,5 @@
 using PelteTor.DataDef;
+using Xunit;
 
 namespace PelteTor.Tests
 {
