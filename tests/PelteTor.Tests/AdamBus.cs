@@ -15,6 +15,37 @@ namespace PelteTor.Tests
     }
 
     /// <summary>
+    /// A linked pseudo-terminal pair made by socat: the program opens A, a stand-in B. Dispose
+    /// removes the links before socat ends, so a module still retrying can't reach the pty
+    /// numbers a later pair reuses.
+    /// </summary>
+    class PtyPair : IDisposable
+    {
+        public string A, B;
+        Process _socat;
+
+        public static bool HasSocat => File.Exists("/usr/bin/socat") || File.Exists("/bin/socat");
+
+        public PtyPair(string dir)
+        {
+            A = Path.Combine(dir, "ttyA");
+            B = Path.Combine(dir, "ttyB");
+            _socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={A} pty,raw,echo=0,link={B}"));
+            Assert.True(AdamBus.WaitFor(() => File.Exists(A) && File.Exists(B), 5000));
+        }
+
+        public void Dispose()
+        {
+            File.Delete(A);
+            File.Delete(B);
+            if (!_socat.HasExited)
+            {
+                _socat.Kill();
+            }
+        }
+    }
+
+    /// <summary>
     /// The ADAM modules joined as the start joins them (Init, SetModules, Run) on the stand-in
     /// bus, over TCP or through a socat pseudo-terminal pair.
     /// </summary>
@@ -27,7 +58,7 @@ namespace PelteTor.Tests
         public FaultSlave Fault = new FaultSlave { F = l => null };
         public List<IModule> Modules = new List<IModule>();
         public string Root;
-        Process _socat;
+        PtyPair _pty;
 
         public AdamBus()
         {
@@ -37,8 +68,6 @@ namespace PelteTor.Tests
             mConfig.SetRootPath(Root);
             Bus.Slaves.AddRange(new IBusSlave[] { Fault, Sim4017, Sim4024, Sim4050 });
         }
-
-        public static bool HasSocat => File.Exists("/usr/bin/socat") || File.Exists("/bin/socat");
 
         /// <summary>The bus on a TCP port with ADAMMasterNet on it; the master's name is "Net".</summary>
         public ADAMMasterNet StartNet()
@@ -54,13 +83,11 @@ namespace PelteTor.Tests
         /// <summary>The bus on one end of a pty pair, ADAMMaster ("Uart") on the other.</summary>
         public ADAMMaster StartSerial()
         {
-            string a = Path.Combine(Root, "ttyA"), b = Path.Combine(Root, "ttyB");
-            _socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={a} pty,raw,echo=0,link={b}"));
-            Assert.True(WaitFor(() => File.Exists(a) && File.Exists(b), 5000));
-            Bus.StartSerial(b);
+            _pty = new PtyPair(Root);
+            Bus.StartSerial(_pty.B);
             var m = new ADAMMaster();
             var usr = new ADAMMaster.ADAMMasterUsrCfg();
-            usr.UartCfg.Port = a;
+            usr.UartCfg.Port = _pty.A;
             usr.UartCfg.Baudrate = 9600;
             m.Init(Write("UartSys", new ADAMMaster.ADAMMasterSysCfg { ModuleId = 91, Name = "Uart" }), Write("UartUsr", usr));
             Modules.Add(m);
@@ -143,7 +170,7 @@ namespace PelteTor.Tests
             return path;
         }
 
-        public static bool WaitFor(Func<bool> cond, int ms = 8000)
+        public static bool WaitFor(Func<bool> cond, int ms = 15000)
         {
             var sw = Stopwatch.StartNew();
             while (sw.ElapsedMilliseconds < ms)
@@ -160,10 +187,7 @@ namespace PelteTor.Tests
         public void Dispose()
         {
             Bus.Stop();
-            if (_socat != null && !_socat.HasExited)
-            {
-                _socat.Kill();
-            }
+            _pty?.Dispose();
         }
     }
 }

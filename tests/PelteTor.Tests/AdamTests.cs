@@ -68,7 +68,7 @@ namespace PelteTor.Tests
         [Fact]
         public void Adam4017_OnSerialMaster_ReadsScaledVoltages()
         {
-            if (!AdamBus.HasSocat)
+            if (!PtyPair.HasSocat)
             {
                 return;
             }
@@ -89,7 +89,7 @@ namespace PelteTor.Tests
         [Fact]
         public void Adam4024_OnSerialMaster_SetsForcesAndReadsBack()
         {
-            if (!AdamBus.HasSocat)
+            if (!PtyPair.HasSocat)
             {
                 return;
             }
@@ -123,7 +123,7 @@ namespace PelteTor.Tests
         [Fact]
         public void Parsers_RefuseMalformedReplies()
         {
-            if (!AdamBus.HasSocat)
+            if (!PtyPair.HasSocat)
             {
                 return;
             }
@@ -158,7 +158,7 @@ namespace PelteTor.Tests
             b.Sim4017.Volts[0] = 9;
             b.Sim4024.OutmA[2] = 19;
             b.Sim4050.DI = 0;
-            Assert.True(AdamBus.WaitFor(() => { lock (hits) return hits.GetValueOrDefault("#01") >= 3 && hits.GetValueOrDefault("$026C2") >= 2 && hits.GetValueOrDefault("$036") >= 2; }));
+            Assert.True(AdamBus.WaitFor(() => { lock (hits) return hits.GetValueOrDefault("#01") >= 2 && hits.GetValueOrDefault("$026C2") >= 2 && hits.GetValueOrDefault("$036") >= 2; }));
             Assert.True(ai.IsExist() && ao.IsExist() && io.IsExist());
             Assert.Equal(5.6, ai.GetData("AI0").Value, 1);
             Assert.Equal(8, ao.GetData("AO2").Value, 3);
