@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Threading;
 
 namespace PelteTor.Common
 {
@@ -21,19 +20,10 @@ namespace PelteTor.Common
             return new string[] { sSendCmd, line.Replace(TerminalStr, "") };
         }
 
-        protected override bool HandShake()
-        {
-            return true;
-        }
-
         protected override bool PeriodSend()
         {
-            if (Clients.Count == 0)
-            {
-                Thread.Sleep(500);
-            }
             RS485Slave.Poll(Clients);
-            return true;
+            return Clients.Count > 0;
         }
     }
 }
