@@ -10,6 +10,7 @@ namespace DeviceSim
             new WebApiSim(9080).Start();
             new PlotDisplaySim(9505).Start();
             new SepcSim("127.0.0.1").Start();
+            var adamBus = Rs485Bus.StartAdam(4196, "/tmp/ttyADAM.sim");
             Console.WriteLine("DeviceSim running, Ctrl+C to stop");
             Thread.Sleep(Timeout.Infinite);
         }
