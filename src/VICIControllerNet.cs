@@ -154,6 +154,7 @@ namespace PelteTor.Modules
                     {
                         return false;
                     }
+                    _status.Items[i].SetPos = AConvert.ToInt32(data.Params[0].Value);
                     SendData(cmd, _sysCfg.Items[i].SetPosCmd.waitTime);
                     return true;
                 }

@@ -124,6 +124,7 @@ namespace PelteTor.Modules
                         }
                         _TCPmaster.SendData(cmd, _sysCfg.Items[i].SetPosCmd.waitTime);
                     }
+                    _status.Items[i].SetPos = AConvert.ToInt32(data.Params[0].Value);
                     // Returns true once the command is sent; it does not wait for the valve to
                     // reach the position.
                     return true;

@@ -19,6 +19,10 @@ namespace PelteTor
             public int SetPos = 1;
             public int NowPos = 1;
         }
+        public class VICIControllerNetStatus
+        {
+            public List<VICIItemStatus> Items = new List<VICIItemStatus>();
+        }
         public class VICIControllerNetSysCfg
         {
             public uint ModuleId;
