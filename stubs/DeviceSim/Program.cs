@@ -8,6 +8,7 @@ namespace DeviceSim
         {
             // each stand-in starts here on the port config/ gives it
             var adamBus = Rs485Bus.StartAdam(4196, "/tmp/ttyADAM.sim");
+            new PlotDisplaySim(9505).Start();
             Console.WriteLine("DeviceSim running, Ctrl+C to stop");
             Thread.Sleep(Timeout.Infinite);
         }
