@@ -8,6 +8,10 @@ namespace DeviceSim
         {
             // each stand-in starts here on the port config/ gives it
             var adamBus = Rs485Bus.StartAdam(4196, "/tmp/ttyADAM.sim");
+            adamBus.Slaves.Add(new ViciValve("/3"));
+            new Rs485Bus { Slaves = { new ViciValve("/1"), new ViciValve("/2") } }.StartTcp(4197);
+            if (File.Exists("/tmp/ttyVICI.sim"))
+                new Rs485Bus { Slaves = { new ViciValve("") } }.StartSerial("/tmp/ttyVICI.sim");
             new PlotDisplaySim(9505).Start();
             Console.WriteLine("DeviceSim running, Ctrl+C to stop");
             Thread.Sleep(Timeout.Infinite);
