@@ -12,6 +12,7 @@ namespace DeviceSim
             new Rs485Bus { Slaves = { new ViciValve("/1"), new ViciValve("/2") } }.StartTcp(4197);
             if (File.Exists("/tmp/ttyVICI.sim"))
                 new Rs485Bus { Slaves = { new ViciValve("") } }.StartSerial("/tmp/ttyVICI.sim");
+            new WebApiSim(9080).Start();
             new PlotDisplaySim(9505).Start();
             Console.WriteLine("DeviceSim running, Ctrl+C to stop");
             Thread.Sleep(Timeout.Infinite);
