@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Xunit;
 using DeviceSim;
 using PelteTor.Common;
@@ -18,20 +17,13 @@ namespace PelteTor.Tests
         readonly AdamBus _env = new AdamBus();
         readonly Rs485Bus _bridge = new Rs485Bus();
         readonly List<DataStruct> _changed = new List<DataStruct>();
-        Process _socat;
+        PtyPair _pty;
 
         public void Dispose()
         {
             _bridge.Stop();
             _env.Dispose();
-            if (_socat != null && !_socat.HasExited)
-            {
-                // Kill gives socat no time to remove its links; a stale link would lead a retrying
-                // module of this test into the next pty pair that gets the same /dev/pts number
-                File.Delete(Path.Combine(_env.Root, "ttyVICI"));
-                File.Delete(Path.Combine(_env.Root, "ttyVICI.sim"));
-                _socat.Kill();
-            }
+            _pty?.Dispose();
         }
 
         static T RepoCfg<T>(string file) where T : class
@@ -193,12 +185,10 @@ namespace PelteTor.Tests
         /// <summary>The valve alone on the stand-in's end of a socat pty pair; VICIController on the other.</summary>
         VICIController StartSerial(ViciValve valve, Action<VICIControllerUsrCfg> usrEdit = null, ISysCtrl sysCtrl = null)
         {
-            string a = Path.Combine(_env.Root, "ttyVICI"), b = a + ".sim";
-            _socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={a} pty,raw,echo=0,link={b}"));
-            Assert.True(WaitFor(() => File.Exists(a) && File.Exists(b), 5000));
+            _pty = new PtyPair(_env.Root);
             _bridge.Slaves.Add(valve);
-            _bridge.StartSerial(b);
-            return StartController(a, usrEdit, sysCtrl);
+            _bridge.StartSerial(_pty.B);
+            return StartController(_pty.A, usrEdit, sysCtrl);
         }
 
         VICIController StartController(string port, Action<VICIControllerUsrCfg> usrEdit = null, ISysCtrl sysCtrl = null)
@@ -217,7 +207,7 @@ namespace PelteTor.Tests
         [Fact]
         public void Serial_FindsValveAndMovesIt()
         {
-            Assert.True(HasSocat, "socat is needed for the pty pair");
+            Assert.True(PtyPair.HasSocat, "socat is needed for the pty pair");
             var valve = new ViciValve("") { Position = 6 };
             var m = StartSerial(valve);
 
@@ -233,27 +223,24 @@ namespace PelteTor.Tests
             Assert.Equal(DataState.SetETV, m.GetData("VICIPos").State);
         }
 
-        class HeatingSysCtrl : ISysCtrl
-        {
-            public string Asked;
-            public SysCtrlSysCfg SysCfg => new SysCtrlSysCfg();
-            public DataStruct GetData(string name)
-            {
-                Asked = name;
-                return new DataStruct { Name = name, Value = 100, Set = 200, State = DataState.SetRTV };
-            }
-        }
-
         [Fact]
         public void Serial_RotatesWhileItsZoneHeats()
         {
-            Assert.True(HasSocat, "socat is needed for the pty pair");
-            var valve = new ViciValve("") { Position = 16 };
-            var ctrl = new HeatingSysCtrl();
-            var m = StartSerial(valve, u => u.OnTriggle = true, ctrl);
+            Assert.True(PtyPair.HasSocat, "socat is needed for the pty pair");
+            var web = new WebApiSim(0);
+            web.Start();
+            try
+            {
+                web.Datas["ValveBox"] = new DataStruct { Name = "ValveBox", Value = 100, Set = 200, State = DataState.SetRTV };
+                var valve = new ViciValve("") { Position = 16 };
+                StartSerial(valve, u => { u.OnTriggle = true; u.TempName = "ValveBox"; }, new SysCtrlWeb { ApiRoot = web.Root });
 
-            Assert.True(WaitFor(() => valve.Position == 1, 10000));
-            Assert.Equal("阀箱温度1", ctrl.Asked);
+                Assert.True(WaitFor(() => valve.Position == 1, 10000));
+            }
+            finally
+            {
+                web.Stop();
+            }
         }
 
         [Fact]
