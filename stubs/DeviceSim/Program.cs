@@ -14,6 +14,7 @@ namespace DeviceSim
                 new Rs485Bus { Slaves = { new ViciValve("") } }.StartSerial("/tmp/ttyVICI.sim");
             new WebApiSim(9080).Start();
             new PlotDisplaySim(9505).Start();
+            new SepcSim("127.0.0.1").Start();
             Console.WriteLine("DeviceSim running, Ctrl+C to stop");
             Thread.Sleep(Timeout.Infinite);
         }
