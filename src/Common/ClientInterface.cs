@@ -251,16 +251,8 @@ namespace PelteTor.Common
                     if (n <= 0)
                         break;
                     recv.Append(Encoding.UTF8.GetString(buf, 0, n));
-                    string text = recv.ToString();
-                    int pos;
-                    while ((pos = text.IndexOf(TerminalStr, StringComparison.Ordinal)) >= 0)
-                    {
-                        string line = text.Substring(0, pos);
-                        text = text.Substring(pos + TerminalStr.Length);
-                        if (line.Length > 0)
-                            Dispatch(line);
-                    }
-                    recv.Clear().Append(text);
+                    foreach (string line in TakeLines(recv, TerminalStr))
+                        Dispatch(line);
                 }
             }
             catch (Exception ex)
@@ -269,6 +261,24 @@ namespace PelteTor.Common
                     Log.Error(GetType().Name + " receive: " + ex.Message);
             }
             LinkDown(stream);
+        }
+
+        /// <summary>
+        /// 取出 recv 中以 terminal 结束的各行 (不含结束符, 空行跳过), 不完整的余下部分留在 recv
+        /// </summary>
+        internal static List<string> TakeLines(StringBuilder recv, string terminal)
+        {
+            List<string> lines = new List<string>();
+            string text = recv.ToString();
+            int pos;
+            while ((pos = text.IndexOf(terminal, StringComparison.Ordinal)) >= 0)
+            {
+                if (pos > 0)
+                    lines.Add(text.Substring(0, pos));
+                text = text.Substring(pos + terminal.Length);
+            }
+            recv.Clear().Append(text);
+            return lines;
         }
 
         private void Dispatch(string line)

@@ -142,16 +142,8 @@ namespace PelteTor.Common
             while ((n = stream.Read(buf, 0, buf.Length)) > 0)
             {
                 recv.Append(Encoding.UTF8.GetString(buf, 0, n));
-                string text = recv.ToString();
-                int pos;
-                while ((pos = text.IndexOf('\n')) >= 0)
-                {
-                    string line = text.Substring(0, pos);
-                    text = text.Substring(pos + 1);
-                    if (line.Length > 0)
-                        Dispatch(line);
-                }
-                recv.Clear().Append(text);
+                foreach (string line in ClientInterface.TakeLines(recv, "\n"))
+                    Dispatch(line);
             }
         }
 
@@ -355,12 +347,8 @@ namespace PelteTor.Common
                 while ((n = c.Socket.Receive(buf)) > 0)
                 {
                     recv.Append(Encoding.UTF8.GetString(buf, 0, n));
-                    string text = recv.ToString();
-                    int pos;
-                    while ((pos = text.IndexOf('\n')) >= 0)
+                    foreach (string line in ClientInterface.TakeLines(recv, "\n"))
                     {
-                        string line = text.Substring(0, pos);
-                        text = text.Substring(pos + 1);
                         lock (c)
                         {
                             if (c.WaitKey != null && line.Split(' ')[0] == c.WaitKey)
@@ -371,7 +359,6 @@ namespace PelteTor.Common
                             }
                         }
                     }
-                    recv.Clear().Append(text);
                 }
             }
             catch (Exception)
