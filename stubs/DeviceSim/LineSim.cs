@@ -11,7 +11,7 @@ namespace DeviceSim
     public abstract class LineSim
     {
         private TcpListener _listener;
-        private ConcurrentDictionary<TcpClient, bool> _clients = new ConcurrentDictionary<TcpClient, bool>();
+        private ConcurrentDictionary<TcpClient, StreamWriter> _clients = new ConcurrentDictionary<TcpClient, StreamWriter>();
 
         /// <summary>Every line received, in order.</summary>
         public ConcurrentQueue<string> Received = new ConcurrentQueue<string>();
@@ -40,7 +40,7 @@ namespace DeviceSim
                     while (true)
                     {
                         TcpClient client = _listener.AcceptTcpClient();
-                        _clients[client] = true;
+                        _clients[client] = null;
                         new Thread(() => Serve(client)) { IsBackground = true }.Start();
                     }
                 }
@@ -66,7 +66,8 @@ namespace DeviceSim
                 using (var reader = new StreamReader(client.GetStream(), Encoding.ASCII))
                 using (var writer = new StreamWriter(client.GetStream(), Encoding.ASCII) { NewLine = "\n", AutoFlush = true })
                 {
-                    writer.WriteLine("+");
+                    _clients[client] = writer;
+                    Write(writer, "+");
                     string line;
                     while ((line = reader.ReadLine()) != null)
                     {
@@ -79,7 +80,7 @@ namespace DeviceSim
                         string data = Answer(items[0].Substring(4), items.Skip(1).ToArray());
                         if (data != null)
                         {
-                            writer.WriteLine(items[0].Substring(2, 2) + items[0].Substring(0, 2) + items[0].Substring(4) + " " + data);
+                            Write(writer, items[0].Substring(2, 2) + items[0].Substring(0, 2) + items[0].Substring(4) + " " + data);
                         }
                     }
                 }
@@ -89,6 +90,30 @@ namespace DeviceSim
                 // link dropped, or a line the device can't read: this client is let go
             }
             _clients.TryRemove(client, out _);
+        }
+
+        /// <summary>Sends a line, unasked, to every client.</summary>
+        protected void Broadcast(string line)
+        {
+            foreach (StreamWriter writer in _clients.Values.Where(w => w != null))
+            {
+                try
+                {
+                    Write(writer, line);
+                }
+                catch (Exception)
+                {
+                    // that client is gone; Serve lets it go
+                }
+            }
+        }
+
+        private static void Write(StreamWriter writer, string line)
+        {
+            lock (writer)
+            {
+                writer.WriteLine(line);
+            }
         }
 
         /// <summary>

@@ -1,44 +1,61 @@
-// Stand-in for the display program of the live plots (the host of PlotData): dials the plot
-// server on 127.0.0.1 and keeps redialling, answers "CMssVR ?" with its version and every other
-// line "<key> ..." with "<key> 0" (OK).
-using System.Net.Sockets;
+// Stand-in for the display program of the live plots, the host of PlotData: sets the root to
+// config/ and calls PlotData.GetInstance(), which dials the plot server on 127.0.0.1:9505, answers
+// its version request and executes its lines. Once a second it prints what PlotData holds, when
+// that has changed: the link and PlotData's version, each plot's title, number of points and last
+// point, and the results list.
 using System.Text;
+using OxyPlot;
+using OxyPlot.Series;
+using PelteTor.Common;
+using PelteTor.DataDef;
+using PelteTor.Modules;
 
 namespace DeviceSim
 {
-    public class PlotDisplaySim
+    public static class PlotDisplaySim
     {
-        private int _port;
-
-        public PlotDisplaySim(int port)
+        public static void Start(string root)
         {
-            _port = port;
-        }
-
-        public void Start()
-        {
+            mConfig.SetRootPath(root);
+            PlotData plots = PlotData.GetInstance();
             new Thread(() =>
             {
+                string shown = "";
                 while (true)
                 {
-                    try
-                    {
-                        using (var client = new TcpClient("127.0.0.1", _port))
-                        using (var reader = new StreamReader(client.GetStream(), Encoding.ASCII))
-                        using (var writer = new StreamWriter(client.GetStream(), Encoding.ASCII) { NewLine = "\n", AutoFlush = true })
-                        {
-                            string line;
-                            while ((line = reader.ReadLine()) != null)
-                            {
-                                string key = line.Split(' ')[0];
-                                writer.WriteLine(key == "CMssVR" ? "CMssVR V1.0.0.0" : key + " 0");
-                            }
-                        }
-                    }
-                    catch (Exception) { }
                     Thread.Sleep(1000);
+                    string now = Describe(plots);
+                    if (now != shown)
+                    {
+                        Console.Write(now);
+                        shown = now;
+                    }
                 }
             }) { IsBackground = true }.Start();
+        }
+
+        private static string Describe(PlotData plots)
+        {
+            var text = new StringBuilder();
+            text.AppendLine($"display: PlotData V{mConfig.GetVersion(typeof(PlotData).Assembly)} " + (plots.IsOnline ? "online" : "offline"));
+            foreach (DataPointSeries line in plots.PlotLines.ToArray())
+            {
+                DataPoint[] points;
+                lock (line.Points)
+                {
+                    points = line.Points.ToArray();
+                }
+                text.AppendLine($"  plot {line.Title}: {points.Length} points"
+                    + (points.Length > 0 ? $", last ({points[^1].X:0.0000} min, {points[^1].Y:0.000})" : ""));
+            }
+            lock (plots.PlotResult)
+            {
+                foreach (PlotResult r in plots.PlotResult)
+                {
+                    text.AppendLine($"  result {plots.ResultDate}: {r.name}, RT {r.RT}, area {r.Area}, {r.RawCon} {r.Unit}");
+                }
+            }
+            return text.ToString();
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in program: starts on 127.0.0.1 the stand-ins of the devices and of the instrument's
-// web API that config/ points at, and runs until it is stopped (Ctrl+C).
+// web API that config/ points at, and the host of PlotData; runs until it is stopped (Ctrl+C).
 namespace DeviceSim
 {
     public static class Program
@@ -13,10 +13,11 @@ namespace DeviceSim
             if (File.Exists("/tmp/ttyVICI.sim"))
                 new Rs485Bus { Slaves = { new ViciValve("") } }.StartSerial("/tmp/ttyVICI.sim");
             new WebApiSim(9080).Start();
-            new PlotDisplaySim(9505).Start();
+            PlotDisplaySim.Start("config");
             new SepcSim("127.0.0.1").Start();
             new CBoardSim(9001).Start();
             new DxConSim(9002).Start();
+            new FidSim(9003).Start();
             Console.WriteLine("DeviceSim running, Ctrl+C to stop");
             Thread.Sleep(Timeout.Infinite);
         }

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Sockets;
+using DeviceSim;
 using Microsoft.Data.Sqlite;
 using OxyPlot;
 using OxyPlot.Annotations;
@@ -11,38 +12,15 @@ using Xunit;
 
 namespace PelteTor.Tests
 {
-    // a detector signal as a signal module hands it to the plot server
-    public class TestSignal : ModuleBase, ISignalSource
-    {
-        public string SignalName { get; set; }
-        public double BeginTime { get; set; }
-        public double IntervalTime { get; set; }
-        public List<double> Datas { get; set; } = new List<double>();
-        public List<DataPoint> XYDatas { get; set; } = new List<DataPoint>();
-        public event Action<ISignalSource> SignalReceived;
-        public SignalCfg Cfg = new SignalCfg { SignalColor = "#0000FF", Unit = "pA", XUnit = "min" };
-
-        public SignalCfg GetSignalCfg()
-        {
-            return Cfg;
-        }
-
-        public void Fire(double begin, List<double> datas)
-        {
-            BeginTime = begin;
-            IntervalTime = 50;
-            Datas = datas;
-            SignalReceived?.Invoke(this);
-        }
-    }
-
-    // the plot server from the settings in config/ and the display through GetInstance, joined
-    // on 127.0.0.1:9505 for the whole run (the display dials that port)
+    // the plot server and the FID module from the settings in config/, the FID module on a stand-in
+    // board whose blocks the tests send, and the display through GetInstance, joined on
+    // 127.0.0.1:9505 for the whole run (the display dials that port)
     public class PlotRig
     {
         public string Root;
         public RTPlotServer Server = new RTPlotServer();
-        public TestSignal Signal = new TestSignal { Name = "FIDModule", SignalName = "FID" };
+        public FidSim Board = new FidSim(0);
+        public F6200 Fid = new F6200();
         public PlotData Display;
         private double _next = 0;
 
@@ -52,23 +30,29 @@ namespace PelteTor.Tests
             string config = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(config, "config/SysCfg/RTPlotServerSysCfg.xml")))
                 config = Path.GetDirectoryName(config.TrimEnd('/'));
-            foreach (string f in new[] { "SysCfg/RTPlotServerSysCfg.xml", "UsrCfg/RTPlotServerUsrCfg.xml", "SysCfg/PlotRealTimeSysCfg.xml", "UsrCfg/PlotRealTimeUsrCfg.xml" })
+            foreach (string f in new[] { "SysCfg/RTPlotServerSysCfg.xml", "UsrCfg/RTPlotServerUsrCfg.xml", "SysCfg/PlotRealTimeSysCfg.xml", "UsrCfg/PlotRealTimeUsrCfg.xml", "SysCfg/F6200SysCfg.xml", "UsrCfg/F6200UsrCfg.xml" })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Root, f)));
                 File.Copy(Path.Combine(config, "config", f), Path.Combine(Root, f));
             }
             mConfig.SetRootPath(Root);
+            Board.Start();
+            var board = mConfig.XmlRead<F6200SysCfg>(Root + "/SysCfg/F6200SysCfg.xml", false);
+            board.Port = Board.Port;
+            board.InitCmds.Clear();     // no stream of its own: the blocks are the tests'
+            mConfig.XmlWrite(Root + "/SysCfg/F6200SysCfg.xml", board);
+            Assert.True(Fid.Init(Root + "/SysCfg/F6200SysCfg.xml", Root + "/UsrCfg/F6200UsrCfg.xml"));
             Assert.True(Server.Init(Root + "/SysCfg/RTPlotServerSysCfg.xml", Root + "/UsrCfg/RTPlotServerUsrCfg.xml"));
-            Server.SetModules(new List<IModule> { Server, Signal });
+            Server.SetModules(new List<IModule> { Server, Fid });
             Server.Run();
             Display = PlotData.GetInstance();
-            Assert.True(PlotTests.WaitFor(() => Server.GetVersion().StartsWith("PlotRealTime_"), 10000));
+            Assert.True(PlotTests.WaitFor(() => Server.GetVersion().StartsWith("PlotRealTime_") && Fid.IsConnected(), 10000));
         }
 
         // a block of 50 ms samples that continues the last one
         public void Fire(params double[] values)
         {
-            Signal.Fire(_next, values.ToList());
+            Board.SendBlock(_next, 50, values);
             _next += values.Length * 50;
         }
 

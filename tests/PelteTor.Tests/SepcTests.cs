@@ -7,18 +7,6 @@ using Xunit;
 
 namespace PelteTor.Tests
 {
-    // A FID detector as SEPC sees it: its ignition step and flame state.
-    public class FidStub : ModuleBase, IModule
-    {
-        public int Step;
-        public FIDFlameStatus Flame = FIDFlameStatus.ON;
-
-        public new DataStruct GetData(string name)
-        {
-            return name == "IgnStep" ? new DataStruct { Value = Step } : name == "IgnStatus" ? new DataStruct { Value = (int)Flame } : null;
-        }
-    }
-
     // SEPC's port 9100 is fixed in code: each test gives its stand-in a loopback address of its own,
     // so the link of an earlier test never reaches a later test's board.
     [Collection("Root")]
@@ -28,6 +16,7 @@ namespace PelteTor.Tests
         private readonly string _ip = "127.0.0." + Interlocked.Increment(ref _lastIp);
         private readonly SepcSim _sim;
         private string _root;
+        private List<IModule> _modules;
 
         public SepcTests()
         {
@@ -40,9 +29,10 @@ namespace PelteTor.Tests
         }
 
         /// <summary>
-        /// config/'s SEPC files in a temporary root, pointed at this test's stand-in, loaded by the start.
+        /// config/'s SEPC files in a temporary root, pointed at this test's stand-in, loaded by the start;
+        /// with a FID board, config/'s F6200 too, pointed at that board.
         /// </summary>
-        private SEPC Start(Action<SEPCSysCfg> edit = null, bool hung = false)
+        private SEPC Start(Action<SEPCSysCfg> edit = null, bool hung = false, FidSim fid = null)
         {
             _sim.Start(hung);
             string config = AppContext.BaseDirectory;
@@ -52,15 +42,23 @@ namespace PelteTor.Tests
             _root = Path.Combine(Path.GetTempPath(), "sepc_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_root + "/SysCfg");
             Directory.CreateDirectory(_root + "/UsrCfg");
-            foreach (string f in new[] { "SysCfg/ErrorSysCfg.xml", "SysCfg/SEPCSysCfg.xml", "UsrCfg/SEPCUsrCfg.xml" })
+            foreach (string f in new[] { "SysCfg/ErrorSysCfg.xml", "SysCfg/SEPCSysCfg.xml", "UsrCfg/SEPCUsrCfg.xml", "UsrCfg/F6200UsrCfg.xml" })
                 File.Copy(Path.Combine(config, f), Path.Combine(_root, f));
             var list = mConfig.XmlRead<List<ModuleEntry>>(config + "/SysCfg/ModuleList.xml", false);
-            mConfig.XmlWrite(_root + "/SysCfg/ModuleList.xml", list.FindAll(m => m.Class == "SEPC"));
+            mConfig.XmlWrite(_root + "/SysCfg/ModuleList.xml", list.FindAll(m => m.Class == "SEPC" || fid != null && m.Class == "F6200"));
+            if (fid != null)
+            {
+                fid.Start();
+                var board = mConfig.XmlRead<F6200SysCfg>(config + "/SysCfg/F6200SysCfg.xml", false);
+                board.Port = fid.Port;
+                mConfig.XmlWrite(_root + "/SysCfg/F6200SysCfg.xml", board);
+            }
             var sys = mConfig.XmlRead<SEPCSysCfg>(_root + "/SysCfg/SEPCSysCfg.xml", false);
             sys.IP = _ip;
             edit?.Invoke(sys);
             mConfig.XmlWrite(_root + "/SysCfg/SEPCSysCfg.xml", sys);
-            return (SEPC)Program.Start(_root, TextWriter.Null).Single();
+            _modules = Program.Start(_root, TextWriter.Null);
+            return _modules.OfType<SEPC>().Single();
         }
 
         private static bool WaitFor(Func<bool> cond, int ms = 15000)
@@ -172,36 +170,44 @@ namespace PelteTor.Tests
         [Fact]
         public void DetectorGasesAreHeldWhileTheFidIgnites()
         {
-            var fid = new FidStub { Name = "FID1" };
-            SEPC sepc = Start(sys => sys.FIDCfg.Add(new SEPC.FIDIgnCfg { IsValid = true, FIDName = "FID1", IgnStepName = "IgnStep", IgnStatusName = "IgnStatus" }));
-            sepc.SetModules(new List<IModule> { sepc, fid });
-            Assert.True(WaitFor(sepc.IsConnected));
-            sepc.SetData(SEPC.MODULE_ID.FRONT_DET, 0, true, 30);
-            sepc.SetData(SEPC.MODULE_ID.FRONT_DET, 1, true, 350);
-            sepc.SetData(SEPC.MODULE_ID.FRONT_DET, 2, true, 25);
+            var board = new FidSim(0);
+            SEPC sepc = Start(fid: board);
+            F6200 fid = _modules.OfType<F6200>().Single();
+            try
+            {
+                Assert.True(WaitFor(() => sepc.IsConnected() && fid.IsConnected()));
+                // no flame yet: H2 stays off, the user's H2 is kept for later
+                sepc.SetData(SEPC.MODULE_ID.FRONT_DET, 0, true, 30);
+                sepc.SetData(SEPC.MODULE_ID.FRONT_DET, 1, true, 350);
+                sepc.SetData(SEPC.MODULE_ID.FRONT_DET, 2, true, 25);
+                Assert.True(WaitFor(() => !sepc.GetChanData(6).OnSet && sepc.GetData("FrontDetAir").Set == 350 && sepc.GetChanData(8).OnSet));
 
-            fid.Flame = FIDFlameStatus.TRY;
-            fid.Step = 5;
-            // air at the ignition flow, H2 at step 5 of its ramp, N2 off; a user's air set is only kept
-            Assert.True(WaitFor(() => sepc.GetData("FrontDetH2").Set == 40 && !sepc.GetChanData(8).OnSet));
-            Assert.Equal(150, sepc.GetData("FrontDetAir").Set);
-            Assert.True(sepc.SetMtdValue(Mtd("FrontDetAir", true, 300.0)));
-            Assert.Equal(150, sepc.GetData("FrontDetAir").Set);
+                Assert.True(fid.SetMtdValue(Mtd("FID1Ignite", 1.0)));
+                // air at the ignition flow, H2 on its ramp, N2 off; a user's air set is only kept
+                Assert.True(WaitFor(() => sepc.GetData("FrontDetH2").Set > 20 && sepc.GetData("FrontDetH2").Set != 30 && !sepc.GetChanData(8).OnSet));
+                Assert.Equal(150, sepc.GetData("FrontDetAir").Set);
+                Assert.True(sepc.SetMtdValue(Mtd("FrontDetAir", true, 300.0)));
+                Assert.Equal(150, sepc.GetData("FrontDetAir").Set);
 
-            fid.Flame = FIDFlameStatus.ON;
-            fid.Step = 30;
-            Assert.True(WaitFor(() => sepc.GetData("FrontDetAir").Set == 300 && sepc.GetData("FrontDetH2").Set == 30 && sepc.GetChanData(8).OnSet));
-            Assert.True(WaitFor(() => sepc.GetData("FrontDetN2").State == DataState.GOOD && sepc.GetData("FrontDetAir").State == DataState.GOOD));
+                // lit: every gas is the user's again
+                Assert.True(WaitFor(() => fid.GetData("FID1Flame").Value == (int)FIDFlameStatus.ON && fid.GetData("FID1IgnStep").Value == 0));
+                Assert.True(WaitFor(() => sepc.GetData("FrontDetAir").Set == 300 && sepc.GetData("FrontDetH2").Set == 30 && sepc.GetChanData(6).OnSet && sepc.GetChanData(8).OnSet));
+                Assert.True(WaitFor(() => sepc.GetData("FrontDetN2").State == DataState.GOOD && sepc.GetData("FrontDetAir").State == DataState.GOOD));
 
-            // the flame goes out: H2 is taken off
-            fid.Flame = FIDFlameStatus.FAIL;
-            Assert.True(WaitFor(() => !sepc.GetChanData(6).OnSet));
+                // the flame goes out: H2 is taken off
+                Assert.True(fid.SetMtdValue(Mtd("FID1Ignite", 0.0)));
+                Assert.True(WaitFor(() => !sepc.GetChanData(6).OnSet));
+            }
+            finally
+            {
+                board.Stop();
+            }
         }
 
         [Fact]
         public void ConfigItemsOfTheFidIgnitionAreSaved()
         {
-            SEPC sepc = Start(sys => sys.FIDCfg.Add(new SEPC.FIDIgnCfg { FIDName = "FID1信号" }));
+            SEPC sepc = Start(sys => sys.FIDCfg[0].FIDName = "FID1信号");
             List<ConfigItem> items = sepc.GetConfigItems();
             Assert.Equal(new[] { "FID1点火空气值", "FID1点火氢气最小值", "FID1点火氢气最大值" }, items.Select(i => i.Name));
             Assert.True(sepc.SetConfigItem(new ConfigItem { Name = "FID1点火空气值", Value = "180" }).Result);
