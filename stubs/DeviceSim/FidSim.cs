@@ -17,10 +17,10 @@ namespace DeviceSim
 {
     public class FidSim : LineSim
     {
-        public string Version = "F6200_V1.0.2";
-        public int StepMs = 500;
-        public volatile int Step;
-        public volatile int Flame;
+        private const string Version = "F6200_V1.0.2";
+        private const int StepMs = 500;
+        private volatile int _step;
+        private volatile int _flame;
         private volatile bool _streaming;
         private int _ignition;
 
@@ -43,7 +43,7 @@ namespace DeviceSim
                 case "00ID":
                     return Version;
                 case "00GetData":
-                    return string.Join(" ", args.Select(kind => kind + " " + (kind == "0" ? Step : kind == "1" ? Flame : 0)));
+                    return string.Join(" ", args.Select(kind => kind + " " + (kind == "0" ? _step : kind == "1" ? _flame : 0)));
                 case "00Ignite":
                     int ignition = Interlocked.Increment(ref _ignition);
                     if (args[0] == "1")
@@ -52,8 +52,8 @@ namespace DeviceSim
                     }
                     else
                     {
-                        Step = 0;
-                        Flame = 0;
+                        _step = 0;
+                        _flame = 0;
                     }
                     return args[0];
                 case "00Stream":
@@ -65,20 +65,20 @@ namespace DeviceSim
 
         private void Ignite(int ignition)
         {
-            Flame = 2;
+            _flame = 2;
             foreach (int step in Enumerable.Range(1, 10).Concat(new[] { 27, 29 }))
             {
                 if (ignition != _ignition)
                 {
                     return;
                 }
-                Step = step;
+                _step = step;
                 Thread.Sleep(StepMs);
             }
             if (ignition == _ignition)
             {
-                Flame = 1;
-                Step = 0;
+                _flame = 1;
+                _step = 0;
             }
         }
 
