@@ -281,11 +281,12 @@ namespace PelteTor.Modules
                 {
                     if (_ioIndex.TryGetValue(s.ToString(), out iIndex))
                     {
-                        if (_sysCfg.GPIOs[iIndex].IsOn && s != state)
+                        bool bOn = _sysCfg.GPIOs[iIndex].IsOn != _sysCfg.GPIOs[iIndex].IsReverse;
+                        if (bOn && s != state)
                         {
                             SetGPIO(_sysCfg.GPIOs[iIndex].Name, false);
                         }
-                        else if (!_sysCfg.GPIOs[iIndex].IsOn && s == state)
+                        else if (!bOn && s == state)
                         {
                             SetGPIO(_sysCfg.GPIOs[iIndex].Name, true);
                         }
@@ -378,8 +379,6 @@ namespace PelteTor.Modules
         /// <returns></returns>
         public bool Beep(int mTime)
         {
-            // Every path returns false, including after the command is sent, so the result cannot
-            // confirm the beep.
             if (!bIsConnect)
             {
                 return false;
@@ -388,6 +387,7 @@ namespace PelteTor.Modules
             {
                 string cmd = string.Format("C0..00SetBeep {0}", mTime);
                 SendData(cmd, 0);
+                return true;
             }
             catch
             {
@@ -594,7 +594,7 @@ namespace PelteTor.Modules
                         {
                             //设置输出
                             bool bNew = ds.Value > _sysCfg.GPIOs[i].Threshold;
-                            if (_sysCfg.GPIOs[i].IsOn != bNew)
+                            if (_sysCfg.GPIOs[i].IsOn != (bNew != _sysCfg.GPIOs[i].IsReverse))
                             {
                                 SetGPIO(_sysCfg.GPIOs[i].Name, bNew);
                             }

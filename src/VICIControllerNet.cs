@@ -242,12 +242,11 @@ namespace PelteTor.Modules
             {
                 if (item.IsExist)
                 {
-                    // IsExist is only ever set true here, never reset, so it stays true after a
-                    // later failed handshake.
                     IsExist=true;
                     return true;
                 }
             }
+            IsExist = false;
             return false;
         }
         protected override void InitClient()

@@ -285,7 +285,7 @@ namespace PelteTor.Modules.uGC
                         }
                         else
                         {
-                            s.t = tbase = tbase + DT_SWITCH_VENT; s.v = vop = SWITCH_VENT(vop); overflow++;
+                            s.t = tbase = tbase + tinject + DT_SWITCH_VENT; s.v = vop = SWITCH_VENT(vop); overflow++;
                             s = v.evt[overflow];
                         }
                         s.t = tbase = tbase + DT_BFLUSH_PASS; s.v = vop = BFLUSH_PASS(vop); overflow++;

@@ -13,16 +13,16 @@ namespace PelteTor.Modules.uGC
         public int cheat;
         public double ctemp;
         public double pumpspeed;
-        public double tsamp;
+        public double tsamp = double.NaN;
         /// <summary>
         /// valve_tab reads the fields from tsamp to tbflush and uses defaults when they are NaN.
         /// </summary>
-        public double tspindown;
-        public double tdwell;
-        public double tcompress;
-        public double tinject;
-        public double tfflush;
-        public double tbflush;
+        public double tspindown = double.NaN;
+        public double tdwell = double.NaN;
+        public double tcompress = double.NaN;
+        public double tinject = double.NaN;
+        public double tfflush = double.NaN;
+        public double tbflush = double.NaN;
         public double trun;
         public double tpost;
         public double tpequib;

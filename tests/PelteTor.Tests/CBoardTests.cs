@@ -112,15 +112,29 @@ namespace PelteTor.Tests
         }
 
         [Fact]
-        public void OutputMirrorsAnotherModuleAboveThreshold()
+        public void RunStateTurnsAnInvertedLampOff()
         {
             _sim = new CBoardSim(0);
-            // the test module's value "Temp" drives relay 5
-            var modules = Join(_sim, cfg => cfg.GPIOs.Add(new CBoard.GPIOCfg { Id = 6, IO = CBoard.GPIOID.CTRL_RELAY5, Available = true, Name = "Temp", IsOut = true, Threshold = 50 }), new TestModule());
+            var modules = Join(_sim, cfg => cfg.GPIOs.Single(g => g.Name == "Running").IsReverse = true);
+            DxConTests.Cmd(modules, "runstate ReadyAcquisition");
+            Assert.Equal(1, _sim.Levels[4]);
+            DxConTests.Cmd(modules, "runstate Running");
+            Assert.Equal(0, _sim.Levels[4]);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void OutputMirrorsAnotherModuleAboveThreshold(bool reverse)
+        {
+            _sim = new CBoardSim(0);
+            // the test module's value "Temp" drives relay 5, an inverted one at the low level
+            var modules = Join(_sim, cfg => cfg.GPIOs.Add(new CBoard.GPIOCfg { Id = 6, IO = CBoard.GPIOID.CTRL_RELAY5, Available = true, Name = "Temp", IsOut = true, Threshold = 50, IsReverse = reverse }), new TestModule());
+            int on = reverse ? 0 : 1;
             DxConTests.Cmd(modules, "set Temp 80");
-            DxConTests.WaitFor(() => _sim.Levels[6] == 1);
+            DxConTests.WaitFor(() => _sim.Levels[6] == on);
             DxConTests.Cmd(modules, "set Temp 50");
-            DxConTests.WaitFor(() => _sim.Levels[6] == 0);
+            DxConTests.WaitFor(() => _sim.Levels[6] == 1 - on);
         }
 
         [Fact]

@@ -38,8 +38,9 @@ namespace PelteTor.Tests
             Assert.Equal(9, Count(pv));
             Assert.Equal(0, pv.evt[8].v);
 
+            // a new method leaves every time unset
             pv = new valveTab_t();
-            Assert.Equal(0, Valve_Tab.valve_tab(new mdcfg_t { ipn = "G2801-60760" }, DefaultMethod(), ref pv));
+            Assert.Equal(0, Valve_Tab.valve_tab(new mdcfg_t { ipn = "G2801-60760" }, new gcmeth_t(), ref pv));
             Assert.Equal(3510, pv.tprep);
             Assert.Equal(-3510, pv.evt[0].t);
             Assert.Equal(970, pv.tinj);
@@ -47,6 +48,14 @@ namespace PelteTor.Tests
             // this model's BLOCK sets the inject bit, so the final PASS clears it
             Assert.Equal(G2801_60760.V_INJECT, pv.evt[0].v);
             Assert.Equal(0, pv.evt[9].v);
+
+            // with no forward flush the vent switch still waits for the inject time
+            pm = DefaultMethod();
+            pm.tinject = 1000;
+            pv = new valveTab_t();
+            Valve_Tab.valve_tab(new mdcfg_t { ipn = "G2801-60760" }, pm, ref pv);
+            Assert.Equal(G2801_60760.SWITCH_VENT(pv.evt[9].v), pv.evt[10].v);
+            Assert.Equal(pv.tinj + 1000 + G2801_60760.DT_SWITCH_VENT, pv.evt[10].t);
         }
 
         [Fact]

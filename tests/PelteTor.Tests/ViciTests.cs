@@ -99,6 +99,21 @@ namespace PelteTor.Tests
         }
 
         [Fact]
+        public void Net_ReconnectWithNoAnswerLeavesNoValvePresent()
+        {
+            _bridge.Slaves.Add(new ViciValve("/1"));
+            var m = StartNet("/1");
+            Assert.True(WaitFor(() => m.IsExist));
+
+            int port = _bridge.Port;
+            _bridge.Stop();
+            _bridge.Slaves.Clear();
+            _bridge.StartTcp(port);
+            Assert.True(WaitFor(() => !m.IsExist, 12000));
+            Assert.Equal(ModuleState.STOP, m.GetState());
+        }
+
+        [Fact]
         public void Net_RefusesMalformedPositionReplies()
         {
             string bad = "/1C";
