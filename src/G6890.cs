@@ -467,8 +467,8 @@ namespace PelteTor.Modules
                     Thread.Sleep(200);
 
                     // The split flow is derived as total minus column minus purge. For example, 50
-                    // total, 2 column and 3 purge give a split flow of 45. Both channels read
-                    // total flow from GetChanData(1).
+                    // total, 2 column and 3 purge give a split flow of 45. Each channel reads its
+                    // inlet's total flow (IF_FLOW, IB_FLOW).
                     double totalFlow = _sepc.GetChanData(1).FlowAct;
                     _inletStatus[0].SSLStat.SplitFlow = totalFlow - _colStatus[0].Flow - _inletStatus[0].PurgeFlow;
 
@@ -488,6 +488,7 @@ namespace PelteTor.Modules
                     //以下为第2通道状态，如果仪器未连接第2通道，则不执行
                     if(_sepc.IsExist(SEPC.MODULE_ID.BACK_INLET))
                     {
+                        datas = new List<DataStruct>();
                         recvStr = _sepc.SendData("J2ssGS ?", 5000);
                         strValue = SplitRecv(recvStr);
                         if (strValue.Length == 2 && strValue[0] == "ssJ2GS")
@@ -527,7 +528,7 @@ namespace PelteTor.Modules
 
                         Thread.Sleep(200);
 
-                        totalFlow = _sepc.GetChanData(1).FlowAct;
+                        totalFlow = _sepc.GetChanData((int)SEPC.CHAN_ID.IB_FLOW).FlowAct;
                         _inletStatus[1].SSLStat.SplitFlow = totalFlow - _colStatus[1].Flow - _inletStatus[1].PurgeFlow;
 
                         Thread.Sleep(200);

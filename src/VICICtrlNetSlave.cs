@@ -248,7 +248,7 @@ namespace PelteTor.Modules
             {
                 Log.Error(ex.Message + ex.InnerException + ex.StackTrace);
             }
-            return true;
+            return _isExist;
         }
 
         public void PeriodSend()
