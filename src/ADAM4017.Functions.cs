@@ -26,11 +26,10 @@ namespace PelteTor.Modules
 				// Waits up to 1000 for the reply to the "$" + SlaveId + "F" query.
 				string res = (_master as UARTInterface).SendData(cmd, 1000);
 				// 解析回應
-				if (!string.IsNullOrEmpty(res))
+				if (!string.IsNullOrEmpty(res) && res.Length >= 3)
 				{
 					// Drops the first three characters of the reply and keeps the rest as the
-					// version text; a reply shorter than three characters throws and is logged
-					// below.
+					// version text; a shorter reply counts as no answer.
 					_version = "ADAM4017_" + res.Substring(3, res.Length - 3);
 					_isExist = true;
 				}
@@ -41,9 +40,8 @@ namespace PelteTor.Modules
 			{
 				Log.Error(ex.Message + ex.InnerException + ex.StackTrace);
 			}
-			// Returns true even when there is no reply; callers must check IsExist for the
-			// outcome.
-			return true;
+			// Returns whether the device answered, as IsExist does.
+			return _isExist;
         }
 			/// <summary>
 			/// 週期任務

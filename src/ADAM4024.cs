@@ -347,9 +347,9 @@ namespace PelteTor.Modules
             {
                 ConnectBeginTrying();
                 // Version text is everything after the first three reply characters, e.g. a reply
-                // "!01A1.2" gives "ADAM4024_A1.2".
+                // "!01A1.2" gives "ADAM4024_A1.2"; a shorter reply counts as no answer.
                 string retVal = _master.SendData($"${_sysCfg.SlaveId}F", 1000);
-                if (!string.IsNullOrEmpty(retVal))
+                if (!string.IsNullOrEmpty(retVal) && retVal.Length >= 3)
                 {
                     // 握手成功
                     _version = $"ADAM4024_{retVal.Substring(3, retVal.Length - 3)}";
@@ -371,9 +371,8 @@ namespace PelteTor.Modules
             {
                 Log.Error($"{ex.Message}{ex.InnerException}{ex.StackTrace}");
             }
-            // Returns true whether or not the unit answered; callers must check IsExist for the
-            // result.
-            return true;
+            // Returns whether the unit answered, as IsExist does.
+            return _isExist;
         }
 
         public void PeriodSend()

@@ -258,7 +258,8 @@ namespace PelteTor.Modules
                 {
                     retVal = _TCPmaster.SendData($"${_sysCfg.SlaveId}F", 1000);
                 }
-                if (!string.IsNullOrEmpty(retVal))
+                // A reply shorter than "!AA" is no answer, so the attempt still ends in ConnectTried.
+                if (!string.IsNullOrEmpty(retVal) && retVal.Length >= 3)
                 {
                     // 握手成功
                     _version = $"ADAM4050_{retVal.Substring(3, retVal.Length - 3)}";
@@ -270,7 +271,7 @@ namespace PelteTor.Modules
             {
                 Log.Error($"{ex.Message}{ex.InnerException}{ex.StackTrace}");
             }
-            return true;
+            return _isExist;
         }
 
         public void PeriodSend()
