@@ -197,7 +197,7 @@ namespace PelteTor.Modules
                     return mConfig.XmlRead(file, typeof(DateValues), false) as DateValues;
                 }
                 DateValues Datas = new DateValues();
-                fs = new FileStream(file, FileMode.Open);
+                fs = new FileStream(file, FileMode.Open, FileAccess.Read);
                 br = new BinaryReader(fs);
                 long verifyNum = 0;
                 Datas.CheckCode = br.ReadInt64();

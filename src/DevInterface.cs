@@ -201,8 +201,12 @@ namespace PelteTor.Modules
         /// </summary>
         public DataStruct GetData(string key)
         {
-            // Returns null when no data point has this name.
-            return _datas.Find(a => a.Name == key);
+            // Returns null when no data point has this name. Locked against the polling thread's
+            // merge.
+            lock (this)
+            {
+                return _datas.Find(a => a.Name == key);
+            }
         }
 
         /// <summary>
@@ -274,22 +278,22 @@ namespace PelteTor.Modules
                 {
                     if (!string.IsNullOrEmpty(temp.MinVersion))
                     {
-                        // This is a string comparison, not a numeric one. The error is raised only
-                        // when the required minimum sorts after the device's "Main.Date" string.
-                        if (temp.MinVersion.CompareTo(deviceVer) > 0)
+                        // Compared as version numbers, part by part. The error is raised only
+                        // when the required minimum is above the device's "Main.Date" version.
+                        if (Version.Parse(temp.MinVersion).CompareTo(Version.Parse(deviceVer)) > 0)
                             ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorID.ERR10_DeviceFWUpdateRequired, true);
                     }
                 }
 
-                // Built in the same "Main.Date" form as the device version so both strings are
-                // compared alike.
+                // Built in the same "Main.Date" form as the device version so both are compared
+                // alike.
                 string osTemp = osVer.MainVersion + "." + osVer.Date;
                 var temp1 = _versionInfo.Dependencies.Find(a => a.Name == osVer.Name);
                 if (temp1 != null)
                 {
                     if (!string.IsNullOrEmpty(temp1.MinVersion))
                     {
-                        if (temp1.MinVersion.CompareTo(osTemp) > 0)
+                        if (Version.Parse(temp1.MinVersion).CompareTo(Version.Parse(osTemp)) > 0)
                             ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorID.ERR11_DeviceSWUpdateRequired, true);
                     }
                 }
@@ -408,18 +412,21 @@ namespace PelteTor.Modules
                         //update datas
                         if (datas != null)
                         {
-                            foreach (var data in datas)
+                            lock (this)
                             {
-                                // Entries are merged by Name: known names are replaced and new
-                                // names are appended, so _datas only grows.
-                                int i = _datas.FindIndex(a => a.Name == data.Name);
-                                if (i < 0)
+                                foreach (var data in datas)
                                 {
-                                    _datas.Add(data);
-                                }
-                                else
-                                {
-                                    _datas[i] = data;
+                                    // Entries are merged by Name: known names are replaced and new
+                                    // names are appended, so _datas only grows.
+                                    int i = _datas.FindIndex(a => a.Name == data.Name);
+                                    if (i < 0)
+                                    {
+                                        _datas.Add(data);
+                                    }
+                                    else
+                                    {
+                                        _datas[i] = data;
+                                    }
                                 }
                             }
                         }
@@ -527,7 +534,7 @@ namespace PelteTor.Modules
         private bool SetMtdValue_Web(MtdValue data)
         {
             string datastr = JsonConvert.SerializeObject(data);
-            return HttpFuncs.HttpApi<bool>(_apiRoot + "Method/GetMtdItems", datastr, "post");
+            return HttpFuncs.HttpApi<RespMsg>(_apiRoot + "SysCtrl/SetData", datastr, "post").Result;
         }
 
         private List<DataStruct> GetAllDatas_Web()

@@ -405,12 +405,12 @@ namespace PelteTor.Modules
 			{
 				var status = new ErrorShowStatus();
 				_showIndex = tmp;
-				// The list is read outside the lock here. tmp can be out of range if another
-				// thread removed entries since errorCount was taken.
-				status.Desc = _status[tmp].Cfg.Desc;
 				status.Type = ErrorType.Normal;
 				lock (this)
 				{
+					// Read under the lock; tmp is out of range if another thread removed entries
+					// since errorCount was taken, and the next refresh wraps round.
+					status.Desc = tmp < _status.Count ? _status[tmp].Cfg.Desc : "";
 					for (int i = 0; i < _status.Count; i++)
 					{
 						// The shown severity is the highest Type among all active errors, not the

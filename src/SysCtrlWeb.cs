@@ -222,20 +222,21 @@ public class SysCtrlWeb : ISysCtrl
 
     /// <summary>
     /// The remote copy is replaced only after the post returns without throwing, so a failed save
-    /// leaves the last polled configuration in place.
+    /// leaves the last polled configuration in place and returns false.
     /// </summary>
-    public void SaveUsrCfg()
+    public bool SaveUsrCfg()
     {
         try
         {
             SetRemoteUsrCfg(_usrcfgCache);
             _usrcfgRemote = mConfig.Clone(_usrcfgCache);
-            return;
+            return true;
         }
         catch (Exception e)
         {
             Log.Error(e);
         }
+        return false;
     }
 
     public void SaveSysCfg()

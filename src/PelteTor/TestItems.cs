@@ -163,7 +163,7 @@ namespace PelteTor
                                 minValues[i] = data;
                             }
                             double off = maxValues[i] - minValues[i];
-                            if (off > maxOffset)
+                            if (off > maxOff)
                             {
                                 maxOff = off;
                                 wrIndex = i;

@@ -245,10 +245,14 @@ namespace PelteTor
                     {
                         return false;
                     }
-                    _curUsr = usr;
-                    SaveCurrentUserToXml(_curUsr);
+                    // 与定时线程的文件同步互斥, 内存和文件一起更新
+                    lock (_usrCfg)
+                    {
+                        _curUsr = usr;
+                        SaveCurrentUserToXml(_curUsr);
+                    }
                     Notify_UserChanged();
-                    Log.Info(string.Format("<USER> Login:{0}", _curUsr.Name));
+                    Log.Info(string.Format("<USER> Login:{0}", usr.Name));
                     return true;
                 }
                 catch (Exception ex)
@@ -268,8 +272,11 @@ namespace PelteTor
                     {
                         Log.Info(string.Format("<USER> Logout:{0}", _curUsr.Name));
                     }
-                    _curUsr = null;
-                    SaveCurrentUserToXml(new UserStruct());
+                    lock (_usrCfg)
+                    {
+                        _curUsr = null;
+                        SaveCurrentUserToXml(new UserStruct());
+                    }
                     Notify_UserChanged();
                 }
                 catch (Exception ex)
@@ -342,9 +349,9 @@ namespace PelteTor
             }
             private void TimerThread()
             {
-                try
+                while (bIsTimerRun)
                 {
-                    while (bIsTimerRun)
+                    try
                     {
                         if (_curUsr != null && _usrCfg.TimeLogout != 0)
                         {
@@ -354,37 +361,45 @@ namespace PelteTor
                             }
                         }
                         bool changed = false;
-                        var user = GetCurrentUserFromXml();
-                        if (user != null && _curUsr == null)
+                        UserStruct user;
+                        // 读文件到更新内存之间不许登入/登出插入
+                        lock (_usrCfg)
                         {
-                            //当前状态为未登入,将要变成已登入
-                            Log.Info(string.Format("<USER> Login:{0}", user.Name));
-                            changed = true;
-                        }
-                        else if (user == null && _curUsr != null)
-                        {
-                            //当前状态为已登入,将要变成未登入
-                            Log.Info(string.Format("<USER> Logout:{0}", _curUsr.Name));
-                            changed = true;
-                        }
-                        else if (user != null && _curUsr != null && _curUsr.Name != user.Name)
-                        {
-                            //当前状态为已登入,且已切换到另一用户，将要变成已登入到另一个用户
-                            Log.Info(string.Format("<USER> Changed:{0}-->{1}", _curUsr.Name, user.Name));
-                            changed = true;
-                        }
+                            user = GetCurrentUserFromXml();
+                            if (user != null && _curUsr == null)
+                            {
+                                //当前状态为未登入,将要变成已登入
+                                Log.Info(string.Format("<USER> Login:{0}", user.Name));
+                                changed = true;
+                            }
+                            else if (user == null && _curUsr != null)
+                            {
+                                //当前状态为已登入,将要变成未登入
+                                Log.Info(string.Format("<USER> Logout:{0}", _curUsr.Name));
+                                changed = true;
+                            }
+                            else if (user != null && _curUsr != null && _curUsr.Name != user.Name)
+                            {
+                                //当前状态为已登入,且已切换到另一用户，将要变成已登入到另一个用户
+                                Log.Info(string.Format("<USER> Changed:{0}-->{1}", _curUsr.Name, user.Name));
+                                changed = true;
+                            }
 
+                            if (changed)
+                            {
+                                _curUsr = user;
+                            }
+                        }
                         if (changed)
                         {
-                            _curUsr = user;
                             Notify_UserChanged();
                         }
-                        Thread.Sleep(3000);
                     }
-                }
-                catch (Exception ex)
-                {
-                    Log.Error(ex.Message + ex.InnerException + ex.StackTrace);
+                    catch (Exception ex)
+                    {
+                        Log.Error(ex.Message + ex.InnerException + ex.StackTrace);
+                    }
+                    Thread.Sleep(3000);
                 }
             }
         }
