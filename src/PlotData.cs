@@ -252,9 +252,8 @@ namespace PelteTor.Modules
             {
                 return values;
             }
-            // This locks the series object, while other writers lock its Points list, so the two
-            // do not exclude each other.
-            lock (PlotLines[index])
+            // Locks the Points list, as the writers do.
+            lock (PlotLines[index].Points)
             {
                 // The loop stops at the start of the list, so asking for more points than exist
                 // returns them all. A count of zero or less returns an empty list.
@@ -313,10 +312,11 @@ namespace PelteTor.Modules
 
                 for (int i = 0; i < PlotLines.Count; i++)
                 {
-                    for (int j = 0; j < PlotLines[i].Points.Count; j++)
-                    {
-                        PlotLines[i].Points[j] = new DataPoint(PlotLines[i].Points[j].X - endPoint, PlotLines[i].Points[j].Y);
-                    }
+                    lock (PlotLines[i].Points)
+                        for (int j = 0; j < PlotLines[i].Points.Count; j++)
+                        {
+                            PlotLines[i].Points[j] = new DataPoint(PlotLines[i].Points[j].X - endPoint, PlotLines[i].Points[j].Y);
+                        }
                 }
                 for (int i = 0; i < PlotModels.Count; i++)
                 {
@@ -452,13 +452,14 @@ namespace PelteTor.Modules
                 {
                     return SendACK(strCmd, ACK_ID.EX_OVERFLOW);
                 }
-                // The literal "null" removes the channel. When unmerged, its model, line and
-                // config are all dropped so the three lists stay aligned.
+                // The literal "null" removes the channel. Its line and config are dropped, and when
+                // unmerged its model too, so the lists stay aligned with the server's channels.
                 if (strParam == "null")
                 {
                     if (PlotLines.Count > index && PlotLines[index] != null)
                     {
-                        PlotLines[index].Points.Clear();
+                        lock (PlotLines[index].Points)
+                            PlotLines[index].Points.Clear();
                         if (!IsMerge && PlotModels.Count > index)
                         {
                             CallBack("Remove", PlotModels[index].Series[0].Title);
@@ -471,6 +472,8 @@ namespace PelteTor.Modules
                         {
                             PlotModels[0].Series.Remove(PlotLines[index]);
                             UpdateView(PlotModels[0]);
+                            PlotLines.RemoveAt(index);
+                            PCfgs.RemoveAt(index);
                         }
                     }
                     return SendACK(strCmd, ACK_ID.OK);

@@ -324,12 +324,17 @@ namespace PelteTor.Modules
                 this.SysCtrl.SysCfg.RawDataName.RemoveAll(a=> { return a ==(signal.SignalName + "_RawData.raw"); });
                 signal.SignalReceived -= Notify_SignalDataChanged;
                 _signals.Remove(signal);
-                // Indices shift after a removal, so all init commands are rebuilt from the
-                // remaining signals at their new positions.
-                _sysCfg.InitCmds.Clear();
+                // Indices shift after a removal: the commands made for the removed channel are
+                // dropped, and those made for each later channel are made again at its new channel
+                // index. Configured commands stay.
+                _sysCfg.InitCmds.RemoveAll(a => CreatePlotInitCmds(index, signal).Exists(b => b.name == a.name));
                 for (int i = 0; i < _signals.Count; i++)
                 {
-                    var initcmds = CreatePlotInitCmds(i, _signals[i]);
+                    int c = _sysCfg.Channels.FindIndex(a => a.DataName == _signals[i].SignalName);
+                    var oldcmds = CreatePlotInitCmds(c + 1, _signals[i]);
+                    if (index < 0 || c < index || _sysCfg.InitCmds.RemoveAll(a => oldcmds.Exists(b => b.name == a.name)) == 0)
+                        continue;
+                    var initcmds = CreatePlotInitCmds(c, _signals[i]);
                     _sysCfg.InitCmds.Insert(0, initcmds[0]);
                     for (int j = 1; j <  initcmds.Count; j++)
                     {
@@ -337,9 +342,10 @@ namespace PelteTor.Modules
                     }
                 }
                 // Only the clear command for the removed position is broadcast to connected
-                // clients.
+                // clients, and none when the signal had no channel.
                 var rmvcmds= CreatePlotInitCmds(index, signal);
-                BroadcastData(rmvcmds[0].cmd);
+                if (index >= 0)
+                    BroadcastData(rmvcmds[0].cmd);
             }
             catch (Exception ex)
             {
@@ -396,8 +402,10 @@ namespace PelteTor.Modules
                         // command list is rebuilt.
                         lock(_sysCfg.InitCmds)
                         {
+                            int plots = _plots.Count;
                             CreateNewChannel(source as IModule, s);
-                            var initcmds= CreatePlotInitCmds(_plots.Count - 1, s);
+                            // Only a channel that was created is announced.
+                            var initcmds= _plots.Count > plots ? CreatePlotInitCmds(_plots.Count - 1, s) : new List<ClientCmd>();
                             for (int j = 0; j < initcmds.Count; j++)
                             {
                                 // Clients that are already connected missed the init sequence, so
@@ -467,6 +475,8 @@ namespace PelteTor.Modules
 
         public void SetRunState(RUNState state)
         {
+            // The channel lists change under the InitCmds lock (SignalListChanged).
+            lock (_sysCfg.InitCmds)
             for (int i=0;i< _singlePlotInfo.Count;i++)
             { 
                 switch (state)
@@ -558,7 +568,9 @@ namespace PelteTor.Modules
                 {
                     // Clients stays locked for the whole init sequence, so PeriodSend waits on it
                     // until initialisation ends. The Initing flag additionally makes PeriodSend
-                    // skip a round.
+                    // skip a round. InitCmds is locked first, as SignalListChanged locks it while
+                    // it changes the list and broadcasts.
+                    lock (_sysCfg.InitCmds)
                     lock (Clients)
                     {
                         Clients[client].Initing = true;
@@ -726,6 +738,8 @@ namespace PelteTor.Modules
                 }
             }
             //根据通道数据，画线条数据
+            // The channel lists change under the InitCmds lock (SignalListChanged).
+            lock (_sysCfg.InitCmds)
             for (int i = 0; i < _plots.Count; i++)
             {
                 if (_plots[i].IsValid)   
@@ -862,6 +876,7 @@ namespace PelteTor.Modules
                     _plots[index].ZeroTickPC = 0;
                 }
                 // Pending zero shift commands are capped; above 100 they are all discarded.
+                lock (SyncCmds)
                 if (SyncCmds.Count > 100)
                 {
                     Log.Error($"{_sysCfg.Name} have too many SyncCmd: {SyncCmds.Count}");

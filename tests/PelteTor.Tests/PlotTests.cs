@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Net.Sockets;
 using DeviceSim;
@@ -12,15 +13,41 @@ using Xunit;
 
 namespace PelteTor.Tests
 {
+    // a module with a list of signals, as a multi-channel detector has; it starts empty
+    public class SignalList : ModuleBase, ISignalSources
+    {
+        public List<ISignalSource> Signals { get; } = new List<ISignalSource>();
+        public event Action<ISignalSources, ListChangedType, ISignalSource> SignalListChanged;
+
+        public void Add(ISignalSource s)
+        {
+            Signals.Add(s);
+            SignalListChanged?.Invoke(this, ListChangedType.ItemAdded, s);
+        }
+    }
+
+    public class ListSignal : ISignalSource
+    {
+        public string SignalName { get; set; }
+        public SignalCfg Cfg = new SignalCfg();
+        public double BeginTime => 0;
+        public double IntervalTime => 50;
+        public List<double> Datas { get; } = new List<double>();
+        public List<DataPoint> XYDatas { get; } = new List<DataPoint>();
+        public event Action<ISignalSource> SignalReceived { add { } remove { } }
+        public SignalCfg GetSignalCfg() => Cfg;
+    }
+
     // the plot server and the FID module from the settings in config/, the FID module on a stand-in
-    // board whose blocks the tests send, and the display through GetInstance, joined on
-    // 127.0.0.1:9505 for the whole run (the display dials that port)
+    // board whose blocks the tests send, a signal list module, and the display through GetInstance,
+    // joined on 127.0.0.1:9505 for the whole run (the display dials that port)
     public class PlotRig
     {
         public string Root;
         public RTPlotServer Server = new RTPlotServer();
         public FidSim Board = new FidSim(0);
         public F6200 Fid = new F6200();
+        public SignalList List = new SignalList { Name = "List" };
         public PlotData Display;
         private double _next = 0;
 
@@ -43,7 +70,7 @@ namespace PelteTor.Tests
             mConfig.XmlWrite(Root + "/SysCfg/F6200SysCfg.xml", board);
             Assert.True(Fid.Init(Root + "/SysCfg/F6200SysCfg.xml", Root + "/UsrCfg/F6200UsrCfg.xml"));
             Assert.True(Server.Init(Root + "/SysCfg/RTPlotServerSysCfg.xml", Root + "/UsrCfg/RTPlotServerUsrCfg.xml"));
-            Server.SetModules(new List<IModule> { Server, Fid });
+            Server.SetModules(new List<IModule> { Server, Fid, List });
             Server.Run();
             Display = PlotData.GetInstance();
             Assert.True(PlotTests.WaitFor(() => Server.GetVersion().StartsWith("PlotRealTime_") && Fid.IsConnected(), 10000));
@@ -182,6 +209,8 @@ namespace PelteTor.Tests
         public void Display_AnswersMalformedLines()
         {
             string id = _rig.DisplayClient();
+            // the answer to a data block sent before is in before the one awaited below
+            Assert.Equal("C1ssXU 0", _rig.Server.SendData(id, "C1ssXU min", 2000));
             Assert.Equal("C1ssSD 3", _rig.Server.SendData(id, "C1ssSD 0.5,0.1", 2000));
             Assert.Equal("C9ssSD 2", _rig.Server.SendData(id, "C9ssSD 1,1,1", 2000));
             Assert.Equal("C9ssXU 2", _rig.Server.SendData(id, "C9ssXU min", 2000));
@@ -236,6 +265,22 @@ namespace PelteTor.Tests
             Assert.Same(_rig.Display.PlotLines[1], _rig.Display.PlotModels[1].Series[0]);
             Assert.Equal("C2ssSY 0", _rig.Server.SendData(id, "C2ssSY null", 2000));
             Assert.Single(_rig.Display.PlotModels);
+            // removing a channel while merged is answered, and its line goes with it
+            Assert.Equal("C2ssSY 0", _rig.Server.SendData(id, "C2ssSY TCD", 2000));
+            _rig.Display.SetMerge(true);
+            Assert.Equal("C2ssSY 0", _rig.Server.SendData(id, "C2ssSY null", 2000));
+            _rig.Display.SetMerge(false);
+            Assert.Single(_rig.Display.PlotLines);
+            Assert.Single(_rig.Display.PlotModels[0].Series);
+        }
+
+        [Fact]
+        public void SignalListAdd_OfDisabledSignal_LeavesPlotsAlone()
+        {
+            _rig.List.Add(new ListSignal { SignalName = "TCD", Cfg = { Enable = false } });
+            // answered after the lines sent before it
+            Assert.Equal("C1ssXU 0", _rig.Server.SendData(_rig.DisplayClient(), "C1ssXU min", 2000));
+            Assert.Equal("FID", _rig.Display.PlotLines[0].Title);
         }
 
         [Fact]
