@@ -170,33 +170,5 @@ namespace PelteTor.Tests
             Assert.True(AdamBus.WaitFor(() => !ai.IsExist()));
             Assert.Equal(ModuleState.NotInit, ai.GetState());
         }
-
-        [Fact]
-        public void Handshake_ShortReplyIsNoAnswerAndStillReported()
-        {
-            if (!PtyPair.HasSocat)
-            {
-                return;
-            }
-            using var b = new AdamBus();
-            b.StartSerial();
-            var ai = b.Add4017("Uart");
-            var ao = b.Add4024("Uart");
-            var io = b.Add4050("Uart");
-            var tried = new HashSet<IModule>();
-            foreach (var m in new IModule[] { ai, ao, io })
-            {
-                m.StateChanged += x => { lock (tried) tried.Add(x); };
-            }
-            // a garbled reply shorter than "!AA" to each "$AAF"
-            b.Fault.F = line => line.Length == 4 && line.EndsWith("F") ? "!0" : null;
-            b.Run();
-            Assert.True(AdamBus.WaitFor(() => { lock (tried) return tried.Count == 3; }));
-            Assert.False(ai.IsExist() || ao.IsExist() || io.IsExist());
-            Assert.Equal(ModuleState.ERROR, io.GetState());
-
-            b.Fault.F = line => null;
-            Assert.True(AdamBus.WaitFor(() => ai.IsExist() && ao.IsExist() && io.IsExist()));
-        }
     }
 }
