@@ -327,12 +327,15 @@ namespace PelteTor.Modules
                 // Indices shift after a removal: the commands made for the removed channel are
                 // dropped, and those made for each later channel are made again at its new channel
                 // index. Configured commands stay.
-                _sysCfg.InitCmds.RemoveAll(a => CreatePlotInitCmds(index, signal).Exists(b => b.name == a.name));
+                var rmvcmds= CreatePlotInitCmds(index, signal);
+                _sysCfg.InitCmds.RemoveAll(a => rmvcmds.Exists(b => b.name == a.name));
                 for (int i = 0; i < _signals.Count; i++)
                 {
                     int c = _sysCfg.Channels.FindIndex(a => a.DataName == _signals[i].SignalName);
+                    if (index < 0 || c < index)
+                        continue;
                     var oldcmds = CreatePlotInitCmds(c + 1, _signals[i]);
-                    if (index < 0 || c < index || _sysCfg.InitCmds.RemoveAll(a => oldcmds.Exists(b => b.name == a.name)) == 0)
+                    if (_sysCfg.InitCmds.RemoveAll(a => oldcmds.Exists(b => b.name == a.name)) == 0)
                         continue;
                     var initcmds = CreatePlotInitCmds(c, _signals[i]);
                     _sysCfg.InitCmds.Insert(0, initcmds[0]);
@@ -343,7 +346,6 @@ namespace PelteTor.Modules
                 }
                 // Only the clear command for the removed position is broadcast to connected
                 // clients, and none when the signal had no channel.
-                var rmvcmds= CreatePlotInitCmds(index, signal);
                 if (index >= 0)
                     BroadcastData(rmvcmds[0].cmd);
             }
