@@ -1,4 +1,4 @@
-// Stand-in for the instrument's web API (SPEC §4.6) under http://127.0.0.1:<port>/api/: keeps the
+// Stand-in for the instrument's web API under http://127.0.0.1:<port>/api/: keeps the
 // instrument's data (SetData stores, GetData/GetDatas return, GetDatas/true only what changed since
 // the last GetDatas), its run state (Start runs TIMES runs of RunSeconds each, NowTime counting
 // while running; StopCurrentMtd ends the current run, Stop and ToIdleState return to IDLE; Start

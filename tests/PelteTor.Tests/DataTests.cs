@@ -14,7 +14,7 @@ namespace PelteTor.Tests
     {
         private static string NewRoot()
         {
-            string root = Path.Combine(Path.GetTempPath(), "h8_" + Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(Path.GetTempPath(), "PelteTor_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
             mConfig.SetRootPath(root);
             return root;

@@ -18,7 +18,7 @@ namespace PelteTor.Tests
 
         public ErrorHandlerTests()
         {
-            string root = Path.Combine(Path.GetTempPath(), "h3_" + Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(Path.GetTempPath(), "PelteTor_" + Guid.NewGuid().ToString("N"));
             mConfig.SetRootPath(root);
             var cfg = new ErrorSysCfg { LoopTime = 100 };
             cfg.List.Add(new ErrorCfg { ModuleId = Mod, ErrorId = 1, Desc = "{0} 连接中", Type = ErrorType.Warning });

@@ -55,7 +55,7 @@ namespace PelteTor.Tests
         [Fact]
         public void StartLoadsModulesAndAnswersCommands()
         {
-            string root = Path.Combine(Path.GetTempPath(), "h3_" + Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(Path.GetTempPath(), "PelteTor_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root + "/SysCfg");
             File.WriteAllText(root + "/SysCfg/ErrorSysCfg.xml", "<ErrorSysCfg><LoopTime>1000</LoopTime><List /></ErrorSysCfg>");
             File.WriteAllText(root + "/SysCfg/Oven.xml", "<x />");

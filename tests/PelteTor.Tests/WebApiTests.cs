@@ -24,7 +24,7 @@ namespace PelteTor.Tests
         // a new root and a stand-in that WebApi's settings point at
         private static WebApiSim StartSim()
         {
-            string root = Path.Combine(Path.GetTempPath(), "h6_" + Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(Path.GetTempPath(), "PelteTor_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
             mConfig.SetRootPath(root);
             var sim = new WebApiSim(0);
