@@ -119,7 +119,7 @@ namespace PelteTor.Modules
         /// An unknown name returns a new blank entry with factor 1 instead of null, so callers need
         /// no null check.
         /// </summary>
-        public CompoundCfg GetComound(string name)
+        public CompoundCfg GetCompound(string name)
         {
             int index = 0;
             if (_indexComp.TryGetValue(name, out index))

@@ -127,7 +127,7 @@ namespace PelteTor.Modules
 		private List<ErrorStatus> _status = new List<ErrorStatus>();    // 当前错误列表
 		private int _showIndex;								// 当前最新的错误值索引
 		private Thread _runThread;              // 运行线程
-		private Dictionary<uint, int> _indexs = new Dictionary<uint, int>();
+		private Dictionary<uint, int> _indexes = new Dictionary<uint, int>();
 		private ErrorType _errorType = ErrorType.Warning;    // 错误提示
 		private Dictionary<string, DateTime> _errorDatas = new Dictionary<string, DateTime>();          // 日志 
 		#endregion
@@ -156,7 +156,7 @@ namespace PelteTor.Modules
 				uint index = (_sysCfg.List[i].ModuleId << 15) + _sysCfg.List[i].ErrorId;
 				// Maps a packed key to its position in _sysCfg.List. Later entries with the same
 				// key overwrite earlier ones.
-				_indexs[index] = i;
+				_indexes[index] = i;
 			}
 			// A background thread, so it does not keep the process alive on exit.
 			_runThread = new Thread(Run) { Name = "ErrorHandler" };
@@ -199,7 +199,7 @@ namespace PelteTor.Modules
 					for (int i = oldCount; i < _sysCfg.List.Count; i++)
 					{
 						uint index = (_sysCfg.List[i].ModuleId << 15) + _sysCfg.List[i].ErrorId;
-						_indexs[index] = i;
+						_indexes[index] = i;
 					}
 				}
 			}
@@ -287,12 +287,12 @@ namespace PelteTor.Modules
 				{
 					// Unknown codes are logged and rejected, so an unlisted error can never enter
 					// the active list.
-					if (!_indexs.ContainsKey((moduleId << 15) + errorId))
+					if (!_indexes.ContainsKey((moduleId << 15) + errorId))
 					{
 						Log.Error($"<错误处理中心>信息编码不存在:moduleId={moduleId},errorId={errorId}");
 						return false;
 					}
-					var index = _indexs[(moduleId << 15) + errorId];
+					var index = _indexes[(moduleId << 15) + errorId];
 					if (_sysCfg.List.Count <= index || _sysCfg.List[index] == null)
 					{
 						return false;

@@ -155,10 +155,10 @@ namespace PelteTor.Tests
             InsertResult(root, DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss"), "H2S", 2.2);
 
             var def = new DataDefiner();
-            Assert.Equal(0.7, def.GetComound("CH4").UnitFactor);
-            Assert.Equal("ppmV", def.GetComound("H2S").Unit);
+            Assert.Equal(0.7, def.GetCompound("CH4").UnitFactor);
+            Assert.Equal("ppmV", def.GetCompound("H2S").Unit);
             Assert.Equal(2, def.UsrCfg.Compounds.Count);
-            Assert.Equal("", def.GetComound("CO").Name);
+            Assert.Equal("", def.GetCompound("CO").Name);
             Assert.Equal(0.7, def.GetUnit("mg/m3").defFactor);
             Assert.Equal(1, def.GetUnit("ppb").defFactor);
         }
