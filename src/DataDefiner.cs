@@ -44,10 +44,9 @@ namespace PelteTor.Modules
                     SavePath = SavePath.Replace('\\', '/');
                     strPath = mConfig.GetRootPath() + "/Data/" + SavePath +"/"+ saveName + ".data";
                 }
-                string TmpStr = FileName;
                 // FileName is appended below the .data segment, so that segment serves as a
                 // directory.
-                return StringExtensions.RemoveInvalidPathAndFileChars(strPath + "/" + TmpStr);
+                return StringExtensions.RemoveInvalidPathAndFileChars(strPath + "/" + FileName);
             }
             catch
             {

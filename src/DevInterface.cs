@@ -79,7 +79,7 @@ namespace PelteTor.Modules
                 ErrorCfg errorCfg = new ErrorCfg()
                 {
                     ErrorId = (uint)item,
-                    Desc = ((ErrorID)item).GetDescription(),
+                    Desc = item.GetDescription(),
                     Type = ErrorType.SYMi_Warning
                 };
                 _sysCfg.ErrorList.Add(errorCfg);

@@ -140,7 +140,7 @@ public class SysCtrlWeb : ISysCtrl
 
     /// <summary>
     /// ApiRoot is taken from the WebApi user config before the polling thread starts, so every
-    /// request goes to the configured host. Always returns 0; a failure is only logged, and the
+    /// request goes to the configured host. Always returns OK; a failure is only logged, and the
     /// load step is still set to Init.
     /// </summary>
     public InitResult Init()
@@ -164,7 +164,7 @@ public class SysCtrlWeb : ISysCtrl
             _loadstep = LoadStep.Init;
         }
 
-        return 0;
+        return InitResult.OK;
     }
 
     private void UpdateLoadingStatus(DisplayMsg info, ErrorType errorType = ErrorType.NONE)
