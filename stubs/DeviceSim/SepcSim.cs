@@ -1,5 +1,5 @@
 // Stand-in for the SEPC pneumatics board (electronic pressure and flow control of the inlets,
-// detector gases and AUX channels): ASCII lines on TCP port 9100 and a reset port 9300 (SPEC §4.1).
+// detector gases and AUX channels): ASCII lines on TCP port 9100 and a reset port 9300.
 // It keeps its own state: the DES login with its own serial and key, the modules it reports (MU),
 // actual pressures and flows that move toward their set points, duties, ready states, temperatures,
 // inlet volumes and EEPROM words per module.
