@@ -1051,7 +1051,7 @@ namespace PelteTor.Modules
             byte[] cn = Encoding.UTF8.GetBytes(ret.Split(' ')[1]);//NN
             // Fewer than 8 bytes of CN reply fails the handshake.
             if (cn.Length < 8) { return false; }
-            des.KickDes(ref cn1, cn);//CN=des(cn)
+            des.Decrypt(ref cn1, cn);//CN=des(cn)
             if (cn1[0] != 'C' || cn1[1] != 'N') { return false; }
             // cn is zeroed so that only the first two bytes, set from the HS challenge below, are
             // encrypted.
@@ -1063,7 +1063,7 @@ namespace PelteTor.Modules
             cn[0] = Convert.ToByte(strOldHS.Substring(0, 2), 16);
             cn[1] = Convert.ToByte(strOldHS.Substring(2, 2), 16);
             byte[] enHS = new byte[16];
-            des.PlayDes(ref enHS, cn);//enHS=des(oldHS)
+            des.Encrypt(ref enHS, cn);//enHS=des(oldHS)
             string strNewHS = "";
             for (int i = 0; i < 16; i++) { strNewHS += Convert.ToChar(enHS[i]); }
             strOldHS = string.Format("SV{0}HS ", _sysCfg.CmdId) + strNewHS;

@@ -192,7 +192,7 @@ namespace DeviceSim
                 case "CN":
                     // the key "CN..." encrypted with "SN" + the serial's first 6 bytes
                     des.SetKey(new byte[] { (byte)'S', (byte)'N' }.Concat(Convert.FromHexString(Serial.Substring(0, 12))).ToArray());
-                    des.PlayDes(ref hex, Encoding.ASCII.GetBytes(CnKey));
+                    des.Encrypt(ref hex, Encoding.ASCII.GetBytes(CnKey));
                     return Encoding.ASCII.GetString(hex);
                 case "HS":
                     if (arg == "?")
@@ -206,7 +206,7 @@ namespace DeviceSim
                     block[0] = Convert.ToByte(s.Challenge.Substring(0, 2), 16);
                     block[1] = Convert.ToByte(s.Challenge.Substring(2, 2), 16);
                     des.SetKey(Encoding.ASCII.GetBytes(CnKey));
-                    des.PlayDes(ref hex, block);
+                    des.Encrypt(ref hex, block);
                     s.LoggedIn = arg == Encoding.ASCII.GetString(hex);
                     return s.LoggedIn ? "OK" : "ERR";
                 case "VR":
