@@ -567,7 +567,7 @@ namespace PelteTor.Modules
         /// When the detector gas is held by ignition and forceSet is false, the value is only
         /// stored for later restore and nothing is sent.
         /// </summary>
-        public void SetFlow(MODULE_ID module, int channal, double flow,bool forceSet=false)
+        public void SetFlow(MODULE_ID module, int channel, double flow,bool forceSet=false)
         {
             string strCmd="";
 
@@ -579,14 +579,14 @@ namespace PelteTor.Modules
                 // maps to 1. With fewer FID configs, no hold applies.
                 if (_fidIgniter.Count > (int)module - 2)
                 {
-                    if (_fidIgniter[(int)module - 2].GasFree[channal] == false)
+                    if (_fidIgniter[(int)module - 2].GasFree[channel] == false)
                     {
-                        _fidIgniter[(int)module - 2].UsrGas[channal] = flow;
+                        _fidIgniter[(int)module - 2].UsrGas[channel] = flow;
                         return;
                     }
                 }
             }
-            _chanData[(int)module * 3 + channal].FlowSet = flow;
+            _chanData[(int)module * 3 + channel].FlowSet = flow;
             if (module == MODULE_ID.FRONT_DET || module == MODULE_ID.BACK_DET)
             {
                 // ModuleType 2 comes from the MU reply in InitClient. The TCD form sends 0, then
@@ -633,12 +633,12 @@ namespace PelteTor.Modules
                 else if (strheader == SNHeader[(int)SN_HEADER.EPC60035]) { moduletype = SEPC.FIDID; }
                 else if (strheader == SNHeader[(int)SN_HEADER.EPC60045]) { moduletype = SEPC.AUXID; }
                 char[] ch = strmodcode.ToCharArray();
-                int strSN2 = (ch[0] << 8) + ch[1];
-                int strSN3 = Convert.ToInt32(strSN1);
-                Logger.Log.Info(string.Format("SEPC EEPROM Set Type={0},SN1={1},SN2={2}", moduletype, strSN2, strSN3));
+                int modcode = (ch[0] << 8) + ch[1];
+                int number = Convert.ToInt32(strSN1);
+                Logger.Log.Info(string.Format("SEPC EEPROM Set Type={0},SN1={1},SN2={2}", moduletype, modcode, number));
                 // A single & is used so that all three EEPROM writes are attempted even when an
                 // earlier one fails. The result is true only if all three succeed.
-                return SetEEPROM(module, 2, moduletype) & SetEEPROM(module, 4, strSN2) & SetEEPROM(module, 5, strSN3);
+                return SetEEPROM(module, 2, moduletype) & SetEEPROM(module, 4, modcode) & SetEEPROM(module, 5, number);
             }
             catch (Exception ex)
             {
@@ -666,15 +666,15 @@ namespace PelteTor.Modules
         /// out. The psi value is divided back to the raw unit, for example 1.45037891 psi becomes
         /// 100000.
         /// </summary>
-        public void SetPres(MODULE_ID module, int channal, double pres)
+        public void SetPres(MODULE_ID module, int channel, double pres)
         {
             string strCmd = "";
-            _chanData[(int)module * 3 + channal].PresSet = pres;
+            _chanData[(int)module * 3 + channel].PresSet = pres;
 
             if (module == MODULE_ID.AUX)
             {
                 //AUX
-                strCmd = string.Format("G{0}{1}PS {2}", channal + 1, _sysCfg.CmdId, pres / PRES_PSI_SCALE);
+                strCmd = string.Format("G{0}{1}PS {2}", channel + 1, _sysCfg.CmdId, pres / PRES_PSI_SCALE);
             }
             else
             {
@@ -683,10 +683,10 @@ namespace PelteTor.Modules
             SendData(strCmd);
         }
 
-        public void SetGasType(MODULE_ID module, int channal, GAS_TYPE gastype)
+        public void SetGasType(MODULE_ID module, int channel, GAS_TYPE gastype)
         {
             string strCmd = "";
-            _chanData[(int)module * 3 + channal].GasType = gastype;
+            _chanData[(int)module * 3 + channel].GasType = gastype;
 
             if (module == MODULE_ID.FRONT_INLET || module == MODULE_ID.BACK_INLET)
             {
@@ -711,7 +711,7 @@ namespace PelteTor.Modules
         /// before formatting and the other two are re-sent unchanged. The same hold rule as in
         /// SetFlow applies.
         /// </summary>
-        public void SetOnOff(MODULE_ID module, int channal, bool state, bool forceSet = false)
+        public void SetOnOff(MODULE_ID module, int channel, bool state, bool forceSet = false)
         {
             string strCmd = "";
 
@@ -719,14 +719,14 @@ namespace PelteTor.Modules
             {
                 if (_fidIgniter.Count > (int)module - 2)
                 {
-                    if (_fidIgniter[(int)module - 2].GasFree[channal] == false)
+                    if (_fidIgniter[(int)module - 2].GasFree[channel] == false)
                     {
-                        _fidIgniter[(int)module - 2].OnGas[channal] = state;
+                        _fidIgniter[(int)module - 2].OnGas[channel] = state;
                         return;
                     }
                 }
             }
-            _chanData[(int)module * 3 + channal].OnSet = state;
+            _chanData[(int)module * 3 + channel].OnSet = state;
             // A module value outside the listed cases leaves strCmd empty, and the empty string is
             // still passed to SendData.
             if (module == MODULE_ID.FRONT_INLET || module == MODULE_ID.BACK_INLET)
@@ -743,7 +743,7 @@ namespace PelteTor.Modules
             else if (module == MODULE_ID.AUX)
             {
                 // AUX channels are numbered 1..3 in the command.
-                strCmd = string.Format("G{0}{1}ON {2}", (channal + 1), _sysCfg.CmdId, Convert.ToInt32(state));
+                strCmd = string.Format("G{0}{1}ON {2}", (channel + 1), _sysCfg.CmdId, Convert.ToInt32(state));
             }
 
             SendData(strCmd);
@@ -967,8 +967,8 @@ namespace PelteTor.Modules
         {
             try
             {
-                int strSN3 = GetEEPROM(module, 5);
-                if (strSN3 <= 0 || strSN3 > 999) return "";
+                int number = GetEEPROM(module, 5);
+                if (number <= 0 || number > 999) return "";
 
                 int bigsn = GetEEPROM(module, 4);
                 if (bigsn == 0) return "";
@@ -986,8 +986,8 @@ namespace PelteTor.Modules
 
                 string ch2 = "" + (char)(bigsn >> 8) + (char)(bigsn & 0xff);
                 // The number is padded to three digits, so 7 becomes "007".
-                strSN3 %= 1000;
-                return SNHeader[(int)type] + ch2 + strSN3.ToString("000");
+                number %= 1000;
+                return SNHeader[(int)type] + ch2 + number.ToString("000");
             }
             catch
             {
@@ -1518,7 +1518,7 @@ namespace PelteTor.Modules
         /// Cofactor expansion along the first row, recursive, up to rank 4, which is why the minor
         /// buffer holds 16 values. Larger ranks return 0.
         /// </summary>
-        private double Determinate(double[] matrix, int rank)
+        private double Determinant(double[] matrix, int rank)
         {
             int i, j, k;
             double result=0;
@@ -1540,7 +1540,7 @@ namespace PelteTor.Modules
                         }
                     }
                 }
-                result += (i % 2 == 0 ? 1 : -1) * matrix[i] * Determinate(smatrix, rank - 1);
+                result += (i % 2 == 0 ? 1 : -1) * matrix[i] * Determinant(smatrix, rank - 1);
             }
             return result;
         }
@@ -1557,11 +1557,11 @@ namespace PelteTor.Modules
             matrix1[0] = (dv[0] - dv[4]) / t1;  matrix1[1] = 0; matrix1[2] = 0;
             matrix1[3] = (dv[0] - dv[4]) / t1; matrix1[4] = 1 - Math.Exp(-beta * flow1); matrix1[5] = alpha * flow1 * Math.Exp(-beta * flow1);
             matrix1[6] = (dv[0] - dv[4]) / t1; matrix1[7] = 1 - Math.Exp(-beta * flow2); matrix1[8] = alpha * flow2 * Math.Exp(-beta * flow2);
-            result2 = Determinate(matrix1, 3);
+            result2 = Determinant(matrix1, 3);
             matrix1[1] = (dv[0] - dv[4]) / t1;
             matrix1[4] = (dv[0] + dv[1 + offset] - (dv[4] + dv[5 + offset])) / t1;
             matrix1[7] = (dv[0] + dv[2 + offset] - (dv[4] + dv[6 + offset])) / t1;
-            return Determinate(matrix1, 3) / result2;
+            return Determinant(matrix1, 3) / result2;
         }
         /// <summary>
         /// Same system as CalcFsdAlpha, with the beta column replaced instead.
@@ -1574,11 +1574,11 @@ namespace PelteTor.Modules
             matrix1[0] = (dv[0] - dv[4]) / t1; matrix1[1] = 0; matrix1[2] = 0;
             matrix1[3] = (dv[0] - dv[4]) / t1; matrix1[4] = 1 - Math.Exp(-beta * flow1); matrix1[5] = alpha * flow1 * Math.Exp(-beta * flow1);
             matrix1[6] = (dv[0] - dv[4]) / t1; matrix1[7] = 1 - Math.Exp(-beta * flow2); matrix1[8] = alpha * flow2 * Math.Exp(-beta * flow2);
-            result2 = Determinate(matrix1, 3);
+            result2 = Determinant(matrix1, 3);
             matrix1[2] = (dv[0] - dv[4]) / t1;
             matrix1[5] = (dv[0] + dv[1 + offset] - (dv[4] + dv[5 + offset])) / t1;
             matrix1[8] = (dv[0] + dv[2 + offset] - (dv[4] + dv[6 + offset])) / t1;
-            return Determinate(matrix1, 3) / result2;
+            return Determinant(matrix1, 3) / result2;
         }
         /// <summary>
         /// Cramer's rule for a cubic through flows 0, f, 3f and 9f. The matrix is rebuilt every
@@ -1596,9 +1596,9 @@ namespace PelteTor.Modules
                 matrix11[4] = 1; matrix11[5] = flow; matrix11[6] = flow * flow; matrix11[7] = flow * flow * flow;
                 matrix11[8] = 1; matrix11[9] = 3 * flow; matrix11[10] = 9 * flow * flow; matrix11[11] = 27 * flow * flow * flow;
                 matrix11[12] = 1; matrix11[13] = 9 * flow; matrix11[14] = 81 * flow * flow; matrix11[15] = 729 * flow * flow * flow;
-                result1 = Determinate(matrix11, 4);
+                result1 = Determinant(matrix11, 4);
                 matrix11[i] = v[0]; matrix11[4 + i] = v[1]; matrix11[8 + i] = v[2]; matrix11[12 + i] = v[3];
-                result[i] = Determinate(matrix11, 4) / result1;
+                result[i] = Determinant(matrix11, 4) / result1;
             }
             return result;
         }
