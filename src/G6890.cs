@@ -469,7 +469,7 @@ namespace PelteTor.Modules
                     // The split flow is derived as total minus column minus purge. For example, 50
                     // total, 2 column and 3 purge give a split flow of 45. Each channel reads its
                     // inlet's total flow (IF_FLOW, IB_FLOW).
-                    double totalFlow = _sepc.GetChanData(1).FlowAct;
+                    double totalFlow = _sepc.GetChanData((int)SEPC.CHAN_ID.IF_FLOW).FlowAct;
                     _inletStatus[0].SSLStat.SplitFlow = totalFlow - _colStatus[0].Flow - _inletStatus[0].PurgeFlow;
 
                     Thread.Sleep(200);

@@ -48,7 +48,7 @@ namespace PelteTor.Modules
         private static string[] GAS_NAME = new string[] { "N2", "H2", "He", "ArMe", "O2", "Air", "Ar" };
         private static SEPC mSelf = null;
         public static SEPC GetInstance()
-        { if (mSelf == null) { mSelf = new SEPC(); } return (SEPC)mSelf; }
+        { if (mSelf == null) { mSelf = new SEPC(); } return mSelf; }
 
         public enum SN_HEADER { EPC60020 = 0, EPC60035, EPC60040, EPC60041, EPC60045 }
         public enum CHAN_ID {IF_PRES =0,IF_FLOW,IF_VOLUME,IB_PRES,IB_FLOW,IB_VOLUME,DF_H2,DF_Air,DF_N2,DB_H2,DB_Air,DB_N2,AUX_PRES1,AUX_PRES2,AUX_PRES3,CHAN_NUM}
@@ -352,7 +352,7 @@ namespace PelteTor.Modules
         /// AUX uses 0..2 for three pressures. A config entry with channel above 2 or a module above
         /// AUX indexes outside this array.
         /// </summary>
-        private ChanData[] _chanData = new ChanData[15] {new ChanData(),new ChanData(),
+        private ChanData[] _chanData = new ChanData[(int)CHAN_ID.CHAN_NUM] {new ChanData(),new ChanData(),
             new ChanData(),new ChanData(), new ChanData(), new ChanData(), new ChanData(),new ChanData(),new ChanData(),new ChanData(),
             new ChanData(), new ChanData(),new ChanData(),new ChanData(), new ChanData() };
         /// <summary>
@@ -592,7 +592,7 @@ namespace PelteTor.Modules
                 // ModuleType 2 comes from the MU reply in InitClient. The TCD form sends 0, then
                 // channel 2, then channel 1, all scaled by FLOW_SCALE. For example, 30 sccm is
                 // sent as 30000.
-                if (_moduleData[(int)module].ModuleType == 2)
+                if (_moduleData[(int)module].ModuleType == (int)DETECTOR_TYPE.TCD)
                 {
                     //TCC1:TCD Big Module
                     strCmd = string.Format("D{0}{1}NT {2},{3},{4}", ((int)module - 2) > 0 ? "B" : "F", _sysCfg.CmdId, 0, Convert.ToInt32(_chanData[(int)module * 3 + 2].FlowSet/FLOW_SCALE), Convert.ToInt32(_chanData[(int)module * 3 + 1].FlowSet /FLOW_SCALE));
@@ -1066,8 +1066,7 @@ namespace PelteTor.Modules
             des.Encrypt(ref enHS, cn);//enHS=des(oldHS)
             string strNewHS = "";
             for (int i = 0; i < 16; i++) { strNewHS += Convert.ToChar(enHS[i]); }
-            strOldHS = string.Format("SV{0}HS ", _sysCfg.CmdId) + strNewHS;
-            ret = SendData(strOldHS, 2000);
+            ret = SendData(string.Format("SV{0}HS ", _sysCfg.CmdId) + strNewHS, 2000);
             // A missing version reply does not fail the handshake. The version just stays as
             // dashes.
             try
@@ -1349,7 +1348,7 @@ namespace PelteTor.Modules
                             }
                             else if (ignstep == 0 && _fidIgniter[i].IgnStep != 0)
                             {
-                                if (Convert.ToInt32(_fidIgniter[i].FID.GetData(_sysCfg.FIDCfg[i].IgnStatusName).Value) == 3)
+                                if (Convert.ToInt32(_fidIgniter[i].FID.GetData(_sysCfg.FIDCfg[i].IgnStatusName).Value) == (int)FIDFlameStatus.FAIL)
                                 {
                                     Log.Info("Igniter fail,SEPC turn off gas automatically");
                                     _fidIgniter[i].GasFree[1] = true;
