@@ -328,9 +328,8 @@ namespace PelteTor.Modules
         private static double[] _N = new double[] { 0.702, 0.682, 0.68, 0, 0, 0.74, 0.78 };
         private static double[] _maxflow = new double[] { 100, 100, 100, 100, 100, 800, 100 };
         /// <summary>
-        /// Multiplying a raw pressure by this value gives psi, which is the Pa-to-psi factor, so
-        /// 100000 raw reads as about 14.504 psi... more precisely 1.450 psi for 100000 multiplied
-        /// as shown? 100000 × 1.4504e-5 = 1.4504 psi.
+        /// Multiplying a raw pressure (in 0.1 Pa) by this value gives psi, so 100000 raw (10 kPa)
+        /// reads as about 1.4504 psi.
         /// </summary>
         public static double PRES_PSI_SCALE = 1.45037891149062694982032802465e-5;
         /// <summary>
