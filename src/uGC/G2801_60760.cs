@@ -15,26 +15,26 @@ namespace PelteTor.Modules.uGC
         /// Inter-step delays in ms added between events in valve_tab; a zero delay puts two events
         /// at the same time.
         /// </summary>
-        public static double DT_INJECT_BLOCK = 0;                       // 1819
-        public static double DT_SAMP_PASS_1 = 0;                        // 1820       (ms)
-        public static double DT_PUMP_ON = 10;                           // 1821       (ms) 
-        public static double TSAMP_DFLT = 0;                            // 1822       (ms) <== default
-        public static double DT_INJECT_PASS_1 = 0;                      // 1823       (ms)
+        public static double DT_INJECT_BLOCK = 0;
+        public static double DT_SAMP_PASS_1 = 0;                        // (ms)
+        public static double DT_PUMP_ON = 10;                           // (ms) 
+        public static double TSAMP_DFLT = 0;                            // (ms) <== default
+        public static double DT_INJECT_PASS_1 = 0;                      // (ms)
         /// <summary>
         /// Burp and fill always use these defaults because valve_tab never reads them from the
         /// method.
         /// </summary>
-        public static double TBURP_DFLT = 500;                          // 1824       (ms) <== default
-        public static double DT_SAMP_PASS_2 = 0;                        // 1826       (ms)
-        public static double TFILL_DFLT = 3000;                         // 1827       (ms) <== default
-        public static double TSPINDOWN_DFLT = 500;                      // 1830       (ms) <== default
-        public static double TDWELL_DFLT = 140;                         // 1831       (ms) <== default
-        public static double TCOMPRESS_DFLT = 328;                      // 1832       (ms) <== default
-        public static double DT_INJECT_PASS_2 = 2;                      // 1833       (ms)
-        public static double TINJECT_DFLT = 0;                          // 1834       (ms) <== default
-        public static double DT_SWITCH_VENT = 4;                        // 1835       (ms)
-        public static double TFFLUSH_DFLT = 0;                          // 1836       (ms) <== default
-        public static double DT_BFLUSH_PASS = 2;                        // 1837       (ms)
+        public static double TBURP_DFLT = 500;                          // (ms) <== default
+        public static double DT_SAMP_PASS_2 = 0;                        // (ms)
+        public static double TFILL_DFLT = 3000;                         // (ms) <== default
+        public static double TSPINDOWN_DFLT = 500;                      // (ms) <== default
+        public static double TDWELL_DFLT = 140;                         // (ms) <== default
+        public static double TCOMPRESS_DFLT = 328;                      // (ms) <== default
+        public static double DT_INJECT_PASS_2 = 2;                      // (ms)
+        public static double TINJECT_DFLT = 0;                          // (ms) <== default
+        public static double DT_SWITCH_VENT = 4;                        // (ms)
+        public static double TFFLUSH_DFLT = 0;                          // (ms) <== default
+        public static double DT_BFLUSH_PASS = 2;                        // (ms)
        
 
         // default backflush time (msec)
@@ -44,7 +44,6 @@ namespace PelteTor.Modules.uGC
         }
 
         // valve operation definitions
-        // 1847
         public static int V_BFLUSH = (1 << 0);                       // mask for back flush
         public static int V_INJECT = (1 << 1);                       // mask for injector
         public static int V_SAMPLE = (1 << 2);                       // mask for sample

@@ -5,7 +5,7 @@ namespace PelteTor.Modules.uGC
     /// </summary>
     public static class GCIO
     {
-        // GCIO module i/o configuration {cnt!gcio_t} //near line 1601
+        // GCIO module i/o configuration {cnt!gcio_t}
         public static int MD_NMAX = 10;                               // max #cards in system (1)master + (9)dets=10
         public static int MAX_ADDRESS = 9;                            // module CAN addresses range between 0 and MAX_ADDRESS
         /// <summary>

@@ -11,16 +11,16 @@ namespace PelteTor.Modules.uGC
     public class Valve_Tab
     {
         // max #commands per time-table
-        public static int VPROG_NMAX = 16;                            // 1596
+        public static int VPROG_NMAX = 16;
         //
         // GCIO time table identifiers
-        public static string TT_SAMPLE = "ttRun";                       // injection sequence 1597
+        public static string TT_SAMPLE = "ttRun";                       // injection sequence
         public static string TT_INJECT = "ttInj";                       // post run chp sequence
         //
         // maximum comand time
-        public static double GCIO_TTAB_DTMAX = 1000000000;             // maximum time step 1598G
-        public static int GCIO_DM_NVALVES = 5;
-        public static int GCIO_CM_NVALVES = 5;
+        public static double GCIO_TTAB_DTMAX = 1000000000;             // maximum time step
+        public static int GCIO_DM_NVALVES = GCIO.DM_NVALVES;
+        public static int GCIO_CM_NVALVES = GCIO.CM_NVALVES;
 
         /// <summary>
         /// valve_tab
