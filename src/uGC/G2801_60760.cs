@@ -219,7 +219,7 @@ namespace PelteTor.Modules.uGC
             valveEvt_t s;
             // Counts the events written and indexes the next free slot in the fixed 16-entry
             // array.
-            int overflow = 0;
+            int m = 0;
 
             bool err = true;
             if ((pc != null) && (pm != null))
@@ -252,49 +252,49 @@ namespace PelteTor.Modules.uGC
                     // The preparation events start at -tprep, so the first six events have
                     // negative times.
                     tbase = -v.tprep;
-                    s = v.evt[overflow]; s.t = tbase = tbase + DT_INJECT_BLOCK; s.v = vop = INJECT_BLOCK(vop); overflow++;
-                    s = v.evt[overflow]; s.t = tbase = tbase + DT_SAMP_PASS_1;  s.v = vop =  SAMPLE_PASS(vop); overflow++;
-                    s = v.evt[overflow]; s.t = tbase = tbase + (DT_PUMP_ON + tsamp); s.v = vop =  SAMPLE_BLOCK(vop); overflow++;
-                    s = v.evt[overflow]; s.t = tbase = tbase + DT_INJECT_PASS_1; s.v = vop =  INJECT_PASS(vop); overflow++;
-                    s = v.evt[overflow]; s.t = tbase = tbase + tburp; s.v = vop = INJECT_BLOCK(vop); overflow++;
-                    s = v.evt[overflow]; s.t = tbase = tbase + DT_SAMP_PASS_2;  s.v = vop =  SAMPLE_PASS(vop); overflow++;
+                    s = v.evt[m]; s.t = tbase = tbase + DT_INJECT_BLOCK; s.v = vop = INJECT_BLOCK(vop); m++;
+                    s = v.evt[m]; s.t = tbase = tbase + DT_SAMP_PASS_1;  s.v = vop =  SAMPLE_PASS(vop); m++;
+                    s = v.evt[m]; s.t = tbase = tbase + (DT_PUMP_ON + tsamp); s.v = vop =  SAMPLE_BLOCK(vop); m++;
+                    s = v.evt[m]; s.t = tbase = tbase + DT_INJECT_PASS_1; s.v = vop =  INJECT_PASS(vop); m++;
+                    s = v.evt[m]; s.t = tbase = tbase + tburp; s.v = vop = INJECT_BLOCK(vop); m++;
+                    s = v.evt[m]; s.t = tbase = tbase + DT_SAMP_PASS_2;  s.v = vop =  SAMPLE_PASS(vop); m++;
                     // Time resets to zero here, so the events from here on are measured from
                     // injection start and are not negative.
-                    s = v.evt[overflow]; tbase = 0.0; s.t = tbase = tbase + tspindown;  s.v = vop =  SAMPLE_BLOCK(vop); overflow++;
-                    s = v.evt[overflow]; s.t = tbase = tbase + tdwell; s.v = vop = SWITCH_CHP(vop); overflow++;
+                    s = v.evt[m]; tbase = 0.0; s.t = tbase = tbase + tspindown;  s.v = vop =  SAMPLE_BLOCK(vop); m++;
+                    s = v.evt[m]; s.t = tbase = tbase + tdwell; s.v = vop = SWITCH_CHP(vop); m++;
                     // s now points at the next free slot and is filled by whichever branch
                     // follows.
-                    s = v.evt[overflow];
+                    s = v.evt[m];
 
                     if ((tinject>0)||(tfflush>0))
                     {
                         // Each branch leaves s on the next free slot, where the NaN terminator is
                         // written.
-                        s.t = tbase = tbase + tcompress; s.v = vop = BFLUSH_BLOCK(vop); overflow++;
-                        s = v.evt[overflow]; s.t = tbase = tbase + DT_INJECT_PASS_2; s.v = vop = INJECT_PASS(vop); overflow++;
+                        s.t = tbase = tbase + tcompress; s.v = vop = BFLUSH_BLOCK(vop); m++;
+                        s = v.evt[m]; s.t = tbase = tbase + DT_INJECT_PASS_2; s.v = vop = INJECT_PASS(vop); m++;
                         // tinj is taken after the inject pass, e.g. with defaults 500+140+328+2 =
                         // 970 ms.
-                        s = v.evt[overflow]; v.tinj = tbase;
+                        s = v.evt[m]; v.tinj = tbase;
                         if (tfflush > 0.0)
                         {
-                            s.t = tbase = tbase + tinject; s.v = vop = FFLUSH_PASS(vop); overflow++;
-                            s = v.evt[overflow]; s.t = tbase = tbase + DT_SWITCH_VENT; s.v = vop = SWITCH_VENT(vop); overflow++;
-                            s = v.evt[overflow]; s.t = tbase = tbase + tfflush; s.v = vop = FFLUSH_BLOCK(vop); overflow++;
-                            s = v.evt[overflow];
+                            s.t = tbase = tbase + tinject; s.v = vop = FFLUSH_PASS(vop); m++;
+                            s = v.evt[m]; s.t = tbase = tbase + DT_SWITCH_VENT; s.v = vop = SWITCH_VENT(vop); m++;
+                            s = v.evt[m]; s.t = tbase = tbase + tfflush; s.v = vop = FFLUSH_BLOCK(vop); m++;
+                            s = v.evt[m];
                         }
                         else
                         {
-                            s.t = tbase = tbase + tinject + DT_SWITCH_VENT; s.v = vop = SWITCH_VENT(vop); overflow++;
-                            s = v.evt[overflow];
+                            s.t = tbase = tbase + tinject + DT_SWITCH_VENT; s.v = vop = SWITCH_VENT(vop); m++;
+                            s = v.evt[m];
                         }
-                        s.t = tbase = tbase + DT_BFLUSH_PASS; s.v = vop = BFLUSH_PASS(vop); overflow++;
-                        s = v.evt[overflow];
+                        s.t = tbase = tbase + DT_BFLUSH_PASS; s.v = vop = BFLUSH_PASS(vop); m++;
+                        s = v.evt[m];
                     }
                     else
                     {
-                        s.t = tbase = tbase + tcompress;  s.v = vop = SWITCH_VENT(vop);    overflow++;
-                        s = v.evt[overflow]; s.t = tbase = tbase + DT_INJECT_PASS_2; s.v = vop = INJECT_PASS(vop); overflow++;
-                        s = v.evt[overflow]; v.tinj = tbase;
+                        s.t = tbase = tbase + tcompress;  s.v = vop = SWITCH_VENT(vop);    m++;
+                        s = v.evt[m]; s.t = tbase = tbase + DT_INJECT_PASS_2; s.v = vop = INJECT_PASS(vop); m++;
+                        s = v.evt[m]; v.tinj = tbase;
                     }
                     // The NaN time ends the table. Backflush runs tbflush after the last event.
                     v.tlast = tbase + tbflush; s.t = double.NaN; err = false;
