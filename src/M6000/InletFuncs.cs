@@ -59,20 +59,15 @@ namespace PelteTor.Modules.M6000
         public static void SplitSplitless(ISysCtrl sysctrl, MInletStatus status)
         {
 
-            var purgeON = CheckForInletPurge(sysctrl, status);
-            status.PurgeON = purgeON;
+            status.PurgeON = CheckForInletPurge(sysctrl, status);
 
-            var pulseON = CheckForPressurePulse(sysctrl, status);
-            status.PulseON = pulseON;
+            status.PulseON = CheckForPressurePulse(sysctrl, status);
 
-            var gassaveON = CheckForGasSave(sysctrl, status);
-            status.GasSaver.IsOn = gassaveON;
+            status.GasSaver.IsOn = CheckForGasSave(sysctrl, status);
 
-            var gassave2ON = CheckForGasSave2(sysctrl, status);
-            status.GasSaver2.IsOn = gassave2ON;
+            status.GasSaver2.IsOn = CheckForGasSave2(sysctrl, status);
 
-            var solventOn = CheckForSolventVent(sysctrl, status);
-            status.Solvent_Vent = solventOn;
+            status.Solvent_Vent = CheckForSolventVent(sysctrl, status);
 
             // The purge state has to be set before the mode is chosen below.
             DetermineInletPressure(status);
