@@ -1119,8 +1119,8 @@ namespace PelteTor.Modules
                 string[] versions = _version.Split('.');
                 if (versions.Length == 3)
                 {
-                    int year = AConvert.ToInt32(versions[2]);
-                    if (year>=180825)
+                    int date = AConvert.ToInt32(versions[2]);
+                    if (date>=180825)
                     {
                         ret =SendData(string.Format("SV{0}BN ?", _sysCfg.CmdId), 5000);//BN USBN
                     }
