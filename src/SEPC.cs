@@ -48,7 +48,7 @@ namespace PelteTor.Modules
         private static string[] GAS_NAME = new string[] { "N2", "H2", "He", "ArMe", "O2", "Air", "Ar" };
         private static SEPC mSelf = null;
         public static SEPC GetInstance()
-        { if (mSelf == null) { mSelf = new SEPC(); } return (SEPC)mSelf; }
+        { if (mSelf == null) { mSelf = new SEPC(); } return mSelf; }
 
         public enum SN_HEADER { EPC60020 = 0, EPC60035, EPC60040, EPC60041, EPC60045 }
         public enum CHAN_ID {IF_PRES =0,IF_FLOW,IF_VOLUME,IB_PRES,IB_FLOW,IB_VOLUME,DF_H2,DF_Air,DF_N2,DB_H2,DB_Air,DB_N2,AUX_PRES1,AUX_PRES2,AUX_PRES3,CHAN_NUM}
@@ -328,9 +328,8 @@ namespace PelteTor.Modules
         private static double[] _N = new double[] { 0.702, 0.682, 0.68, 0, 0, 0.74, 0.78 };
         private static double[] _maxflow = new double[] { 100, 100, 100, 100, 100, 800, 100 };
         /// <summary>
-        /// Multiplying a raw pressure by this value gives psi, which is the Pa-to-psi factor, so
-        /// 100000 raw reads as about 14.504 psi... more precisely 1.450 psi for 100000 multiplied
-        /// as shown? 100000 × 1.4504e-5 = 1.4504 psi.
+        /// Multiplying a raw pressure (in 0.1 Pa) by this value gives psi, so 100000 raw (10 kPa)
+        /// reads as about 1.4504 psi.
         /// </summary>
         public static double PRES_PSI_SCALE = 1.45037891149062694982032802465e-5;
         /// <summary>
@@ -352,7 +351,7 @@ namespace PelteTor.Modules
         /// AUX uses 0..2 for three pressures. A config entry with channel above 2 or a module above
         /// AUX indexes outside this array.
         /// </summary>
-        private ChanData[] _chanData = new ChanData[15] {new ChanData(),new ChanData(),
+        private ChanData[] _chanData = new ChanData[(int)CHAN_ID.CHAN_NUM] {new ChanData(),new ChanData(),
             new ChanData(),new ChanData(), new ChanData(), new ChanData(), new ChanData(),new ChanData(),new ChanData(),new ChanData(),
             new ChanData(), new ChanData(),new ChanData(),new ChanData(), new ChanData() };
         /// <summary>
@@ -567,7 +566,7 @@ namespace PelteTor.Modules
         /// When the detector gas is held by ignition and forceSet is false, the value is only
         /// stored for later restore and nothing is sent.
         /// </summary>
-        public void SetFlow(MODULE_ID module, int channal, double flow,bool forceSet=false)
+        public void SetFlow(MODULE_ID module, int channel, double flow,bool forceSet=false)
         {
             string strCmd="";
 
@@ -579,20 +578,20 @@ namespace PelteTor.Modules
                 // maps to 1. With fewer FID configs, no hold applies.
                 if (_fidIgniter.Count > (int)module - 2)
                 {
-                    if (_fidIgniter[(int)module - 2].GasFree[channal] == false)
+                    if (_fidIgniter[(int)module - 2].GasFree[channel] == false)
                     {
-                        _fidIgniter[(int)module - 2].UsrGas[channal] = flow;
+                        _fidIgniter[(int)module - 2].UsrGas[channel] = flow;
                         return;
                     }
                 }
             }
-            _chanData[(int)module * 3 + channal].FlowSet = flow;
+            _chanData[(int)module * 3 + channel].FlowSet = flow;
             if (module == MODULE_ID.FRONT_DET || module == MODULE_ID.BACK_DET)
             {
                 // ModuleType 2 comes from the MU reply in InitClient. The TCD form sends 0, then
                 // channel 2, then channel 1, all scaled by FLOW_SCALE. For example, 30 sccm is
                 // sent as 30000.
-                if (_moduleData[(int)module].ModuleType == 2)
+                if (_moduleData[(int)module].ModuleType == (int)DETECTOR_TYPE.TCD)
                 {
                     //TCC1:TCD Big Module
                     strCmd = string.Format("D{0}{1}NT {2},{3},{4}", ((int)module - 2) > 0 ? "B" : "F", _sysCfg.CmdId, 0, Convert.ToInt32(_chanData[(int)module * 3 + 2].FlowSet/FLOW_SCALE), Convert.ToInt32(_chanData[(int)module * 3 + 1].FlowSet /FLOW_SCALE));
@@ -633,12 +632,12 @@ namespace PelteTor.Modules
                 else if (strheader == SNHeader[(int)SN_HEADER.EPC60035]) { moduletype = SEPC.FIDID; }
                 else if (strheader == SNHeader[(int)SN_HEADER.EPC60045]) { moduletype = SEPC.AUXID; }
                 char[] ch = strmodcode.ToCharArray();
-                int strSN2 = (ch[0] << 8) + ch[1];
-                int strSN3 = Convert.ToInt32(strSN1);
-                Logger.Log.Info(string.Format("SEPC EEPROM Set Type={0},SN1={1},SN2={2}", moduletype, strSN2, strSN3));
+                int modcode = (ch[0] << 8) + ch[1];
+                int number = Convert.ToInt32(strSN1);
+                Logger.Log.Info(string.Format("SEPC EEPROM Set Type={0},SN1={1},SN2={2}", moduletype, modcode, number));
                 // A single & is used so that all three EEPROM writes are attempted even when an
                 // earlier one fails. The result is true only if all three succeed.
-                return SetEEPROM(module, 2, moduletype) & SetEEPROM(module, 4, strSN2) & SetEEPROM(module, 5, strSN3);
+                return SetEEPROM(module, 2, moduletype) & SetEEPROM(module, 4, modcode) & SetEEPROM(module, 5, number);
             }
             catch (Exception ex)
             {
@@ -666,15 +665,15 @@ namespace PelteTor.Modules
         /// out. The psi value is divided back to the raw unit, for example 1.45037891 psi becomes
         /// 100000.
         /// </summary>
-        public void SetPres(MODULE_ID module, int channal, double pres)
+        public void SetPres(MODULE_ID module, int channel, double pres)
         {
             string strCmd = "";
-            _chanData[(int)module * 3 + channal].PresSet = pres;
+            _chanData[(int)module * 3 + channel].PresSet = pres;
 
             if (module == MODULE_ID.AUX)
             {
                 //AUX
-                strCmd = string.Format("G{0}{1}PS {2}", channal + 1, _sysCfg.CmdId, pres / PRES_PSI_SCALE);
+                strCmd = string.Format("G{0}{1}PS {2}", channel + 1, _sysCfg.CmdId, pres / PRES_PSI_SCALE);
             }
             else
             {
@@ -683,10 +682,10 @@ namespace PelteTor.Modules
             SendData(strCmd);
         }
 
-        public void SetGasType(MODULE_ID module, int channal, GAS_TYPE gastype)
+        public void SetGasType(MODULE_ID module, int channel, GAS_TYPE gastype)
         {
             string strCmd = "";
-            _chanData[(int)module * 3 + channal].GasType = gastype;
+            _chanData[(int)module * 3 + channel].GasType = gastype;
 
             if (module == MODULE_ID.FRONT_INLET || module == MODULE_ID.BACK_INLET)
             {
@@ -711,7 +710,7 @@ namespace PelteTor.Modules
         /// before formatting and the other two are re-sent unchanged. The same hold rule as in
         /// SetFlow applies.
         /// </summary>
-        public void SetOnOff(MODULE_ID module, int channal, bool state, bool forceSet = false)
+        public void SetOnOff(MODULE_ID module, int channel, bool state, bool forceSet = false)
         {
             string strCmd = "";
 
@@ -719,14 +718,14 @@ namespace PelteTor.Modules
             {
                 if (_fidIgniter.Count > (int)module - 2)
                 {
-                    if (_fidIgniter[(int)module - 2].GasFree[channal] == false)
+                    if (_fidIgniter[(int)module - 2].GasFree[channel] == false)
                     {
-                        _fidIgniter[(int)module - 2].OnGas[channal] = state;
+                        _fidIgniter[(int)module - 2].OnGas[channel] = state;
                         return;
                     }
                 }
             }
-            _chanData[(int)module * 3 + channal].OnSet = state;
+            _chanData[(int)module * 3 + channel].OnSet = state;
             // A module value outside the listed cases leaves strCmd empty, and the empty string is
             // still passed to SendData.
             if (module == MODULE_ID.FRONT_INLET || module == MODULE_ID.BACK_INLET)
@@ -743,7 +742,7 @@ namespace PelteTor.Modules
             else if (module == MODULE_ID.AUX)
             {
                 // AUX channels are numbered 1..3 in the command.
-                strCmd = string.Format("G{0}{1}ON {2}", (channal + 1), _sysCfg.CmdId, Convert.ToInt32(state));
+                strCmd = string.Format("G{0}{1}ON {2}", (channel + 1), _sysCfg.CmdId, Convert.ToInt32(state));
             }
 
             SendData(strCmd);
@@ -967,8 +966,8 @@ namespace PelteTor.Modules
         {
             try
             {
-                int strSN3 = GetEEPROM(module, 5);
-                if (strSN3 <= 0 || strSN3 > 999) return "";
+                int number = GetEEPROM(module, 5);
+                if (number <= 0 || number > 999) return "";
 
                 int bigsn = GetEEPROM(module, 4);
                 if (bigsn == 0) return "";
@@ -986,8 +985,8 @@ namespace PelteTor.Modules
 
                 string ch2 = "" + (char)(bigsn >> 8) + (char)(bigsn & 0xff);
                 // The number is padded to three digits, so 7 becomes "007".
-                strSN3 %= 1000;
-                return SNHeader[(int)type] + ch2 + strSN3.ToString("000");
+                number %= 1000;
+                return SNHeader[(int)type] + ch2 + number.ToString("000");
             }
             catch
             {
@@ -1051,7 +1050,7 @@ namespace PelteTor.Modules
             byte[] cn = Encoding.UTF8.GetBytes(ret.Split(' ')[1]);//NN
             // Fewer than 8 bytes of CN reply fails the handshake.
             if (cn.Length < 8) { return false; }
-            des.KickDes(ref cn1, cn);//CN=des(cn)
+            des.Decrypt(ref cn1, cn);//CN=des(cn)
             if (cn1[0] != 'C' || cn1[1] != 'N') { return false; }
             // cn is zeroed so that only the first two bytes, set from the HS challenge below, are
             // encrypted.
@@ -1063,11 +1062,10 @@ namespace PelteTor.Modules
             cn[0] = Convert.ToByte(strOldHS.Substring(0, 2), 16);
             cn[1] = Convert.ToByte(strOldHS.Substring(2, 2), 16);
             byte[] enHS = new byte[16];
-            des.PlayDes(ref enHS, cn);//enHS=des(oldHS)
+            des.Encrypt(ref enHS, cn);//enHS=des(oldHS)
             string strNewHS = "";
             for (int i = 0; i < 16; i++) { strNewHS += Convert.ToChar(enHS[i]); }
-            strOldHS = string.Format("SV{0}HS ", _sysCfg.CmdId) + strNewHS;
-            ret = SendData(strOldHS, 2000);
+            ret = SendData(string.Format("SV{0}HS ", _sysCfg.CmdId) + strNewHS, 2000);
             // A missing version reply does not fail the handshake. The version just stays as
             // dashes.
             try
@@ -1121,8 +1119,8 @@ namespace PelteTor.Modules
                 string[] versions = _version.Split('.');
                 if (versions.Length == 3)
                 {
-                    int year = AConvert.ToInt32(versions[2]);
-                    if (year>=180825)
+                    int date = AConvert.ToInt32(versions[2]);
+                    if (date>=180825)
                     {
                         ret =SendData(string.Format("SV{0}BN ?", _sysCfg.CmdId), 5000);//BN USBN
                     }
@@ -1349,7 +1347,7 @@ namespace PelteTor.Modules
                             }
                             else if (ignstep == 0 && _fidIgniter[i].IgnStep != 0)
                             {
-                                if (Convert.ToInt32(_fidIgniter[i].FID.GetData(_sysCfg.FIDCfg[i].IgnStatusName).Value) == 3)
+                                if (Convert.ToInt32(_fidIgniter[i].FID.GetData(_sysCfg.FIDCfg[i].IgnStatusName).Value) == (int)FIDFlameStatus.FAIL)
                                 {
                                     Log.Info("Igniter fail,SEPC turn off gas automatically");
                                     _fidIgniter[i].GasFree[1] = true;
@@ -1518,7 +1516,7 @@ namespace PelteTor.Modules
         /// Cofactor expansion along the first row, recursive, up to rank 4, which is why the minor
         /// buffer holds 16 values. Larger ranks return 0.
         /// </summary>
-        private double Determinate(double[] matrix, int rank)
+        private double Determinant(double[] matrix, int rank)
         {
             int i, j, k;
             double result=0;
@@ -1540,7 +1538,7 @@ namespace PelteTor.Modules
                         }
                     }
                 }
-                result += (i % 2 == 0 ? 1 : -1) * matrix[i] * Determinate(smatrix, rank - 1);
+                result += (i % 2 == 0 ? 1 : -1) * matrix[i] * Determinant(smatrix, rank - 1);
             }
             return result;
         }
@@ -1557,11 +1555,11 @@ namespace PelteTor.Modules
             matrix1[0] = (dv[0] - dv[4]) / t1;  matrix1[1] = 0; matrix1[2] = 0;
             matrix1[3] = (dv[0] - dv[4]) / t1; matrix1[4] = 1 - Math.Exp(-beta * flow1); matrix1[5] = alpha * flow1 * Math.Exp(-beta * flow1);
             matrix1[6] = (dv[0] - dv[4]) / t1; matrix1[7] = 1 - Math.Exp(-beta * flow2); matrix1[8] = alpha * flow2 * Math.Exp(-beta * flow2);
-            result2 = Determinate(matrix1, 3);
+            result2 = Determinant(matrix1, 3);
             matrix1[1] = (dv[0] - dv[4]) / t1;
             matrix1[4] = (dv[0] + dv[1 + offset] - (dv[4] + dv[5 + offset])) / t1;
             matrix1[7] = (dv[0] + dv[2 + offset] - (dv[4] + dv[6 + offset])) / t1;
-            return Determinate(matrix1, 3) / result2;
+            return Determinant(matrix1, 3) / result2;
         }
         /// <summary>
         /// Same system as CalcFsdAlpha, with the beta column replaced instead.
@@ -1574,11 +1572,11 @@ namespace PelteTor.Modules
             matrix1[0] = (dv[0] - dv[4]) / t1; matrix1[1] = 0; matrix1[2] = 0;
             matrix1[3] = (dv[0] - dv[4]) / t1; matrix1[4] = 1 - Math.Exp(-beta * flow1); matrix1[5] = alpha * flow1 * Math.Exp(-beta * flow1);
             matrix1[6] = (dv[0] - dv[4]) / t1; matrix1[7] = 1 - Math.Exp(-beta * flow2); matrix1[8] = alpha * flow2 * Math.Exp(-beta * flow2);
-            result2 = Determinate(matrix1, 3);
+            result2 = Determinant(matrix1, 3);
             matrix1[2] = (dv[0] - dv[4]) / t1;
             matrix1[5] = (dv[0] + dv[1 + offset] - (dv[4] + dv[5 + offset])) / t1;
             matrix1[8] = (dv[0] + dv[2 + offset] - (dv[4] + dv[6 + offset])) / t1;
-            return Determinate(matrix1, 3) / result2;
+            return Determinant(matrix1, 3) / result2;
         }
         /// <summary>
         /// Cramer's rule for a cubic through flows 0, f, 3f and 9f. The matrix is rebuilt every
@@ -1596,9 +1594,9 @@ namespace PelteTor.Modules
                 matrix11[4] = 1; matrix11[5] = flow; matrix11[6] = flow * flow; matrix11[7] = flow * flow * flow;
                 matrix11[8] = 1; matrix11[9] = 3 * flow; matrix11[10] = 9 * flow * flow; matrix11[11] = 27 * flow * flow * flow;
                 matrix11[12] = 1; matrix11[13] = 9 * flow; matrix11[14] = 81 * flow * flow; matrix11[15] = 729 * flow * flow * flow;
-                result1 = Determinate(matrix11, 4);
+                result1 = Determinant(matrix11, 4);
                 matrix11[i] = v[0]; matrix11[4 + i] = v[1]; matrix11[8 + i] = v[2]; matrix11[12 + i] = v[3];
-                result[i] = Determinate(matrix11, 4) / result1;
+                result[i] = Determinant(matrix11, 4) / result1;
             }
             return result;
         }

@@ -15,26 +15,26 @@ namespace PelteTor.Modules.uGC
         /// Inter-step delays in ms added between events in valve_tab; a zero delay puts two events
         /// at the same time.
         /// </summary>
-        public static double DT_INJECT_BLOCK = 0;                       // 1819
-        public static double DT_SAMP_PASS_1 = 0;                        // 1820       (ms)
-        public static double DT_PUMP_ON = 10;                           // 1821       (ms) 
-        public static double TSAMP_DFLT = 0;                            // 1822       (ms) <== default
-        public static double DT_INJECT_PASS_1 = 0;                      // 1823       (ms)
+        public static double DT_INJECT_BLOCK = 0;
+        public static double DT_SAMP_PASS_1 = 0;                        // (ms)
+        public static double DT_PUMP_ON = 10;                           // (ms) 
+        public static double TSAMP_DFLT = 0;                            // (ms) <== default
+        public static double DT_INJECT_PASS_1 = 0;                      // (ms)
         /// <summary>
         /// Burp and fill always use these defaults because valve_tab never reads them from the
         /// method.
         /// </summary>
-        public static double TBURP_DFLT = 500;                          // 1824       (ms) <== default
-        public static double DT_SAMP_PASS_2 = 0;                        // 1826       (ms)
-        public static double TFILL_DFLT = 3000;                         // 1827       (ms) <== default
-        public static double TSPINDOWN_DFLT = 500;                      // 1830       (ms) <== default
-        public static double TDWELL_DFLT = 140;                         // 1831       (ms) <== default
-        public static double TCOMPRESS_DFLT = 328;                      // 1832       (ms) <== default
-        public static double DT_INJECT_PASS_2 = 2;                      // 1833       (ms)
-        public static double TINJECT_DFLT = 0;                          // 1834       (ms) <== default
-        public static double DT_SWITCH_VENT = 4;                        // 1835       (ms)
-        public static double TFFLUSH_DFLT = 0;                          // 1836       (ms) <== default
-        public static double DT_BFLUSH_PASS = 2;                        // 1837       (ms)
+        public static double TBURP_DFLT = 500;                          // (ms) <== default
+        public static double DT_SAMP_PASS_2 = 0;                        // (ms)
+        public static double TFILL_DFLT = 3000;                         // (ms) <== default
+        public static double TSPINDOWN_DFLT = 500;                      // (ms) <== default
+        public static double TDWELL_DFLT = 140;                         // (ms) <== default
+        public static double TCOMPRESS_DFLT = 328;                      // (ms) <== default
+        public static double DT_INJECT_PASS_2 = 2;                      // (ms)
+        public static double TINJECT_DFLT = 0;                          // (ms) <== default
+        public static double DT_SWITCH_VENT = 4;                        // (ms)
+        public static double TFFLUSH_DFLT = 0;                          // (ms) <== default
+        public static double DT_BFLUSH_PASS = 2;                        // (ms)
        
 
         // default backflush time (msec)
@@ -44,7 +44,6 @@ namespace PelteTor.Modules.uGC
         }
 
         // valve operation definitions
-        // 1847
         public static int V_BFLUSH = (1 << 0);                       // mask for back flush
         public static int V_INJECT = (1 << 1);                       // mask for injector
         public static int V_SAMPLE = (1 << 2);                       // mask for sample
@@ -220,7 +219,7 @@ namespace PelteTor.Modules.uGC
             valveEvt_t s;
             // Counts the events written and indexes the next free slot in the fixed 16-entry
             // array.
-            int overflow = 0;
+            int m = 0;
 
             bool err = true;
             if ((pc != null) && (pm != null))
@@ -253,49 +252,49 @@ namespace PelteTor.Modules.uGC
                     // The preparation events start at -tprep, so the first six events have
                     // negative times.
                     tbase = -v.tprep;
-                    s = v.evt[overflow]; s.t = tbase = tbase + DT_INJECT_BLOCK; s.v = vop = INJECT_BLOCK(vop); overflow++;
-                    s = v.evt[overflow]; s.t = tbase = tbase + DT_SAMP_PASS_1;  s.v = vop =  SAMPLE_PASS(vop); overflow++;
-                    s = v.evt[overflow]; s.t = tbase = tbase + (DT_PUMP_ON + tsamp); s.v = vop =  SAMPLE_BLOCK(vop); overflow++;
-                    s = v.evt[overflow]; s.t = tbase = tbase + DT_INJECT_PASS_1; s.v = vop =  INJECT_PASS(vop); overflow++;
-                    s = v.evt[overflow]; s.t = tbase = tbase + tburp; s.v = vop = INJECT_BLOCK(vop); overflow++;
-                    s = v.evt[overflow]; s.t = tbase = tbase + DT_SAMP_PASS_2;  s.v = vop =  SAMPLE_PASS(vop); overflow++;
+                    s = v.evt[m]; s.t = tbase = tbase + DT_INJECT_BLOCK; s.v = vop = INJECT_BLOCK(vop); m++;
+                    s = v.evt[m]; s.t = tbase = tbase + DT_SAMP_PASS_1;  s.v = vop =  SAMPLE_PASS(vop); m++;
+                    s = v.evt[m]; s.t = tbase = tbase + (DT_PUMP_ON + tsamp); s.v = vop =  SAMPLE_BLOCK(vop); m++;
+                    s = v.evt[m]; s.t = tbase = tbase + DT_INJECT_PASS_1; s.v = vop =  INJECT_PASS(vop); m++;
+                    s = v.evt[m]; s.t = tbase = tbase + tburp; s.v = vop = INJECT_BLOCK(vop); m++;
+                    s = v.evt[m]; s.t = tbase = tbase + DT_SAMP_PASS_2;  s.v = vop =  SAMPLE_PASS(vop); m++;
                     // Time resets to zero here, so the events from here on are measured from
                     // injection start and are not negative.
-                    s = v.evt[overflow]; tbase = 0.0; s.t = tbase = tbase + tspindown;  s.v = vop =  SAMPLE_BLOCK(vop); overflow++;
-                    s = v.evt[overflow]; s.t = tbase = tbase + tdwell; s.v = vop = SWITCH_CHP(vop); overflow++;
+                    s = v.evt[m]; tbase = 0.0; s.t = tbase = tbase + tspindown;  s.v = vop =  SAMPLE_BLOCK(vop); m++;
+                    s = v.evt[m]; s.t = tbase = tbase + tdwell; s.v = vop = SWITCH_CHP(vop); m++;
                     // s now points at the next free slot and is filled by whichever branch
                     // follows.
-                    s = v.evt[overflow];
+                    s = v.evt[m];
 
                     if ((tinject>0)||(tfflush>0))
                     {
                         // Each branch leaves s on the next free slot, where the NaN terminator is
                         // written.
-                        s.t = tbase = tbase + tcompress; s.v = vop = BFLUSH_BLOCK(vop); overflow++;
-                        s = v.evt[overflow]; s.t = tbase = tbase + DT_INJECT_PASS_2; s.v = vop = INJECT_PASS(vop); overflow++;
+                        s.t = tbase = tbase + tcompress; s.v = vop = BFLUSH_BLOCK(vop); m++;
+                        s = v.evt[m]; s.t = tbase = tbase + DT_INJECT_PASS_2; s.v = vop = INJECT_PASS(vop); m++;
                         // tinj is taken after the inject pass, e.g. with defaults 500+140+328+2 =
                         // 970 ms.
-                        s = v.evt[overflow]; v.tinj = tbase;
+                        s = v.evt[m]; v.tinj = tbase;
                         if (tfflush > 0.0)
                         {
-                            s.t = tbase = tbase + tinject; s.v = vop = FFLUSH_PASS(vop); overflow++;
-                            s = v.evt[overflow]; s.t = tbase = tbase + DT_SWITCH_VENT; s.v = vop = SWITCH_VENT(vop); overflow++;
-                            s = v.evt[overflow]; s.t = tbase = tbase + tfflush; s.v = vop = FFLUSH_BLOCK(vop); overflow++;
-                            s = v.evt[overflow];
+                            s.t = tbase = tbase + tinject; s.v = vop = FFLUSH_PASS(vop); m++;
+                            s = v.evt[m]; s.t = tbase = tbase + DT_SWITCH_VENT; s.v = vop = SWITCH_VENT(vop); m++;
+                            s = v.evt[m]; s.t = tbase = tbase + tfflush; s.v = vop = FFLUSH_BLOCK(vop); m++;
+                            s = v.evt[m];
                         }
                         else
                         {
-                            s.t = tbase = tbase + tinject + DT_SWITCH_VENT; s.v = vop = SWITCH_VENT(vop); overflow++;
-                            s = v.evt[overflow];
+                            s.t = tbase = tbase + tinject + DT_SWITCH_VENT; s.v = vop = SWITCH_VENT(vop); m++;
+                            s = v.evt[m];
                         }
-                        s.t = tbase = tbase + DT_BFLUSH_PASS; s.v = vop = BFLUSH_PASS(vop); overflow++;
-                        s = v.evt[overflow];
+                        s.t = tbase = tbase + DT_BFLUSH_PASS; s.v = vop = BFLUSH_PASS(vop); m++;
+                        s = v.evt[m];
                     }
                     else
                     {
-                        s.t = tbase = tbase + tcompress;  s.v = vop = SWITCH_VENT(vop);    overflow++;
-                        s = v.evt[overflow]; s.t = tbase = tbase + DT_INJECT_PASS_2; s.v = vop = INJECT_PASS(vop); overflow++;
-                        s = v.evt[overflow]; v.tinj = tbase;
+                        s.t = tbase = tbase + tcompress;  s.v = vop = SWITCH_VENT(vop);    m++;
+                        s = v.evt[m]; s.t = tbase = tbase + DT_INJECT_PASS_2; s.v = vop = INJECT_PASS(vop); m++;
+                        s = v.evt[m]; v.tinj = tbase;
                     }
                     // The NaN time ends the table. Backflush runs tbflush after the last event.
                     v.tlast = tbase + tbflush; s.t = double.NaN; err = false;
