@@ -1,4 +1,4 @@
-// Stand-in for the control board (CBoard, SPEC §4.2) on 127.0.0.1: keeps the GPIO levels (relays
+// Stand-in for the control board (CBoard) on 127.0.0.1: keeps the GPIO levels (relays
 // 2-7, LED 8, beeper 9, inputs 10-17, which rest high and go low while a button is held), the
 // pump duties, its SN and firmware id; SetGPIO changes the levels, GetGPIO reads them.
 using System.Collections.Concurrent;

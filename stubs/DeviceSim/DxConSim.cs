@@ -1,4 +1,4 @@
-// Stand-in for the connector program (DXConInterface, SPEC §4.3) on
+// Stand-in for the connector program (DXConInterface) on
 // 127.0.0.1: sends "+" on connect, answers ID with its version, takes Reset and the rest silently.
 namespace DeviceSim
 {

@@ -1,5 +1,5 @@
 // Stand-in for the FID detector board (F6200) on 127.0.0.1, in the lines of the control board
-// (SPEC §4.2: "+" on connect, "F0..00<CODE> [<args>]" answered "..F000<CODE> <data>"):
+// ("+" on connect, "F0..00<CODE> [<args>]" answered "..F000<CODE> <data>"):
 //   F0..00ID                     -> ..F000ID <version>
 //   F0..00GetData <kind> [...]   -> ..F000GetData <kind> <value> ...; kinds 0 ignition step,
 //                                   1 flame (0 OFF, 1 ON, 2 TRY, 3 FAIL)
