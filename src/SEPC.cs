@@ -1187,7 +1187,7 @@ namespace PelteTor.Modules
                 if (_connectFailedTimes == 3)
                 {
                     Client cl = new Client();
-                    if (cl.connnect(_sysCfg.IP, 9300))
+                    if (cl.connect(_sysCfg.IP, 9300))
                     {
                         Log.Error(_sysCfg.Name + "复位成功,等待重新连接...");
                         Thread.Sleep(1000);

@@ -10,7 +10,7 @@ namespace PelteTor.Common
     {
         private TcpClient _client;
 
-        public bool connnect(string ip, int port)
+        public bool connect(string ip, int port)
         {
             try
             {
