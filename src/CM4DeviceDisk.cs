@@ -102,7 +102,7 @@ namespace PelteTor.Modules
         /// </summary>
         /// <param name="result"></param>
         /// <returns></returns>
-        public string GetdiskInfo(out bool result)
+        public string GetDiskInfo(out bool result)
         {
             result = true;
             string strInfo = string.Empty;
@@ -136,7 +136,7 @@ namespace PelteTor.Modules
         /// 获取存储状态，是否存在风险（根据已用比例进行判断）
         /// </summary>
         /// <returns></returns>
-        public bool GetdiskInfo()
+        public bool GetDiskInfo()
         {
             try
             {

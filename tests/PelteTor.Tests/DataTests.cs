@@ -212,11 +212,11 @@ namespace PelteTor.Tests
             try
             {
                 var disk = new OldImageDisk();
-                string info = disk.GetdiskInfo(out bool ok);
+                string info = disk.GetDiskInfo(out bool ok);
                 Assert.False(ok);
                 Assert.StartsWith("存储容量:29G,已用:26G,可用:2.9G,已用(%):90%.", info);
                 Assert.EndsWith("可用存储容量不足,请及时清理!", info);
-                Assert.True(disk.GetdiskInfo());
+                Assert.True(disk.GetDiskInfo());
 
                 var mem = new CM4DeviceMem(new PelteTorLocalizer("CM4", LanguageDef.Chinese));
                 info = mem.GetMemInfo(out ok);
