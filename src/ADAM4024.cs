@@ -470,19 +470,19 @@ namespace PelteTor.Modules
             return false;
         }
 
-        public bool SetmA(int channal, Double mA)
+        public bool SetmA(int channel, Double mA)
         {
             try
             {
-                if (channal > 3)
+                if (channel > 3)
                     return false;
                 // 判断是否为2线模式
-                if (mA < 4 && _usrCfg.Channels[channal].OutType == ADAM4024OutType.TwoLine)
+                if (mA < 4 && _usrCfg.Channels[channel].OutType == ADAM4024OutType.TwoLine)
                     mA = 4;
                 else if (mA > 20)
                     mA = 20;
-                _status.Channels[channal].mASet = mA;
-                string cmd = string.Format("#{0}C{1}", _sysCfg.SlaveId, channal);
+                _status.Channels[channel].mASet = mA;
+                string cmd = string.Format("#{0}C{1}", _sysCfg.SlaveId, channel);
                 // Sign and three decimals, e.g. 8 becomes "+08.000", as the command string
                 // requires.
                 string param = string.Format("{0:+00.000}", mA);
@@ -499,7 +499,7 @@ namespace PelteTor.Modules
                 // The pause before reading the current back gives the unit time to apply it; the
                 // read-back value reaches doGetLastmA through the parse callback.
                 Thread.Sleep(300);
-                retVal = _master.SendData($"${_sysCfg.SlaveId}6C{channal}", 1000);
+                retVal = _master.SendData($"${_sysCfg.SlaveId}6C{channel}", 1000);
                 if (string.IsNullOrEmpty(retVal))
                     return false;
                 return true;
@@ -564,13 +564,13 @@ namespace PelteTor.Modules
                     return false;
                 // The channel number is the sixth character of the command, the digit after
                 // "$xx6C" with a two-character slave id.
-                int channal = Convert.ToInt32(strCmd.Substring(5, 1));
+                int channel = Convert.ToInt32(strCmd.Substring(5, 1));
                 Double mAReg = Convert.ToDouble(strParam.Substring(3, 7));
                 var data_state = new List<DataStruct>();
-                if (mAReg != _status.Channels[channal].mAAct)
+                if (mAReg != _status.Channels[channel].mAAct)
                 {
-                    _status.Channels[channal].mAAct = mAReg;
-                    data_state.Add(GetData(_sysCfg.Channels[channal].Name));
+                    _status.Channels[channel].mAAct = mAReg;
+                    data_state.Add(GetData(_sysCfg.Channels[channel].Name));
             }
                 if ((data_state.Count > 0) && (DataChanged != null))
                     DataChanged(data_state);
