@@ -24,7 +24,7 @@ namespace PelteTor.Modules
 				// 傳送資料
 				string cmd = "$" + _sysCfg.SlaveId + "F";
 				// Waits up to 1000 for the reply to the "$" + SlaveId + "F" query.
-				string res = (_master as UARTInterface).SendData(cmd, 1000);
+				string res = _master.SendData(cmd, 1000);
 				// 解析回應
 				if (!string.IsNullOrEmpty(res) && res.Length >= 3)
 				{
@@ -54,7 +54,7 @@ namespace PelteTor.Modules
 				List<DataStruct> changeData = new List<DataStruct>();
 				// 傳送資料
 				string cmdRead = "#" + _sysCfg.SlaveId;
-				string res = (_master as UARTInterface).SendData(cmdRead, 1000);
+				string res = _master.SendData(cmdRead, 1000);
 				// 確認通訊
 				if (string.IsNullOrEmpty(res))
 				{

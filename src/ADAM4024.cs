@@ -283,7 +283,7 @@ namespace PelteTor.Modules
                     {
                         data.State = DataState.MOVING;
                     }
-                    data.Value = Convert.ToDouble(_status.Channels[i].mAAct);
+                    data.Value = _status.Channels[i].mAAct;
                     return data;
                 }
             }

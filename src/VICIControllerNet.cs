@@ -94,7 +94,7 @@ namespace PelteTor.Modules
                 int num = 1;
                 try
                 {
-                    num = (int)Convert.ToInt32(Rstr);
+                    num = Convert.ToInt32(Rstr);
                 }
                 catch
                 {
