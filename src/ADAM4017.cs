@@ -323,9 +323,6 @@ namespace PelteTor.Modules
 		}
 		public ChannelStatus GetChannel(string key)
 		{
-			DataStruct collection = new DataStruct() { Name = key };
-			collection.Min = collection.Max = collection.Set = Double.NaN;
-			collection.State = DataState.IdleUnknow;
 			for (int i = 0; i < _sysCfg.Channels.Count; i++)
 			{
 				if (_sysCfg.Channels[i].Name == key)

@@ -303,8 +303,6 @@ namespace PelteTor.Modules
 
         public ChannelStatus GetChannel(string key)
         {
-            DataStruct data = new DataStruct() { Name = key, Max = double.NaN, Min = double.NaN, Set = double.NaN, State = DataState.NOFOUND };
-
             for (int i = 0; i < _sysCfg.Channels.Count; i++)
             {
                 if (_sysCfg.Channels[i].Name == key)

@@ -473,8 +473,7 @@ namespace PelteTor.Modules
         {
             try
             {
-                string strRst = "";
-                strRst = SendData("C0..00Get_SN", 5000);
+                string strRst = SendData("C0..00Get_SN", 5000);
                 // The SN is taken from the third comma-separated field of the reply; with fewer
                 // than three fields the SN is left unchanged.
                 var sns = strRst.Split(',');

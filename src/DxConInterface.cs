@@ -246,15 +246,13 @@ namespace PelteTor.Modules
         {
             try
             {
-                string ret = "";
-                ret = base.SendData("C0..00ID", 5000);
+                string ret = base.SendData("C0..00ID", 5000);
                 if (ret.Contains("00ID"))
                 {
                     // Expects a reply such as "xx00ID 1.2.3", where the second space-separated
                     // token is the version.
                     var strs = ret.Split(' ');
-                    string version = strs[1];
-                    _version = version;
+                    _version = strs[1];
                 }
                 return true;
             }

@@ -191,9 +191,7 @@ namespace PelteTor
 
             protected override bool HandShake()
             {
-                string respStr = "";
-                int waitTime = 5000;
-                respStr = SendData(_sysCfg.ComId + "VR", waitTime);
+                string respStr = SendData(_sysCfg.ComId + "VR", 5000);
                 IsExist = (respStr.Length > 0);
                 if (IsExist)
                 {

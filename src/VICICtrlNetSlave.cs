@@ -193,7 +193,6 @@ namespace PelteTor.Modules
 
         public ModuleState GetState()
         {
-            ModuleState result = ModuleState.MODULE_NOT_EXIST;
             if (!_isExist)
             {
                 return ModuleState.MODULE_NOT_EXIST;
@@ -202,7 +201,7 @@ namespace PelteTor.Modules
             {
                 return ModuleState.MODULE_IS_RUNNING;
             }
-            return result;
+            return ModuleState.MODULE_NOT_EXIST;
         }
 
         public string GetVersion()
