@@ -108,7 +108,7 @@ namespace PelteTor.Modules
             _isExist = false;
             if (_firstConnect)
             {
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, true);
                 _firstConnect = false;
             }
         }
@@ -123,11 +123,11 @@ namespace PelteTor.Modules
             }
             // Error 1 is raised only on the first attempt and is always cleared here; error 3
             // tracks absence and error 2 is set, never cleared here, once the device answers.
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1, false);
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 3, !_isExist);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, false);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.DISCONNECT, !_isExist);
             if (_isExist)
             {
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 2, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.TIMEOUT_2S, true);
             }
         }
 

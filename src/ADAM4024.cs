@@ -422,7 +422,7 @@ namespace PelteTor.Modules
             {
                 // Error 1 is raised only on the very first attempt and cleared in ConnectTried
                 // after it.
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1u, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, true);
                 _firstConnect = false;
             }
         }
@@ -431,12 +431,12 @@ namespace PelteTor.Modules
         {
             if (StateChanged != null)
                 StateChanged(this);
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1u, false);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, false);
             // Error 3 tracks the current connection result; error 2 is only ever set here, never
             // cleared.
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 3u, !_isExist);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.DISCONNECT, !_isExist);
             if (_isExist)
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 2u, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.TIMEOUT_2S, true);
         }
 
         private bool SetValue(int index, Double value)

@@ -314,7 +314,7 @@ namespace PelteTor.Modules
             _isExist = false;
             if (_firstConnect)
             {
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1u, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, true);
                 _firstConnect = false;
             }
         }
@@ -323,10 +323,10 @@ namespace PelteTor.Modules
         {
             if (StateChanged != null)
                 StateChanged(this);
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1u, false);
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 3u, !_isExist);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, false);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.DISCONNECT, !_isExist);
             if (_isExist)
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 2u, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.TIMEOUT_2S, true);
         }
 
         private bool SetDO(int index, bool value)

@@ -227,7 +227,7 @@ namespace PelteTor.Modules
             {
                 // Error 1 is raised only on the very first attempt. Later retries leave it alone,
                 // and ConnectTried clears it.
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, true);
                 _firstConnect = false;
             }
         }
@@ -241,11 +241,11 @@ namespace PelteTor.Modules
             // Order matters. Error 1 is cleared, error 3 follows the link state, and error 2 is
             // set only once connected. StateChanged fires before these updates, so listeners see
             // the state ahead of the error table.
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1, false);
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 3, !bIsConnect);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, false);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.DISCONNECT, !bIsConnect);
             if (bIsConnect)
             {
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 2, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.TIMEOUT_2S, true);
             }
         }
 

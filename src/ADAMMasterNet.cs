@@ -215,7 +215,7 @@ namespace PelteTor.Modules
             {
                 // Error 1 is raised only once, on the first connect attempt; ConnectTried clears
                 // it after every attempt.
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, true);
                 _firstConnect = false;
             }
         }
@@ -228,11 +228,11 @@ namespace PelteTor.Modules
             }
             // Error 3 mirrors the disconnected state, and error 2 is only ever set here, never
             // cleared. StateChanged is raised before the errors update.
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1, false);
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 3, !bIsConnect);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, false);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.DISCONNECT, !bIsConnect);
             if (bIsConnect)
             {
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 2, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.TIMEOUT_2S, true);
             }
         }
 

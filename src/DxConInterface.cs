@@ -284,7 +284,7 @@ namespace PelteTor.Modules
         {
             if (_firstConnect)
             {
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1u, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, true);
                 _firstConnect = false;
             }
         }
@@ -296,10 +296,10 @@ namespace PelteTor.Modules
         {
             if (StateChanged != null)
                 StateChanged(this);
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1u, false);
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 3u, !bIsConnect);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, false);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.DISCONNECT, !bIsConnect);
             if (bIsConnect)
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 2u, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.TIMEOUT_2S, true);
         }
 
         /// <summary>

@@ -221,7 +221,7 @@ namespace PelteTor.Modules
         {
             if (_firstConnect)
             {
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, true);
                 _firstConnect = false;
             }
         }
@@ -232,11 +232,11 @@ namespace PelteTor.Modules
             {
                 StateChanged(this);
             }
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1, false);
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 3, !bIsConnect);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, false);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.DISCONNECT, !bIsConnect);
             if (bIsConnect)
             {
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 2, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.TIMEOUT_2S, true);
             }
         }
 

@@ -210,7 +210,7 @@ namespace PelteTor
             {
                 if (_firstConnect)
                 {
-                    ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1, true);
+                    ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, true);
                     _firstConnect = false;
                 }
             }
@@ -218,11 +218,11 @@ namespace PelteTor
             protected override void ConnectTried()
             {
                 if (StateChanged != null) StateChanged(this);
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1, false);//首次通信完成
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 3, !IsExist || !bIsConnect);// 连接丢失
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, false);//首次通信完成
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.DISCONNECT, !IsExist || !bIsConnect);// 连接丢失
                 if (IsExist && bIsConnect)
                 {
-                    ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 2, true);//清除联机失败提示
+                    ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.TIMEOUT_2S, true);//清除联机失败提示
                 }
             }
 

@@ -260,7 +260,7 @@ namespace PelteTor.Modules
         {
             if (_firstConnect)
             {
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1u, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, true);
                 _firstConnect = false;
             }
         }
@@ -271,10 +271,10 @@ namespace PelteTor.Modules
         protected override void ConnectTried()
         {
             StateChanged?.Invoke(this);
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1u, false);
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 3u, !IsExist | !bIsConnect);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, false);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.DISCONNECT, !IsExist | !bIsConnect);
             if (IsExist && bIsConnect)
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 2u, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.TIMEOUT_2S, true);
             
         }
         /// <summary>
