@@ -62,7 +62,7 @@ namespace PelteTor.Tests
 
         public AdamBus()
         {
-            Root = Path.Combine(Path.GetTempPath(), "h5a_" + Guid.NewGuid().ToString("N"));
+            Root = Path.Combine(Path.GetTempPath(), "adam_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Root, "SysCfg"));
             Directory.CreateDirectory(Path.Combine(Root, "UsrCfg"));
             mConfig.SetRootPath(Root);
