@@ -302,19 +302,18 @@ namespace PelteTor.Modules
 			{
 				return null;
 			}
-			DataStruct collection = new DataStruct() { Name = key };
-			collection.Min = collection.Max = collection.Set = Double.NaN;
-			collection.State = DataState.IdleUnknow;
+			DataStruct data = new DataStruct() { Name = key };
+			data.Min = data.Max = data.Set = Double.NaN;
+			data.State = DataState.IdleUnknow;
 			for (int i = 0; i < _sysCfg.Channels.Count; i++)
 			{
 				if (_sysCfg.Channels[i].Name == key)
 				{
-					collection.State = DataState.IdleUnknow;
+					data.State = DataState.IdleUnknow;
 					// Linear scaling of the 0-10 V reading: with Value0V 0, Value10V 200 and VAct
 					// 2.5, the value is 2.5 * 200 / 10 = 50.
-					double value = (_status.Channels[i].VAct - 0) * (_usrCfg.Channels[i].Value10V - _usrCfg.Channels[i].Value0V) / 10 + _usrCfg.Channels[i].Value0V;
-					collection.Value = value;
-					return collection;
+					data.Value = (_status.Channels[i].VAct - 0) * (_usrCfg.Channels[i].Value10V - _usrCfg.Channels[i].Value0V) / 10 + _usrCfg.Channels[i].Value0V;
+					return data;
 				}
 			}
 			// Null means the key names no configured channel, while an empty key also returns null
