@@ -24,7 +24,7 @@ namespace PelteTor.Modules
 				// 傳送資料
 				string cmd = "$" + _sysCfg.SlaveId + "F";
 				// Waits up to 1000 for the reply to the "$" + SlaveId + "F" query.
-				string res = (_master as UARTInterface).SendData(cmd, 1000);
+				string res = _master.SendData(cmd, 1000);
 				// 解析回應
 				if (!string.IsNullOrEmpty(res) && res.Length >= 3)
 				{
@@ -54,7 +54,7 @@ namespace PelteTor.Modules
 				List<DataStruct> changeData = new List<DataStruct>();
 				// 傳送資料
 				string cmdRead = "#" + _sysCfg.SlaveId;
-				string res = (_master as UARTInterface).SendData(cmdRead, 1000);
+				string res = _master.SendData(cmdRead, 1000);
 				// 確認通訊
 				if (string.IsNullOrEmpty(res))
 				{
@@ -108,7 +108,7 @@ namespace PelteTor.Modules
             _isExist = false;
             if (_firstConnect)
             {
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, true);
                 _firstConnect = false;
             }
         }
@@ -123,11 +123,11 @@ namespace PelteTor.Modules
             }
             // Error 1 is raised only on the first attempt and is always cleared here; error 3
             // tracks absence and error 2 is set, never cleared here, once the device answers.
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1, false);
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 3, !_isExist);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, false);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.DISCONNECT, !_isExist);
             if (_isExist)
             {
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 2, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.TIMEOUT_2S, true);
             }
         }
 

@@ -283,7 +283,7 @@ namespace PelteTor.Modules
                     {
                         data.State = DataState.MOVING;
                     }
-                    data.Value = Convert.ToDouble(_status.Channels[i].mAAct);
+                    data.Value = _status.Channels[i].mAAct;
                     return data;
                 }
             }
@@ -303,8 +303,6 @@ namespace PelteTor.Modules
 
         public ChannelStatus GetChannel(string key)
         {
-            DataStruct data = new DataStruct() { Name = key, Max = double.NaN, Min = double.NaN, Set = double.NaN, State = DataState.NOFOUND };
-
             for (int i = 0; i < _sysCfg.Channels.Count; i++)
             {
                 if (_sysCfg.Channels[i].Name == key)
@@ -424,7 +422,7 @@ namespace PelteTor.Modules
             {
                 // Error 1 is raised only on the very first attempt and cleared in ConnectTried
                 // after it.
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1u, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, true);
                 _firstConnect = false;
             }
         }
@@ -433,12 +431,12 @@ namespace PelteTor.Modules
         {
             if (StateChanged != null)
                 StateChanged(this);
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1u, false);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, false);
             // Error 3 tracks the current connection result; error 2 is only ever set here, never
             // cleared.
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 3u, !_isExist);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.DISCONNECT, !_isExist);
             if (_isExist)
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 2u, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.TIMEOUT_2S, true);
         }
 
         private bool SetValue(int index, Double value)
@@ -470,19 +468,19 @@ namespace PelteTor.Modules
             return false;
         }
 
-        public bool SetmA(int channal, Double mA)
+        public bool SetmA(int channel, Double mA)
         {
             try
             {
-                if (channal > 3)
+                if (channel > 3)
                     return false;
                 // 判断是否为2线模式
-                if (mA < 4 && _usrCfg.Channels[channal].OutType == ADAM4024OutType.TwoLine)
+                if (mA < 4 && _usrCfg.Channels[channel].OutType == ADAM4024OutType.TwoLine)
                     mA = 4;
                 else if (mA > 20)
                     mA = 20;
-                _status.Channels[channal].mASet = mA;
-                string cmd = string.Format("#{0}C{1}", _sysCfg.SlaveId, channal);
+                _status.Channels[channel].mASet = mA;
+                string cmd = string.Format("#{0}C{1}", _sysCfg.SlaveId, channel);
                 // Sign and three decimals, e.g. 8 becomes "+08.000", as the command string
                 // requires.
                 string param = string.Format("{0:+00.000}", mA);
@@ -499,7 +497,7 @@ namespace PelteTor.Modules
                 // The pause before reading the current back gives the unit time to apply it; the
                 // read-back value reaches doGetLastmA through the parse callback.
                 Thread.Sleep(300);
-                retVal = _master.SendData($"${_sysCfg.SlaveId}6C{channal}", 1000);
+                retVal = _master.SendData($"${_sysCfg.SlaveId}6C{channel}", 1000);
                 if (string.IsNullOrEmpty(retVal))
                     return false;
                 return true;
@@ -564,13 +562,13 @@ namespace PelteTor.Modules
                     return false;
                 // The channel number is the sixth character of the command, the digit after
                 // "$xx6C" with a two-character slave id.
-                int channal = Convert.ToInt32(strCmd.Substring(5, 1));
+                int channel = Convert.ToInt32(strCmd.Substring(5, 1));
                 Double mAReg = Convert.ToDouble(strParam.Substring(3, 7));
                 var data_state = new List<DataStruct>();
-                if (mAReg != _status.Channels[channal].mAAct)
+                if (mAReg != _status.Channels[channel].mAAct)
                 {
-                    _status.Channels[channal].mAAct = mAReg;
-                    data_state.Add(GetData(_sysCfg.Channels[channal].Name));
+                    _status.Channels[channel].mAAct = mAReg;
+                    data_state.Add(GetData(_sysCfg.Channels[channel].Name));
             }
                 if ((data_state.Count > 0) && (DataChanged != null))
                     DataChanged(data_state);

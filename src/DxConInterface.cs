@@ -246,15 +246,13 @@ namespace PelteTor.Modules
         {
             try
             {
-                string ret = "";
-                ret = base.SendData("C0..00ID", 5000);
+                string ret = base.SendData("C0..00ID", 5000);
                 if (ret.Contains("00ID"))
                 {
                     // Expects a reply such as "xx00ID 1.2.3", where the second space-separated
                     // token is the version.
                     var strs = ret.Split(' ');
-                    string version = strs[1];
-                    _version = version;
+                    _version = strs[1];
                 }
                 return true;
             }
@@ -286,7 +284,7 @@ namespace PelteTor.Modules
         {
             if (_firstConnect)
             {
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1u, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, true);
                 _firstConnect = false;
             }
         }
@@ -298,10 +296,10 @@ namespace PelteTor.Modules
         {
             if (StateChanged != null)
                 StateChanged(this);
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1u, false);
-            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 3u, !bIsConnect);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.INIT_CONNECT, false);
+            ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.DISCONNECT, !bIsConnect);
             if (bIsConnect)
-                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 2u, true);
+                ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, (uint)ErrorHandler.BASIC_MODULE_ERRORDEF.TIMEOUT_2S, true);
         }
 
         /// <summary>
