@@ -577,7 +577,7 @@ namespace PelteTor.Modules
                     {
                         Clients[client].Initing = true;
                         Log.Info("[" + _sysCfg.Name + "]开始初始化客户端" + client);
-                        Monitor.Enter(mServer.GetClient(client));
+                        Monitor.Enter(GetClient(client));
                         string strRecv = "";
                         //发送初始化命令，并等待反馈
                         for (int i = 0; i < _sysCfg.InitCmds.Count; i++)
@@ -603,7 +603,7 @@ namespace PelteTor.Modules
                                 if (_sysCfg.InitCmds[i].waitTime != 0 && RecvOK(strRecv) == false)
                                 {
                                     Log.Info($"[{_sysCfg.Name}]客户端{client}反馈{initCmd}错误{strRecv}，断开连接");
-                                    mServer.DisConnect(client);
+                                    DisConnect(client);
                                     return;
                                 }
                             }
@@ -638,7 +638,7 @@ namespace PelteTor.Modules
                         }
                         // The socket is looked up again here, and its monitor is released only if
                         // it still exists.
-                        Socket s = mServer.GetClient(client);
+                        Socket s = GetClient(client);
                         if (s != null)
                         {
                             Monitor.Exit(s);

@@ -193,11 +193,6 @@ namespace PelteTor.Common
         public Dictionary<string, ServerClient> Clients = new Dictionary<string, ServerClient>();
         private TcpListener _listener;
 
-        protected ServerInterface2 mServer
-        {
-            get { return this; }
-        }
-
         public void Init(int port, string ip)
         {
             _listener = new TcpListener(IPAddress.Parse(ip), port);
