@@ -694,7 +694,7 @@ namespace PelteTor.Modules
             // error states on every pass.
             if (_firstConnect)   //第一次不更新上次状态
             {
-                ExcutePlot();
+                ForgetLastInsertDate();
                 ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1, true);
                 _firstConnect = false;
             }
@@ -717,7 +717,7 @@ namespace PelteTor.Modules
             {
                 // Forgetting the last insert date makes Result2Plot resend the latest results once
                 // a client is back.
-                ExcutePlot();
+                ForgetLastInsertDate();
             }
         }
 
@@ -777,7 +777,7 @@ namespace PelteTor.Modules
 
         }
 
-        private void ExcutePlot()
+        private void ForgetLastInsertDate()
         {
             _lastInsertDate = "";
         }
