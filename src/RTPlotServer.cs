@@ -821,23 +821,23 @@ namespace PelteTor.Modules
                         // two fillers.
                         while (_plots[index].NextBeginTime < begin)
                         {
-                            double data2;
+                            double filler;
                             // The first filler copies data[0] when there is no history. Otherwise
                             // it takes the midpoint with the previous value, so the fillers move
                             // toward data[0]. Example: last value 10 and data[0] 20 give 15, then
                             // 17.5.
                             if ((_plots[index].Datas.Count == 0) && (double.IsNaN(_plots[index].LastData)))
                             {
-                                data2 = data[0];
+                                filler = data[0];
                             }else if(_plots[index].Datas.Count == 0)
                             {
-                                data2 = (_plots[index].LastData + data[0]) /2;
+                                filler = (_plots[index].LastData + data[0]) /2;
                             }
                             else
                             {
-                                data2 = (_plots[index].Datas[_plots[index].Datas.Count - 1] + data[0]) / 2;
+                                filler = (_plots[index].Datas[_plots[index].Datas.Count - 1] + data[0]) / 2;
                             }
-                            _plots[index].Datas.Add(data2);
+                            _plots[index].Datas.Add(filler);
                             _plots[index].NextBeginTime += interval;
                         }
                     }
@@ -861,20 +861,19 @@ namespace PelteTor.Modules
                 if(_plots[index].ZeroTickPC>0)
                 {
                     long currenttick = DateTime.Now.Ticks / 10000;
-                    double ttt = _plots[index].ZeroTime;
                     // Takes the block end time minus the milliseconds elapsed since the request,
                     // then rounds it down to a multiple of 50. Example: begin 10000, interval 50
                     // and 20 samples end at 11000; 130 ms elapsed gives 10870, which rounds to
                     // 10850.
-                    double xxx = begin+interval* data.Count - AConvert.ToDouble(currenttick - _plots[index].ZeroTickPC);
-                    xxx -= (xxx % 50);
+                    double newZero = begin+interval* data.Count - (currenttick - _plots[index].ZeroTickPC);
+                    newZero -= (newZero % 50);
                     lock (SyncCmds)
                     {
                         // The shift is sent in minutes, relative to the old zero. Example: old
                         // zero 0 and new zero 10850 give about 0.1808.
-                        SyncCmds.Add(string.Format("C{0:X}ssZS {1}", index + 1, (xxx - ttt) / 60000));
+                        SyncCmds.Add(string.Format("C{0:X}ssZS {1}", index + 1, (newZero - _plots[index].ZeroTime) / 60000));
                     }
-                    _plots[index].ZeroTime = xxx;
+                    _plots[index].ZeroTime = newZero;
                     _plots[index].ZeroTickPC = 0;
                 }
                 // Pending zero shift commands are capped; above 100 they are all discarded.
