@@ -466,7 +466,7 @@ namespace PelteTor.Modules
                                 continue;
                             // Only the time of the request is stored, in milliseconds; AddData
                             // applies the shift.
-                            _plots[i].ZeroTickPC = DateTime.Now.Ticks / 10000;
+                            _plots[i].ZeroTickPC = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                         }
                     }
                     return true;
@@ -860,7 +860,7 @@ namespace PelteTor.Modules
                 // then cleared.
                 if(_plots[index].ZeroTickPC>0)
                 {
-                    long currenttick = DateTime.Now.Ticks / 10000;
+                    long currenttick = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                     // Takes the block end time minus the milliseconds elapsed since the request,
                     // then rounds it down to a multiple of 50. Example: begin 10000, interval 50
                     // and 20 samples end at 11000; 130 ms elapsed gives 10870, which rounds to
