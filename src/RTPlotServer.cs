@@ -766,7 +766,7 @@ namespace PelteTor.Modules
             switch (st)
             {
                 case SignalType.DATA_DOUBLE:
-                    AddData(index, Convert.ToDouble(source.BeginTime), Convert.ToDouble(source.IntervalTime), source.Datas);
+                    AddData(index, source.BeginTime, source.IntervalTime, source.Datas);
                     break;
                 case SignalType.DATA_XY_DOUBLE:
                     UpdatePoints(index, source.XYDatas);
