@@ -98,7 +98,7 @@ namespace PelteTor.Modules
             return PlotModels[index];
         }
 
-        public PlotController GetCtrolloer(int index)
+        public PlotController GetController(int index)
         {
             return Controller;
         }
