@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Xml.Serialization;
 using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Series;
@@ -124,7 +123,7 @@ namespace PelteTor.Modules
 
         public void SaveUsrCfg()
         {
-            mConfig.XmlWrite(mConfig.GetRootPath() + "/UsrCfg/PlotRealTimeUsrCfg.xml", _usrCfg, (XmlSerializerNamespaces)null);
+            mConfig.XmlWrite(mConfig.GetRootPath() + "/UsrCfg/PlotRealTimeUsrCfg.xml", _usrCfg);
         }
 
         public PlotDisplayMode GetDisplayMode()
@@ -327,7 +326,7 @@ namespace PelteTor.Modules
                             var anno = PlotModels[i].Annotations[j] as LineAnnotation;
                             // Only unlabelled lines are earlier zero markers. Labelled lines
                             // belong to peak windows, so they keep their position.
-                            if (string.IsNullOrEmpty(((TextualAnnotation) anno).Text))
+                            if (string.IsNullOrEmpty(anno.Text))
                             {
                                 anno.X = anno.X - endPoint;
                                 anno.Color = OxyColors.Green;
@@ -388,7 +387,7 @@ namespace PelteTor.Modules
                         if (PlotModels[index].Annotations[j] is LineAnnotation)
                         {
                             var anno = PlotModels[index].Annotations[j] as LineAnnotation;
-                            if (string.IsNullOrEmpty(((TextualAnnotation)anno).Text))
+                            if (string.IsNullOrEmpty(anno.Text))
                             {
                                 anno.X = anno.X - endPoint;
                                 anno.Color = OxyColors.Green;
@@ -597,7 +596,7 @@ namespace PelteTor.Modules
                             if (parent.Annotations[j] is LineAnnotation)
                             {
                                 var anno = parent.Annotations[j] as LineAnnotation;
-                                if (string.IsNullOrEmpty(((TextualAnnotation)anno).Text) && anno.X < firstX)
+                                if (string.IsNullOrEmpty(anno.Text) && anno.X < firstX)
                                 {
                                     parent.Annotations.RemoveAt(j);
                                     j--;
@@ -728,7 +727,7 @@ namespace PelteTor.Modules
                                 model.Annotations.RemoveAt(j);
                                 j--;
                             }
-                            else if (model.Annotations[j] is LineAnnotation && !string.IsNullOrEmpty(((model.Annotations[j] as LineAnnotation) as  TextualAnnotation).Text))
+                            else if (model.Annotations[j] is LineAnnotation && !string.IsNullOrEmpty((model.Annotations[j] as LineAnnotation).Text))
                             {
                                 model.Annotations.RemoveAt(j);
                                 j--;
