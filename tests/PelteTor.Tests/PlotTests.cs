@@ -53,7 +53,7 @@ namespace PelteTor.Tests
 
         public PlotRig()
         {
-            Root = Path.Combine(Path.GetTempPath(), "h7_" + Guid.NewGuid().ToString("N"));
+            Root = Path.Combine(Path.GetTempPath(), "plot_" + Guid.NewGuid().ToString("N"));
             string config = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(config, "config/SysCfg/RTPlotServerSysCfg.xml")))
                 config = Path.GetDirectoryName(config.TrimEnd('/'));
