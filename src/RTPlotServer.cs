@@ -466,7 +466,7 @@ namespace PelteTor.Modules
                                 continue;
                             // Only the time of the request is stored, in milliseconds; AddData
                             // applies the shift.
-                            _plots[i].ZeroTickPC = DateTime.Now.Ticks / 10000;
+                            _plots[i].ZeroTickPC = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                         }
                     }
                     return true;
@@ -577,7 +577,7 @@ namespace PelteTor.Modules
                     {
                         Clients[client].Initing = true;
                         Log.Info("[" + _sysCfg.Name + "]开始初始化客户端" + client);
-                        Monitor.Enter(mServer.GetClient(client));
+                        Monitor.Enter(GetClient(client));
                         string strRecv = "";
                         //发送初始化命令，并等待反馈
                         for (int i = 0; i < _sysCfg.InitCmds.Count; i++)
@@ -603,7 +603,7 @@ namespace PelteTor.Modules
                                 if (_sysCfg.InitCmds[i].waitTime != 0 && RecvOK(strRecv) == false)
                                 {
                                     Log.Info($"[{_sysCfg.Name}]客户端{client}反馈{initCmd}错误{strRecv}，断开连接");
-                                    mServer.DisConnect(client);
+                                    DisConnect(client);
                                     return;
                                 }
                             }
@@ -638,7 +638,7 @@ namespace PelteTor.Modules
                         }
                         // The socket is looked up again here, and its monitor is released only if
                         // it still exists.
-                        Socket s = mServer.GetClient(client);
+                        Socket s = GetClient(client);
                         if (s != null)
                         {
                             Monitor.Exit(s);
@@ -694,7 +694,7 @@ namespace PelteTor.Modules
             // error states on every pass.
             if (_firstConnect)   //第一次不更新上次状态
             {
-                ExcutePlot();
+                ForgetLastInsertDate();
                 ErrorHandler.GetInstance().UpdateError(_sysCfg.ModuleId, 1, true);
                 _firstConnect = false;
             }
@@ -717,7 +717,7 @@ namespace PelteTor.Modules
             {
                 // Forgetting the last insert date makes Result2Plot resend the latest results once
                 // a client is back.
-                ExcutePlot();
+                ForgetLastInsertDate();
             }
         }
 
@@ -766,7 +766,7 @@ namespace PelteTor.Modules
             switch (st)
             {
                 case SignalType.DATA_DOUBLE:
-                    AddData(index, Convert.ToDouble(source.BeginTime), Convert.ToDouble(source.IntervalTime), source.Datas);
+                    AddData(index, source.BeginTime, source.IntervalTime, source.Datas);
                     break;
                 case SignalType.DATA_XY_DOUBLE:
                     UpdatePoints(index, source.XYDatas);
@@ -777,7 +777,7 @@ namespace PelteTor.Modules
 
         }
 
-        private void ExcutePlot()
+        private void ForgetLastInsertDate()
         {
             _lastInsertDate = "";
         }
@@ -821,23 +821,23 @@ namespace PelteTor.Modules
                         // two fillers.
                         while (_plots[index].NextBeginTime < begin)
                         {
-                            double data2;
+                            double filler;
                             // The first filler copies data[0] when there is no history. Otherwise
                             // it takes the midpoint with the previous value, so the fillers move
                             // toward data[0]. Example: last value 10 and data[0] 20 give 15, then
                             // 17.5.
                             if ((_plots[index].Datas.Count == 0) && (double.IsNaN(_plots[index].LastData)))
                             {
-                                data2 = data[0];
+                                filler = data[0];
                             }else if(_plots[index].Datas.Count == 0)
                             {
-                                data2 = (_plots[index].LastData + data[0]) /2;
+                                filler = (_plots[index].LastData + data[0]) /2;
                             }
                             else
                             {
-                                data2 = (_plots[index].Datas[_plots[index].Datas.Count - 1] + data[0]) / 2;
+                                filler = (_plots[index].Datas[_plots[index].Datas.Count - 1] + data[0]) / 2;
                             }
-                            _plots[index].Datas.Add(data2);
+                            _plots[index].Datas.Add(filler);
                             _plots[index].NextBeginTime += interval;
                         }
                     }
@@ -860,21 +860,20 @@ namespace PelteTor.Modules
                 // then cleared.
                 if(_plots[index].ZeroTickPC>0)
                 {
-                    long currenttick = DateTime.Now.Ticks / 10000;
-                    double ttt = _plots[index].ZeroTime;
+                    long currenttick = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                     // Takes the block end time minus the milliseconds elapsed since the request,
                     // then rounds it down to a multiple of 50. Example: begin 10000, interval 50
                     // and 20 samples end at 11000; 130 ms elapsed gives 10870, which rounds to
                     // 10850.
-                    double xxx = begin+interval* data.Count - AConvert.ToDouble(currenttick - _plots[index].ZeroTickPC);
-                    xxx -= (xxx % 50);
+                    double newZero = begin+interval* data.Count - (currenttick - _plots[index].ZeroTickPC);
+                    newZero -= (newZero % 50);
                     lock (SyncCmds)
                     {
                         // The shift is sent in minutes, relative to the old zero. Example: old
                         // zero 0 and new zero 10850 give about 0.1808.
-                        SyncCmds.Add(string.Format("C{0:X}ssZS {1}", index + 1, (xxx - ttt) / 60000));
+                        SyncCmds.Add(string.Format("C{0:X}ssZS {1}", index + 1, (newZero - _plots[index].ZeroTime) / 60000));
                     }
-                    _plots[index].ZeroTime = xxx;
+                    _plots[index].ZeroTime = newZero;
                     _plots[index].ZeroTickPC = 0;
                 }
                 // Pending zero shift commands are capped; above 100 they are all discarded.
